@@ -1,0 +1,14 @@
+using Avalonia.Controls;
+using TeldeFen.Core;
+
+namespace TeldeFen.App.Views;
+
+public partial class AboutWindow : Window
+{
+    public AboutWindow()
+    {
+        InitializeComponent();
+        // Replaces the placeholder version text from the markup once controls exist.
+        VersionLine.Text = $"Version {Backup.AppVersion}";
+    }
+}
