@@ -88,16 +88,16 @@ public static class TaxTablesLoader
         return new TaxTables(
             Year: year,
             Brackets: brackets,
-            DefaultPrimaryRebate: SingleAmount(reader, taxPayPath, PrimaryRebateTable, year, "Amount"),
-            DefaultAdditionalRebate: SingleAmount(reader, taxPayPath, AdditionalRebateTable, year, "Amount"),
-            DefaultTertiaryRebate: SingleAmount(reader, taxPayPath, TertiaryRebateTable, year, "Amount"),
+            PrimaryRebate: SingleAmount(reader, taxPayPath, PrimaryRebateTable, year, "Amount"),
+            AdditionalRebate: SingleAmount(reader, taxPayPath, AdditionalRebateTable, year, "Amount"),
+            TertiaryRebate: SingleAmount(reader, taxPayPath, TertiaryRebateTable, year, "Amount"),
             // The tax-threshold row's three columns are the three age-band thresholds: Under65 (below 65) is
             // free-pay, Over65 (65 up to 75) and Over75 (75 and over) the band thresholds.
-            DefaultFreePayThreshold: ThresholdAmount(reader, taxPayPath, year, "AmountUnder65"),
-            DefaultPrimaryAgedThreshold: ThresholdAmount(reader, taxPayPath, year, "AmountOver65"),
-            DefaultSecondaryAgedThreshold: ThresholdAmount(reader, taxPayPath, year, "AmountOver75"),
-            MedicalAidMainMember: MedicalAmount(reader, taxPayPath, year, "PrimaryBen"),
-            MedicalAidAddDependant: MedicalAmount(reader, taxPayPath, year, "AdditionalBen"),
+            ThresholdUnder65: ThresholdAmount(reader, taxPayPath, year, "AmountUnder65"),
+            ThresholdOver65: ThresholdAmount(reader, taxPayPath, year, "AmountOver65"),
+            ThresholdOver75: ThresholdAmount(reader, taxPayPath, year, "AmountOver75"),
+            MedicalPrimaryBeneficiary: MedicalAmount(reader, taxPayPath, year, "PrimaryBen"),
+            MedicalAdditionalBeneficiary: MedicalAmount(reader, taxPayPath, year, "AdditionalBen"),
             UifMonthlyCeiling: uifMonthlyCeiling(),
             RetirementPercent: RetirementLimits.Percent,
             RetirementAnnualCap: RetirementLimits.For(year));

@@ -6,6 +6,12 @@ public sealed class BracketGapException : InvalidOperationException
     {
     }
 
+    public BracketGapException(decimal annualEquivalent)
+        : base($"No tax bracket covers the annual equivalent {annualEquivalent.ToString(System.Globalization.CultureInfo.InvariantCulture)}.")
+    {
+        AnnualEquivalent = annualEquivalent;
+    }
+
     public BracketGapException(string message)
         : base(message)
     {
@@ -17,7 +23,7 @@ public sealed class BracketGapException : InvalidOperationException
     }
 
     /// <summary>
-    /// Never assigned by any constructor here, so it always reads 0.
+    /// The annual equivalent that no bracket covers; 0 where the exception was built from a message.
     /// </summary>
     public decimal AnnualEquivalent { get; }
 }

@@ -1,15 +1,5 @@
 namespace TeldeFen.Engine;
 
-public enum LumpSumDirectiveKind
-{
-    PayNetOfWithholdingsNow,
-    ResumeNextPayPeriod,
-    SetPayPercentage,
-    ProrateYourGovernmentLoan,
-    CarryToNextPayPeriod,
-    YtdMinimumWageLookBackOutOfCalculation,
-}
-
 /// <summary>
 /// DirectiveNumber is null when no number was given.
 /// </summary>

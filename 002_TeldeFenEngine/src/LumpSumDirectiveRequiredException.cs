@@ -12,6 +12,12 @@ public sealed class LumpSumDirectiveRequiredException : InvalidOperationExceptio
     {
     }
 
+    public LumpSumDirectiveRequiredException(decimal lumpSum)
+        : base($"A lump sum of {lumpSum.ToString(System.Globalization.CultureInfo.InvariantCulture)} was paid this period without a lump-sum directive.")
+    {
+        LumpSum = lumpSum;
+    }
+
     public LumpSumDirectiveRequiredException(string message)
         : base(message)
     {

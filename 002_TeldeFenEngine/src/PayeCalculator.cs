@@ -70,11 +70,11 @@ namespace TeldeFen.Engine
                 // A year-to-date-only lump sum gives no tax this period, so lumpSumTax stays 0.
                 if (input.LumpSumDirective is { } d && lumpSumExcluded != 0m)
                 {
-                    // With a non-percentage directive the value is a rate applied to the excluded
-                    // amount: a value of 25 on 10000 gives 2500.00.
-                    lumpSumTax = d.Kind == DirectiveKind.Percentage
-                        ? Money.Round2(d.Value)
-                        : Money.Round2(d.Value / 100m * lumpSumExcluded);
+                    // With a percentage directive the value is a rate applied to the excluded
+                    // amount: a value of 25 on 10000 gives 2500.00; an amount directive is the tax itself.
+                    lumpSumTax = d.Kind == LumpSumDirectiveKind.Percentage
+                        ? Money.Round2(d.Value / 100m * lumpSumExcluded)
+                        : Money.Round2(d.Value);
                     lumpSumTrace =
                         $"lump sum {lumpSumExcluded} excluded from the annualised aggregate " +
                         $"(ytd {input.LumpSumYtd} excluded); directive {d.DirectiveNumber ?? "-"} " +
