@@ -3,6 +3,7 @@ using System;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
 using TeldeFen.App.Diagnostics;
@@ -21,7 +22,15 @@ namespace TeldeFen.App
     /// </summary>
     public sealed class App : Application
     {
-        public override void Initialize() => AvaloniaXamlLoader.Load(this);
+        public override void Initialize()
+        {
+            AvaloniaXamlLoader.Load(this);
+            // The brand brushes and the card, accent-bar, primary, accent and danger classes the
+            // windows use are built in code by hs.epp; added after the Fluent theme so they win.
+            var brand = new Styles();
+            CompiledAvaloniaXaml.hs.epp(null!, brand);
+            Styles.Add(brand);
+        }
 
         public override void OnFrameworkInitializationCompleted()
         {
@@ -74,7 +83,7 @@ namespace TeldeFen.App
             // Marking the exception handled stops Avalonia from ending the process, so the report
             // window can open on a still-running event loop.
             e.Handled = true;
-            ProblemReportWindow.ShowFor(crashPath, appExiting: false);
+            ProblemReportWindow.ShowFor(crashPath, fatal: false);
         }
 
         /// <summary>
@@ -91,7 +100,12 @@ namespace TeldeFen.App
             picker.CompanyChosen += request => OpenCompany(desktop, picker, request);
             // Cancelling the picker is the only path here that shuts the application down.
             picker.Cancelled += () => desktop.Shutdown();
+            // Shown before it becomes the main window and the one it replaces (sign-in or the main
+            // window after a logout) closes, as StartSignIn does; at start-up there is none yet.
+            var previous = desktop.MainWindow;
+            picker.Show();
             desktop.MainWindow = picker;
+            previous?.Close();
         }
 
         /// <summary>
@@ -191,6 +205,8 @@ namespace TeldeFen.App
             var window = new MainWindow { DataContext = shell };
             // The shell owns the open company file, so its lifetime ends with the main window's.
             window.Closed += (_, _) => shell.Dispose();
+            // Logging out hands the desktop back to the picker, which closes this window.
+            shell.LoggedOut += () => StartPicker(desktop, null);
 
             var previous = desktop.MainWindow;
             window.Show();

@@ -35,14 +35,14 @@ public static class RoleGate
     ];
 
     /// <summary>
-    /// Whether the role may see this menu item. Administrator and Supervisor see
+    /// Whether the role may see this menu item. Owner and Support see
     /// everything; a clerk sees everything but the denied items.
     /// </summary>
     public static bool CanSee(UserRole role, string path)
         => role switch
         {
-            UserRole.Administrator => true,
-            UserRole.Supervisor => true,
+            UserRole.Owner => true,
+            UserRole.Support => true,
             UserRole.Clerk => !ClerkDeniedPaths.Any(d => DeniedBy(path, d)),
             // An unknown role is refused outright rather than shown.
             _ => false,
@@ -63,14 +63,14 @@ public static class RoleGate
 
     /// <summary>
     /// Who "did this" in the audit stamp: the user name, with the support marker added
-    /// for an Administrator (repdocs/security/roles.md).
+    /// for a Support user (repdocs/security/roles.md).
     /// </summary>
     public static string AuditActor(UserSession user)
     {
         ArgumentNullException.ThrowIfNull(user);
-        // Only Administrator actions carry the support marker; the marker text is part of the
+        // Only Support actions carry the support marker; the marker text is part of the
         // stored actor.
-        return user.Role == UserRole.Administrator
+        return user.Role == UserRole.Support
             ? user.UserName + " (" + SupportMarker + ")"
             : user.UserName;
     }

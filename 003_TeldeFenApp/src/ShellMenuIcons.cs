@@ -22,6 +22,7 @@ public static class ShellMenuIcons
             ["Company setup"] = "menu-company.svg",
             ["Employee"] = "menu-employees.svg",
             ["Pay run"] = "menu-payrun.svg",
+            ["Leave"] = "menu-leave.svg",
             ["Loans"] = "menu-loans.svg",
             ["Disciplinary"] = "menu-disciplinary.svg",
             ["Reports"] = "menu-reports.svg",

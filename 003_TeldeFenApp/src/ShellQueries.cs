@@ -560,7 +560,7 @@ public static class ShellQueries {
     // db.v2.sql pay_date.rounding_mode: 'arbitrary' is the default; 'legacy'
     // is the capability only the legacy importer sets.
     static RoundingMode RoundingModeOf(string text) =>
-        string.Equals(text, "legacy", StringComparison.OrdinalIgnoreCase) ? RoundingMode.Legacy : RoundingMode.Arbitrary;
+        string.Equals(text, "legacy", StringComparison.OrdinalIgnoreCase) ? RoundingMode.Legacy : RoundingMode.Exact;
 
     public static decimal NetPay(IEnumerable<PayRollLineRow> lines) =>
         PayNet.NetPay(lines.Select(l => new PayLine(l.Kind, l.Code, l.Total, l.ShowOnPayslip)));

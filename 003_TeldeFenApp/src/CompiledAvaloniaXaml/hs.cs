@@ -352,6 +352,30 @@ namespace CompiledAvaloniaXaml
         private static Setter Resource(AvaloniaProperty property, string key) =>
             new Setter(property, new DynamicResourceExtension(key));
 
+        /// <summary>
+        /// The brush factories <see cref="epp"/> registers as deferred resources, one per brush
+        /// key in the same order. The three brand brushes use the colours epp adds as Color
+        /// resources; the rest take the colours the windows' markup writes as literals.
+        /// </summary>
+        private static class XamlClosure_1
+        {
+            private static object Brush(uint argb) => new SolidColorBrush(Color.FromUInt32(argb));
+
+            public static object Build_1(IServiceProvider? provider) => Brush(0xFFF57C00);  // BrandOrange
+            public static object Build_2(IServiceProvider? provider) => Brush(0xFFE06F00);  // BrandOrangeHover
+            public static object Build_3(IServiceProvider? provider) => Brush(0xFFFFF3E6);  // BrandOrangeSoft
+            public static object Build_4(IServiceProvider? provider) => Brush(0xFF1A1A1A);  // Ink
+            public static object Build_5(IServiceProvider? provider) => Brush(0xFF6B6B6B);  // InkMuted
+            public static object Build_6(IServiceProvider? provider) => Brush(0xFFF2F2F2);  // Paper
+            public static object Build_7(IServiceProvider? provider) => Brush(0xFFD0D0D0);  // Line
+            public static object Build_8(IServiceProvider? provider) => Brush(0xFFF57C00);  // Focus
+            public static object Build_9(IServiceProvider? provider) => Brush(0xFFB00020);  // Danger
+            public static object Build_10(IServiceProvider? provider) => Brush(0xFFFDECEE); // DangerSoft
+            public static object Build_11(IServiceProvider? provider) => Brush(0xFFF2F2F2); // DisabledFill
+            public static object Build_12(IServiceProvider? provider) => Brush(0xFF9A9A9A); // DisabledInk
+            public static object Build_13(IServiceProvider? provider) => Brush(0xFFFFFFFF); // White
+        }
+
         private static Style PresenterStyle(Selector selector, string background, string borderBrush, string foreground) =>
             new Style
             {

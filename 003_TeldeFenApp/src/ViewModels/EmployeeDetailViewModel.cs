@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using TeldeFen.Core.Domain;
 using TeldeFen.Store;
 
 namespace TeldeFen.App.ViewModels;

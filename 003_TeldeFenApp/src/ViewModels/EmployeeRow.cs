@@ -13,4 +13,7 @@ public sealed record EmployeeRow(long Id, string EmployeeNumber, string FullName
 
     /// <summary>Terminated or archived — both muted.</summary>
     public bool Muted => Terminated || Archived;
+
+    /// <summary>The row's status line: empty for a current employee, which the list leaves blank.</summary>
+    public string Status => Archived ? "Archived" : Terminated ? "Terminated" : string.Empty;
 }

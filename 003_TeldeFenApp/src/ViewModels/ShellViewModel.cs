@@ -282,7 +282,14 @@ public sealed class ShellViewModel : IDisposable, INotifyPropertyChanged
         ClearView();
         RaiseTitleAndActor();
         PropertyChanged?.Invoke(this, new(nameof(Role)));
+        LoggedOut?.Invoke();
     }
+
+    /// <summary>
+    /// Raised after <see cref="LogoutCompany"/> has closed the company, so the application can
+    /// bring the company picker back; nothing in the emptied window can open a company.
+    /// </summary>
+    public event Action LoggedOut;
 
     public void OpenCompany(string companyDbPath) => OpenCompany(companyDbPath, Passphrase);
 
@@ -324,8 +331,8 @@ public sealed class ShellViewModel : IDisposable, INotifyPropertyChanged
             Actor = ShellSession.Actor;
         }
         // Passes the full path so the reopen check and the session compare paths the same way;
-        // create is true only for writable opens.
-        ShellSession.SetCompany(Path.GetFullPath(companyDbPath), passphrase, create: !readOnly);
+        // writable is true only for writable opens.
+        ShellSession.SetCompany(Path.GetFullPath(companyDbPath), passphrase, writable: !readOnly);
         // A writable session reopens this same file when asked to.
         if (!readOnly)
         {

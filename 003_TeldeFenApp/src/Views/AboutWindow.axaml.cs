@@ -3,6 +3,7 @@ using TeldeFen.Core;
 
 namespace TeldeFen.App.Views;
 
+[ShellScreen("Utilities > Help > About")]
 public partial class AboutWindow : Window
 {
     public AboutWindow()

@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
             // template.
             item.HeaderTemplate = new FuncDataTemplate<string>((_, _) => MenuIcon(uri));
         }
-        if (node.Kind == ShellMenuKind.MenuGroup)
+        if (node.Kind == ShellMenuKind.Folder)
             foreach (var c in node.Children) item.Items.Add(BuildItem(c));
         else
             item.Click += ScreenOrAction_Click;
@@ -132,7 +132,7 @@ public sealed partial class MainWindow : Window
             // against a menu rebuilt out of step with _menu.
             if (item.Tag is not ShellMenuNode n || !ReferenceEquals(n, node))
                 continue;
-            if (node.Kind == ShellMenuKind.MenuGroup)
+            if (node.Kind == ShellMenuKind.Folder)
                 ApplyStates(item, node.Children, companyOpen);
             else
             {
