@@ -74,7 +74,7 @@ public static class CorrectionCatalogue
 
     private static decimal AnnualBeforeRebate(
         decimal annualEquivalent, TaxTables tables, int age, CompanyCorrections corrections) =>
-        PayeCalculator.AnnualTaxBeforeRebate(annualEquivalent, tables, age, RoundingMode.Faithful,
+        PayeCalculator.AnnualTaxBeforeRebate(annualEquivalent, tables, age, RoundingMode.Exact,
             corrections.Engine);
 
     /// <summary>
@@ -263,7 +263,7 @@ public static class CorrectionCatalogue
             var c = withE04 ? corrections.Engine with { E04 = true } : corrections.Engine;
             // The age of 34 keeps the case under 65, so only the primary threshold applies.
             return PayeCalculator.AnnualTaxBeforeRebate(
-                annualEquivalent, tables, 34, RoundingMode.Faithful, c);
+                annualEquivalent, tables, 34, RoundingMode.Exact, c);
         }
         catch (BracketGapException)
         {
@@ -278,7 +278,7 @@ public static class CorrectionCatalogue
     /// </summary>
     private static decimal AnnualBeforeRebate(decimal annualEquivalent, CompanyCorrections corrections) =>
         PayeCalculator.AnnualTaxBeforeRebate(
-            annualEquivalent, Tables2024, 34, RoundingMode.Faithful, corrections.Engine);
+            annualEquivalent, Tables2024, 34, RoundingMode.Exact, corrections.Engine);
 
     private static decimal Folded4001Line(CompanyCorrections corrections)
     {

@@ -566,8 +566,8 @@ public sealed class CorrectionReport
             var month = year.Start.AddMonths(m);
             // Off uses CompanyCorrections.None and on uses Only(defectId) for each id separately,
             // even in a combined report. Statutory deltas are therefore per defect, not combined.
-            var off = Core.Statutory.Emp201.ForMonth(store, month.Year, month.Month, correctionsOverride: CompanyCorrections.None).Sdl;
-            var on = Core.Statutory.Emp201.ForMonth(store, month.Year, month.Month, correctionsOverride: CompanyCorrections.Only(defectId)).Sdl;
+            var off = Core.Statutory.Emp201.ForMonth(store, month.Year, month.Month, corrections: CompanyCorrections.None).Sdl;
+            var on = Core.Statutory.Emp201.ForMonth(store, month.Year, month.Month, corrections: CompanyCorrections.Only(defectId)).Sdl;
             // The row is dated at the month's last day: for March, adding one month and
             // subtracting one day gives 31 March. It has no employee, so it prints as a company
             // row.

@@ -232,9 +232,9 @@ public static class CorrectionsStore
                         ids,
                         reportPath,
                         owner,
-                        role: "owner",
+                        signerRole: "owner",
                         note: "new company, no legacy history",
-                        warnedBy: owner);
+                        recordedBy: owner);
                     foreach (var id in ids)
                     {
                         Move(store, id, firstTaxYear, signOffId, owner);
@@ -389,7 +389,7 @@ public static class CorrectionsStore
         if (!signOff.DefectIds.Contains(defectId, StringComparer.Ordinal)
             || signOff.TaxYear != effectiveTaxYear)
         {
-            const CorrectionMoveRefusal refusal = CorrectionMoveRefusal.SignOffNotForChange;
+            const CorrectionMoveRefusal refusal = CorrectionMoveRefusal.SignOffDoesNotCover;
             throw new CorrectionMoveRefusedException(
                 refusal,
                 $"sign-off {signOffId.ToString(CultureInfo.InvariantCulture)} covers {string.Join(", ", signOff.DefectIds)} for tax year {signOff.TaxYear.ToString(CultureInfo.InvariantCulture)}, not {defectId} for tax year {effectiveTaxYear.ToString(CultureInfo.InvariantCulture)}; nothing written.");

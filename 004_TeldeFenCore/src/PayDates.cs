@@ -36,7 +36,7 @@ public static class PayDates
         PayCycle.Monthly => new DateOnly(last.AddMonths(1).Year, last.AddMonths(1).Month,
             DateTime.DaysInMonth(last.AddMonths(1).Year, last.AddMonths(1).Month)),
         PayCycle.Weekly => last.AddDays(7),
-        PayCycle.Fortnightly => last.AddDays(14),
+        PayCycle.BiWeekly => last.AddDays(14),
         _ => throw new InvalidOperationException(
             "this pay cycle is daily, which the legacy engine never paid on (E-09); add the date by hand."),
     };

@@ -349,7 +349,7 @@ public static class PayRun
             "SELECT rounding_mode FROM pay_date WHERE id = $id",
             reader => reader.IsDBNull(0) || !string.Equals(
                     reader.GetString(0), "legacy", StringComparison.Ordinal)
-                ? RoundingMode.Proper
+                ? RoundingMode.Exact
                 : RoundingMode.Legacy,
             ("$id", payDateId))[0];
     }
@@ -2004,7 +2004,7 @@ public static class PayRun
             "legacy",
             StringComparison.OrdinalIgnoreCase)
                 ? RoundingMode.Legacy
-                : RoundingMode.Proper;
+                : RoundingMode.Exact;
         return (date, mode);
     }
 
@@ -2033,7 +2033,7 @@ public static class PayRun
 
         var taxYear = (int)Convert.ToInt64(scalar, CultureInfo.InvariantCulture);
         var tables = TaxTablesStore.Load(store, new TaxYear(taxYear));
-        // The stored ceiling is divided by 100, so a stored 17712 becomes 177.12.
+        // TaxTables holds the ceiling in cents, so 1771200 becomes R17 712.00.
         return tables.UifMonthlyCeiling / 100m;
     }
 

@@ -510,8 +510,8 @@ public static class PayRunFormulas
             r => (r.GetString(0),
                 !r.IsDBNull(1) && string.Equals(
                     r.GetString(1), "legacy", StringComparison.Ordinal)
-                    ? RoundingMode.LegacyFloor
-                    : RoundingMode.BankersEven),
+                    ? RoundingMode.Legacy
+                    : RoundingMode.Exact),
             ("$id", payDateId))[0];
     }
 

@@ -17,7 +17,7 @@ public sealed record PayeMedicalCredits(decimal PeriodCredit, decimal CarriedFor
 public sealed record PayeRetirementAggregates(decimal ContributionsThisPeriod, decimal ContributionsYtd, decimal RemunerationBeforeThisPeriod, decimal RemunerationBeforeYtd);
 
 /// <summary>Shared options for the query/aggregation methods — mirrors <see cref="TeldeFen.Engine.PayeInput"/>'s non-aggregate fields.</summary>
-public sealed record PayeInputOptions(YtdBound YtdBound = YtdBound.TaxYearStart, RoundingMode RoundingMode = RoundingMode.None, Corrections? Corrections = null)
+public sealed record PayeInputOptions(YtdBound YtdBound = YtdBound.TaxYearStart, RoundingMode RoundingMode = RoundingMode.Exact, Corrections? Corrections = null)
 {
     /// <summary>
     /// A single shared instance is safe to reuse because records built with positional parameters

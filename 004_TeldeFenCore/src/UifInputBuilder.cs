@@ -89,12 +89,13 @@ public static class UifInputBuilder
         if (cocFlags is not null)
         {
             year += cocFlags.Adjustment(cache, employeeId, dateText);
-            // OR-assignment means the switch can only set the exemption flag, never clear one
-            // already read from the employee.
-            employeeUifExempt |= cocFlags.ForcesContribution(employeeId, dateText);
+            // The switch can only clear the exemption flag (forcing a contribution), never set
+            // one the employee record does not carry.
+            employeeUifExempt &= !cocFlags.ForcesContribution(employeeId, dateText);
         }
 
-        return new UifInput(year, employeeUifExempt, cycle);
+        // UifInput takes "contributes", the opposite of the exemption flag.
+        return new UifInput(year, !employeeUifExempt, cycle);
     }
 
     private static (string? Exemption, string Type) ReadEmployeeMaster(

@@ -132,9 +132,9 @@ public static class BankFiles
                 LastName: Text(reader, 2),
                 BankAccountNumber: Text(reader, 3),
                 BankBranchCode: Text(reader, 4),
-                BankAccountHolderName: Text(reader, 5),
-                Earnings: Decimal(reader, 6),
-                Deductions: Decimal(reader, 7)));
+                AccountHolderName: Text(reader, 5),
+                EarningsTotal: Decimal(reader, 6),
+                DeductionsTotal: Decimal(reader, 7)));
         }
 
         return result;
@@ -159,10 +159,7 @@ public static class BankFiles
             ActionDate: actionDate,
             Description: description,
             Trailer: trailer,
-            FileTimestamp: overrides?.FileTimestamp,
-            CheckSalaryPhData: false,
-            BonusEmployeeIds: null,
-            IncludeDeductions: true);
+            FileTimestamp: overrides?.FileTimestamp);
     }
 
     private static string? Scalar(CompanyStore store, string sql)
