@@ -2033,8 +2033,9 @@ public static class PayRun
 
         var taxYear = (int)Convert.ToInt64(scalar, CultureInfo.InvariantCulture);
         var tables = TaxTablesStore.Load(store, new TaxYear(taxYear));
-        // TaxTables holds the ceiling in cents, so 1771200 becomes R17 712.00.
-        return tables.UifMonthlyCeiling / 100m;
+        // TaxTables holds the monthly earnings ceiling in cents (1771200 is R17 712); the
+        // contribution ceiling UifCalculator caps the 1 % amount at is 1 % of it, R177.12.
+        return tables.UifMonthlyCeiling / 100m * 0.01m;
     }
 
     private sealed record LoanRow(
