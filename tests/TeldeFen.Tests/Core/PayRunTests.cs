@@ -91,6 +91,26 @@ public sealed class PayRunTests
     }
 
     [Fact]
+    public void TaxRun_takes_the_medical_credit_the_ledger_carries_into_the_period()
+    {
+        using var store = Create();
+        var e1 = Employee(store, "E1", 30000m);
+        Exec(store, """
+            INSERT INTO company_medical_setup (medical_aid) VALUES (1);
+            INSERT INTO payroll_medical_tax_credit (employee_id, pay_date, tax_year, beneficiaries, total_medical,
+                company_contribution, tax_credit, tax_credit_used, tax_credit_available)
+            VALUES ($e, '2026-01-31', 2026, 2, 3000, 0, 728, 700, 28);
+            """, ("$e", e1));
+        var feb = PayDate(store, new DateOnly(2026, 2, 28));
+        PayRun.Initialise(store, feb);
+
+        var report = PayRun.TaxRun(store, feb);
+
+        // Two beneficiaries: 2 x R364 this month, plus the R28 left over from January.
+        Assert.Equal(4783.06m - 728m - 28m, Assert.Single(report.Employees).Paye);
+    }
+
+    [Fact]
     public void Accept_snapshots_and_locks_the_period_and_Reopen_restores_it()
     {
         var (store, e1, _, _, feb) = PaidFebruary();
