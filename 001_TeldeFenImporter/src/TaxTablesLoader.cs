@@ -287,7 +287,7 @@ public static class TaxTablesLoader
         public IReadOnlyList<Entry> Entries => _entries;
 
         /// <summary>
-        /// Returns the monthly earnings ceiling for <paramref name="year"/>, scaled by one hundred, or <c>0</c>
+        /// Returns the monthly earnings ceiling for <paramref name="year"/> in rand, or <c>0</c>
         /// when no entry applies. Among the applicable rows (tax year ≤ the requested year, and an effective
         /// date not after <paramref name="payDate"/>) the resolution is the <b>latest</b> effective-dated row,
         /// ties broken by the higher tax year. Rows without an effective date are never selected.
@@ -312,8 +312,7 @@ public static class TaxTablesLoader
                     continue;
                 }
 
-                // The monthly ceiling is stored in rand; the resolved figure is in cents, so scale the
-                // winning row by one hundred.
+                // The monthly ceiling is stored in rand, the unit TaxTables carries.
                 if (entry.EffectiveDate is { } effectiveDate)
                 {
                     if (effectiveDate > payDate)
@@ -331,9 +330,8 @@ public static class TaxTablesLoader
                 }
             }
 
-            // For example, a winning Amount of 17712 resolves to 1771200. With no dated entry on
-            // or before payDate the result is 0, not an exception.
-            return haveCandidate ? bestRandAmount * 100m : 0m;
+            // With no dated entry on or before payDate the result is 0, not an exception.
+            return haveCandidate ? bestRandAmount : 0m;
         }
 
         /// <summary>

@@ -53,14 +53,14 @@ public sealed record TaxRulesFile(
     public string ToJson() => JsonSerializer.Serialize(this, Json);
 
     /// <summary>
-    /// The Engine's tables. <see cref="TaxTables.UifMonthlyCeiling"/> is in cents (R17 712 is 1 771 200),
-    /// the unit TaxTablesLoader resolves from Tax.pay; callers divide by 100 for rand.
+    /// The Engine's tables. <see cref="TaxTables.UifMonthlyCeiling"/> is the monthly earnings ceiling in
+    /// rand (17 712); a hundredth of it is the monthly contribution cap that UifCalculator takes.
     /// </summary>
     public TaxTables ToTaxTables() => new(
         new TaxYear(TaxYear), Brackets, PrimaryRebate, AdditionalRebate, TertiaryRebate,
         ThresholdUnder65, ThresholdOver65, ThresholdOver75,
         MedicalPrimaryBeneficiary, MedicalAdditionalBeneficiary,
-        UifMonthlyCeiling * 100m, RetirementPercent, RetirementAnnualCap, EtiBands);
+        UifMonthlyCeiling, RetirementPercent, RetirementAnnualCap, EtiBands);
 
     /// <summary>The document for tables read elsewhere (Tax.pay through TaxTablesLoader).</summary>
     public static TaxRulesFile From(TaxTables tables)
@@ -70,6 +70,6 @@ public sealed record TaxRulesFile(
             tables.PrimaryRebate, tables.AdditionalRebate, tables.TertiaryRebate,
             tables.ThresholdUnder65, tables.ThresholdOver65, tables.ThresholdOver75,
             tables.MedicalPrimaryBeneficiary, tables.MedicalAdditionalBeneficiary,
-            tables.UifMonthlyCeiling / 100m, tables.RetirementPercent, tables.RetirementAnnualCap, tables.EtiBands);
+            tables.UifMonthlyCeiling, tables.RetirementPercent, tables.RetirementAnnualCap, tables.EtiBands);
     }
 }
