@@ -29,6 +29,29 @@ public static class TaxTablesStore
     }
 
     /// <summary>
+    /// Where the documents the program ships lie: docs/taxrules beside the program, copied to the output
+    /// by the build.
+    /// </summary>
+    public static string ShippedDirectory => Path.Combine(AppContext.BaseDirectory, "docs", "taxrules");
+
+    /// <summary>
+    /// Writes every shipped document (<c>*.taxrules.json</c>) into the file, unsigned (key id ''), so a
+    /// pay run finds the rules of those years; returns the years written, in order.
+    /// </summary>
+    public static IReadOnlyList<int> SaveShipped(CompanyStore store)
+    {
+        var years = new List<int>();
+        foreach (string path in Directory.EnumerateFiles(ShippedDirectory, "*.taxrules.json").Order(StringComparer.Ordinal))
+        {
+            var rules = TaxRulesFile.Parse(File.ReadAllText(path));
+            Save(store, rules);
+            years.Add(rules.TaxYear);
+        }
+
+        return years;
+    }
+
+    /// <summary>
     /// Writes one year's document, replacing the row of that year. <paramref name="keyId"/> is the
     /// signing key id, or '' for a document loaded without a signature.
     /// </summary>
