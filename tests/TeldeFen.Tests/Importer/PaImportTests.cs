@@ -27,7 +27,7 @@ public sealed class PaImportTests : IDisposable
 
     /// <summary>
     /// A folder delivery gives a company file with its company and employees, the shipped rules for 2025
-    /// and 2026, and from Tax.pay the year no shipped document covers (2024, its UIF ceiling in cents) while
+    /// and 2026, and from Tax.pay the year no shipped document covers (2024, its UIF ceiling in rand) while
     /// the year the loader refuses (2023, an inverted bracket) is reported.
     /// </summary>
     [Fact]
@@ -45,8 +45,8 @@ public sealed class PaImportTests : IDisposable
         Assert.Equal(["2024 ", "2025 ", "2026 "], Texts(store, "SELECT tax_year || ' ' || key_id FROM tax_rules ORDER BY tax_year"));
         var shipped = TaxTablesStore.Load(store, new TaxYear(2025));
         Assert.Equal(7, shipped.Brackets.Count);
-        Assert.Equal(1_771_200m, shipped.UifMonthlyCeiling);
-        Assert.Equal(1_771_200m, TaxTablesStore.Load(store, new TaxYear(2024)).UifMonthlyCeiling);
+        Assert.Equal(17_712m, shipped.UifMonthlyCeiling);
+        Assert.Equal(17_712m, TaxTablesStore.Load(store, new TaxYear(2024)).UifMonthlyCeiling);
         Assert.Throws<MissingTaxYearException>(() => TaxTablesStore.Load(store, new TaxYear(2023)));
     }
 
