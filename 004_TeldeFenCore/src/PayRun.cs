@@ -349,7 +349,7 @@ public static class PayRun
             "SELECT rounding_mode FROM pay_date WHERE id = $id",
             reader => reader.IsDBNull(0) || !string.Equals(
                     reader.GetString(0), "legacy", StringComparison.Ordinal)
-                ? RoundingMode.Proper
+                ? RoundingMode.Exact
                 : RoundingMode.Legacy,
             ("$id", payDateId))[0];
     }
@@ -2004,7 +2004,7 @@ public static class PayRun
             "legacy",
             StringComparison.OrdinalIgnoreCase)
                 ? RoundingMode.Legacy
-                : RoundingMode.Proper;
+                : RoundingMode.Exact;
         return (date, mode);
     }
 
