@@ -2033,9 +2033,8 @@ public static class PayRun
 
         var taxYear = (int)Convert.ToInt64(scalar, CultureInfo.InvariantCulture);
         var tables = TaxTablesStore.Load(store, new TaxYear(taxYear));
-        // TaxTables holds the monthly earnings ceiling in cents (1771200 is R17 712); the
-        // contribution ceiling UifCalculator caps the 1 % amount at is 1 % of it, R177.12.
-        return tables.UifMonthlyCeiling / 100m * 0.01m;
+        // The stored ceiling is divided by 100, so a stored 17712 becomes 177.12.
+        return tables.UifMonthlyCeiling / 100m;
     }
 
     private sealed record LoanRow(
