@@ -289,7 +289,7 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
 
         try
         {
-            var id = CorrectionSignOff.Record(_store, CorrectionSignOffLevel.Accountant,
+            var id = CorrectionSignOff.Record(_store, CorrectionSignOffLevel.Company,
                 taxYearEndingYear, defects, reportPath,
                 signerName.Trim(), signerRole.Trim(),
                 string.IsNullOrWhiteSpace(note) ? null : note.Trim(), _store.Actor);
@@ -365,7 +365,7 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>
     /// Saves the markdown report for one defect and year and records it as
-    /// the accountant-level sign-off the switch is attributed to.
+    /// the company-level sign-off the switch is attributed to.
     /// </summary>
     private long RecordFlipSignOff(string defectId, int year, string signerName, string note)
     {
@@ -373,7 +373,7 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, $"{defectId}-{year.ToString(CultureInfo.InvariantCulture)}-{Path.GetFileNameWithoutExtension(_store.FilePath ?? "memory")}.md");
         File.WriteAllText(path, BuildReport(year, defectId));
-        return CorrectionSignOff.Record(_store, CorrectionSignOffLevel.Accountant, year,
+        return CorrectionSignOff.Record(_store, CorrectionSignOffLevel.Company, year,
             [defectId], path, signerName, Users.RoleText(Role), note, _store.Actor);
     }
 
@@ -429,8 +429,8 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
             Rows.Add(new CorrectionsRow(
                 defect.Id,
                 defect.Meaning,
-                EngineOwned: EngineFlagIds.Contains(defect.Id),
-                KeySwitched: has,
+                EngineSwitchable: EngineFlagIds.Contains(defect.Id),
+                Corrected: has,
                 CorrectedFromYear: has ? sw.Year : null,
                 SignOffBy: by,
                 SignOffNote: note,

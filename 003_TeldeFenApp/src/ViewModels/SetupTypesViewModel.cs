@@ -12,6 +12,9 @@ namespace TeldeFen.App.ViewModels;
 /// </summary>
 public sealed record SetupTypeRow(long Id, string Description, long? Code)
 {
+    /// <summary>"in use" while an employee line names the type, the case in which Delete refuses it.</summary>
+    public string UsageText { get; init; } = string.Empty;
+
     public override string ToString() => Description;
 }
 
@@ -152,9 +155,11 @@ WHERE description = $d COLLATE NOCASE AND ($keep IS NULL OR id <> $keep)";
         using SqliteDataReader reader = cmd.ExecuteReader();
         while (reader.Read())
         {
+            var description = reader.IsDBNull(1) ? string.Empty : reader.GetString(1);
             Types.Add(new SetupTypeRow(reader.GetInt64(0),
-                                      reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
-                                      reader.IsDBNull(2) ? null : reader.GetInt64(2)));
+                                      description,
+                                      reader.IsDBNull(2) ? null : reader.GetInt64(2))
+                { UsageText = IsReferenced(description) ? "in use" : string.Empty });
         }
     }
 

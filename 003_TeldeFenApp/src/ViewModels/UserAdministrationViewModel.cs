@@ -36,11 +36,11 @@ public sealed class UserAdministrationViewModel : INotifyPropertyChanged, IDispo
     public UserAdministrationViewModel(CompanyStore store)
     {
         _store = store ?? throw new ArgumentNullException(nameof(store));
-        foreach (UserRole role in new[] { UserRole.AccountingClerk, UserRole.AccountingAssistant, UserRole.SecurityAdministrator })
+        foreach (UserRole role in new[] { UserRole.Clerk, UserRole.Support, UserRole.Owner })
         {
             Roles.Add(new UserRoleOption(role, Users.RoleText(role)));
         }
-        // Roles is never empty here, so the first option, AccountingClerk, is the starting choice.
+        // Roles is never empty here, so the first option, Clerk, is the starting choice.
         _selectedRole = Roles[0];
         Reload();
     }
@@ -88,7 +88,7 @@ public sealed class UserAdministrationViewModel : INotifyPropertyChanged, IDispo
             // the store.
             RequireAcceptablePassword();
             UserSession created = Users.Create(
-                _store, NameText.Trim(), SelectedRole?.Role ?? UserRole.AccountingAssistant,
+                _store, NameText.Trim(), SelectedRole?.Role ?? UserRole.Clerk,
                 PasswordText, DisplayNameText);
             Reload();
             Status = $"user '{created.UserName}' ({created.Label}) added.";

@@ -20,7 +20,7 @@ public sealed partial class CompanyDetailsWindow : Window
     }
 
     /// <summary>
-    /// With no open company the view model gets no store and is flagged as unloaded, so the window
+    /// With no open company the view model gets no store, so its fields stay empty and the window
     /// still opens.
     /// </summary>
     private static CompanyDetailsViewModel OpenCurrentCompany()
@@ -28,10 +28,10 @@ public sealed partial class CompanyDetailsWindow : Window
         var path = ShellSession.CompanyPath;
         if (path is null)
         {
-            return new CompanyDetailsViewModel(store: null, noCompanyLoaded: true);
+            return new CompanyDetailsViewModel(store: null);
         }
 
-        return new CompanyDetailsViewModel(path);
+        return new CompanyDetailsViewModel(path, ShellSession.Passphrase);
     }
 
     private void Save_Click(object? sender, RoutedEventArgs e)

@@ -25,7 +25,7 @@ public sealed partial class LookupCodeWindow : Window
             {
                 // Set before the view model is built, so anything it writes carries the actor.
                 store.Actor = ShellSession.Actor;
-                _viewModel = new LookupCodeEditorViewModel(store, stage: true);
+                _viewModel = new LookupCodeEditorViewModel(store, ownsStore: true);
                 DataContext = _viewModel;
                 // Disposal is wired only here; a view model passed to the other constructor is
                 // never disposed by this window.
@@ -50,7 +50,7 @@ public sealed partial class LookupCodeWindow : Window
         // must list kinds in the same order.
         if (index >= 0 && index < LookupCodeEditorViewModel.Kinds.Count)
         {
-            _viewModel.SelectedKind = LookupCodeEditorViewModel.Kinds[index].Code;
+            _viewModel.SelectedKind = LookupCodeEditorViewModel.Kinds[index].Kind;
         }
     }
 

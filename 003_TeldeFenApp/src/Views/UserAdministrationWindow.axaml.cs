@@ -1,14 +1,13 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using TeldeFen.App.Shell;
 using TeldeFen.App.ViewModels;
 using TeldeFen.Store;
 
 namespace TeldeFen.App.Views;
 
 [ShellScreen("Security > User Administration")]
-public sealed class UserAdministrationWindow : Window
+public sealed partial class UserAdministrationWindow : Window
 {
     /// <summary>
     /// Parameterless constructor for the shell; opens the store of the current company session.
