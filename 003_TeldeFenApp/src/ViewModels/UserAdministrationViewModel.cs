@@ -12,7 +12,11 @@ public sealed record UserAccountRow(string UserName, string DisplayName, UserRol
 }
 
 /// <summary>One role choice for the dialog buttons.</summary>
-public sealed record UserRoleOption(UserRole Role, string Label);
+/// <remarks>ToString gives the label, so the role box, which has no item template, shows it.</remarks>
+public sealed record UserRoleOption(UserRole Role, string Label)
+{
+    public override string ToString() => Label;
+}
 
 /// <summary>User Administration is an authorised console, not an accounting form.</summary>
 /// <remarks>It owns the company store it works on and disposes it.</remarks>
