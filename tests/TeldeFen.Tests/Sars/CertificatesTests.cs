@@ -1,0 +1,93 @@
+using TeldeFen.Core;
+using TeldeFen.Core.Statutory;
+using TeldeFen.Store;
+using Xunit;
+using static TeldeFen.Tests.Core.CompanyFiles;
+
+namespace TeldeFen.Tests.Sars;
+
+/// <summary>The Core certificate jobs of the tax year end, on a company file paid for the whole of tax year 2026.</summary>
+public sealed class CertificatesTests
+{
+    /// <summary>E1 earns R30 000, E2 R15 000 less a R1 000 pension, E3 R5 000 (under the tax threshold);
+    /// March 2025 to February 2026 are initialised and taxed. Returns the store and the February pay date.</summary>
+    internal static (CompanyStore Store, long Feb) PaidYear()
+    {
+        var store = Create();
+        Employee(store, "E1", 30000m);
+        Employee(store, "E2", 15000m, pension: 1000m);
+        Employee(store, "E3", 5000m);
+        long payDate = 0;
+        for (var month = new DateOnly(2025, 3, 31); month <= new DateOnly(2026, 2, 28); month = EndOfNext(month))
+        {
+            payDate = PayDate(store, month);
+            PayRun.Initialise(store, payDate);
+            PayRun.TaxRun(store, payDate);
+        }
+
+        return (store, payDate);
+    }
+
+    private static DateOnly EndOfNext(DateOnly month) =>
+        new DateOnly(month.Year, month.Month, 1).AddMonths(2).AddDays(-1);
+
+    internal static decimal Line(CompanyStore store, string employee, string section, int code) =>
+        Money(store, """
+            SELECT SUM(l.total) FROM irp5_certificate_line l JOIN irp5_certificate c ON c.id = l.certificate_id
+            WHERE c.tax_year = 2026 AND c.employee_number = $n AND l.section = $s AND l.irp5_code = $c
+            """, ("$n", employee), ("$s", section), ("$c", code));
+
+    [Fact]
+    public void Compile_numbers_and_totals_each_paid_employee_and_leaves_a_final_year_as_it_is()
+    {
+        var (store, _) = PaidYear();
+        using var _store = store;
+
+        var report = Certificates.Compile(store, 2026);
+
+        Assert.Equal([(1L, "irp5"), (2L, "irp5"), (3L, "it3a")], report.Entries.Select(e => (e.CertificateNumber, e.Kind)));
+        Assert.Contains(report.Entries[2].Warnings, w => w.Contains("reason code", StringComparison.Ordinal));
+        Assert.Equal("7000000007" + "2026" + "02" + "1" + "0000000000001",
+            Scalar(store, "SELECT legacy_number FROM irp5_certificate WHERE employee_number = 'E1'"));
+        // PAYE: the year's liability on R360 000 under the 2026 tables, 42 678 + 26 % over 237 100 less the rebate.
+        Assert.Equal((360000m, 57396.74m), (Line(store, "E1", "gross", 3699), Line(store, "E1", "tax", 4102)));
+        Assert.Equal((12000m, 0m), (Line(store, "E2", "deduction", 4001), Line(store, "E3", "tax", 4102)));
+        Assert.Equal(3L, Scalar(store, "SELECT COUNT(*) FROM irp5_allocated_number WHERE tax_year = 2026"));
+
+        // A final year is not compiled again: the certificates keep what was signed off.
+        Assert.Equal(3, Certificates.MarkFinal(store, 2026, "signed off"));
+        Exec(store, "UPDATE payroll_detail_earning SET total = 1 WHERE irp5_code = 3601");
+        var again = Certificates.Compile(store, 2026);
+        Assert.All(again.Entries, e => Assert.True(e.LeftFinal));
+        Assert.Equal(360000m, Line(store, "E1", "gross", 3699));
+
+        // Re-opened, the year compiles again and keeps its numbers.
+        Assert.Equal(3, Certificates.ReopenYear(store, 2026, "correction"));
+        var reopened = Certificates.Compile(store, 2026);
+        Assert.Equal([1L, 2L, 3L], reopened.Entries.Select(e => e.CertificateNumber));
+        Assert.Equal(12m, Line(store, "E1", "gross", 3699));
+    }
+
+    [Fact]
+    public void UpdateInformationCodes_rewrites_the_4474_rows_on_the_last_pay_date_once_a_closed_one_is_confirmed()
+    {
+        var (store, feb) = PaidYear();
+        using var _store = store;
+        PayRun.Accept(store, feb, NewFolder());
+        var e1 = (long)Scalar(store, "SELECT id FROM employee WHERE employee_number = 'E1'")!;
+        Exec(store, """
+            INSERT INTO employee_earning (employee_id, earnings_type, e_unit, e_times, e_taxable, e_pnt_taxable,
+                                          show_on_paysheet, irp5_code, frequency, company_contribution)
+            VALUES ($e, 'CO MEDICAL', 1500, 1, 0, 0, 1, 4474, 'R', 1);
+            INSERT INTO payroll_detail_earning (employee_id, pay_date, description, total, taxable, irp5_code)
+            VALUES ($e, '2026-02-28', 'CO MEDICAL', 999, 0, 4474);
+            """, ("$e", e1));
+
+        Assert.Throws<PayDateClosedException>(() => Certificates.UpdateInformationCodes(store, 2026));
+        var report = Certificates.UpdateInformationCodes(store, 2026, confirmClosedPeriod: true);
+
+        Assert.Equal(new DateOnly(2026, 2, 28), report.LastPayDate);
+        Assert.Equal(("E1", 1, 1500m), Assert.Single(report.Entries) is var e ? (e.EmployeeNumber, e.RowsDeleted, e.InsertedTotal) : default);
+        Assert.Equal(1500m, Money(store, "SELECT SUM(total) FROM payroll_detail_earning WHERE irp5_code = 4474"));
+    }
+}
