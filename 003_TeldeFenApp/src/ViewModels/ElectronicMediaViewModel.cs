@@ -366,11 +366,11 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
     /// </summary>
     public void Generate()
     {
-        // An employee is refused before any other check, so they get the role message rather than
+        // A clerk is refused before any other check, so they get the role message rather than
         // a blocked-year or folder message.
-        if (_role == UserRole.Employee)
+        if (_role == UserRole.Clerk)
         {
-            Status = "role denied: a " + Users.RoleText(UserRole.Employee).ToLowerInvariant()
+            Status = "role denied: a " + Users.RoleText(UserRole.Clerk).ToLowerInvariant()
                 + " may not generate electronic media (docs/security/roles.md); nothing written.";
             return;
         }
@@ -617,8 +617,8 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
             count.CommandText = "SELECT COUNT(*) FROM app_user";
             long users = System.Convert.ToInt64(count.ExecuteScalar(), CultureInfo.InvariantCulture);
             // With no accounts at all the file is run as owner; otherwise an unmatched actor is
-            // treated as an employee.
-            return users == 0 ? UserRole.Owner : UserRole.Employee;
+            // treated as a clerk.
+            return users == 0 ? UserRole.Owner : UserRole.Clerk;
         }
     }
 

@@ -30,7 +30,7 @@ public sealed class SarsEmployeeRow : INotifyPropertyChanged
 
     public string? EmployeeNumber { get; }
 
-    /// <summary>Diffs in field order: surname, first name, initials, id number, passport, country, date of birth.</summary>
+    /// <summary>Diffs in field order: surname, first name, initials, id number, passport, country, date of birth, tax number.</summary>
     public List<SarsFieldDiff> Diffs { get; } = new();
 
     public bool Included
@@ -77,6 +77,10 @@ public sealed class SarsEmployeeRow : INotifyPropertyChanged
     public string DobOld => OldOf("date of birth");
 
     public string DobNew => NewOf("date of birth");
+
+    public string TaxNumberOld => OldOf("tax number");
+
+    public string TaxNumberNew => NewOf("tax number");
 
     /// <summary>
     /// Field names must match these literals exactly (ordinal, case-sensitive); a missing field

@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Globalization;
 using System.Text;
@@ -24,8 +25,9 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
     public event PropertyChangedEventHandler? PropertyChanged;
     private readonly CompanyStore _store;
     private string _status = "Open a SARS e@syFile to see the differences.";
-    private readonly List<SarsEmployeeRow> _rows = new();
-    private readonly List<string> _problems = new();
+    // Observable, so the window's lists show each file as it is read.
+    private readonly ObservableCollection<SarsEmployeeRow> _rows = new();
+    private readonly ObservableCollection<string> _problems = new();
     private bool _disposed;
 
     public SarsImportViewModel(CompanyStore store) => _store = store ?? throw new ArgumentNullException(nameof(store));
@@ -61,7 +63,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         // only the last file read.
         Reset();
         EasyFileReadResult result = EasyFileReader.Read(stream);
-        _problems.AddRange(result.Problems);
+        foreach (var problem in result.Problems) _problems.Add(problem);
 
         foreach (var record in result.Records.Where(r => r.Count > 0
                                                       && r[0].Item1 == EmployeeRecordCode))
@@ -113,6 +115,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         if (master.PassportNumber != Dash) Compare(row, "passport", record, "3070", master.PassportNumber);
         Compare(row, "country", record, "3705", master.CountryCode);
         CompareDateOfBirth(row, record, master.DateOfBirth);
+        Compare(row, "tax number", record, "3100", master.IncomeTaxNumber);
 
         if (row.Diffs.Count > 0) _rows.Add(row);
     }
@@ -149,7 +152,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         cmd.CommandText = """
             SELECT COALESCE(last_name, ''), COALESCE(first_name, ''), COALESCE(initials, ''),
                    COALESCE(identity_number, ''), COALESCE(passport_number, ''), COALESCE(country_code, ''),
-                   date_of_birth
+                   date_of_birth, COALESCE(income_tax_number, '')
             FROM employee WHERE id = $e
             """;
         cmd.Parameters.AddWithValue("$e", employeeId);
@@ -161,7 +164,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         // Values are trimmed and NULLs read as empty so they compare like the trimmed SARS values,
         // avoiding diffs that differ only by spaces or NULL.
         return new MasterRow(reader.GetString(0).Trim(), reader.GetString(1).Trim(), reader.GetString(2).Trim(),
-            reader.GetString(3).Trim(), reader.GetString(4).Trim(), reader.GetString(5).Trim(), dob);
+            reader.GetString(3).Trim(), reader.GetString(4).Trim(), reader.GetString(5).Trim(), dob, reader.GetString(7).Trim());
     }
 
     /// <summary>Only a SARS value present in the record that disagrees with the master is a diff.</summary>
@@ -217,7 +220,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
 
         // Date of birth is left out of this list because it needs a DateOnly parameter rather than
         // the diff's text.
-        foreach (string field in new[] { "surname", "first name", "initials", "id number", "passport", "country" })
+        foreach (string field in new[] { "surname", "first name", "initials", "id number", "passport", "country", "tax number" })
         {
             SarsFieldDiff? diff = row.Diffs.FirstOrDefault(d => d.Field == field);
             if (diff is null) continue;
@@ -241,7 +244,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         cmd.Parameters.AddWithValue("$e", row.EmployeeId);
         // The UPDATE runs through Audited.Execute so that the change and its audit row are written
         // together, keyed by the employee id.
-        Audited.Execute(_store.Connection, _store.Actor, "employee", row.EmployeeId.ToString(CultureInfo.InvariantCulture), "update", cmd);
+        Audited.Execute(_store.Connection, _store.Actor, "employee", row.EmployeeId.ToString(CultureInfo.InvariantCulture), "update", cmd, null, null);
     }
 
     private static string Dollar(string column) => "$" + column;
@@ -255,6 +258,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         "id number" => "identity_number",
         "passport" => "passport_number",
         "country" => "country_code",
+        "tax number" => "income_tax_number",
         _ => throw new ArgumentException("unknown field '" + field + "'", nameof(field)),
     };
 
@@ -297,5 +301,6 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         string IdentityNumber,
         string PassportNumber,
         string CountryCode,
-        DateOnly? DateOfBirth);
+        DateOnly? DateOfBirth,
+        string IncomeTaxNumber);
 }

@@ -222,7 +222,7 @@ public sealed class TaxYearEndViewModel : INotifyPropertyChanged, IDisposable
     /// <see cref="BiAnnualMode"/> rather than stored.
     /// </summary>
     public CertificatePeriod Period =>
-        BiAnnualMode ? CertificatePeriod.BiAnnual : CertificatePeriod.WholeYear;
+        BiAnnualMode ? CertificatePeriod.Interim : CertificatePeriod.Annual;
 
     /// <summary>The first day of the selected year's selected completion
     /// period (<see cref="Period"/>), for the screen's period banner.</summary>
@@ -236,7 +236,7 @@ public sealed class TaxYearEndViewModel : INotifyPropertyChanged, IDisposable
     /// <summary>The selected year's selected completion period, in words, for
     /// the screen's period banner.</summary>
     public string PeriodText => SelectedYear is { } year
-        ? Period == CertificatePeriod.WholeYear
+        ? Period == CertificatePeriod.Annual
             ? $"Tax year {year.EndingYear}: full year, 1 Mar {year.EndingYear - 1} to {PeriodEnd:yyyy-MM-dd}."
             : $"Tax year {year.EndingYear}: interim (bi-annual) period, 1 Mar {year.EndingYear - 1} to 31 Aug {year.EndingYear - 1}."
         : "Pick a tax year to see the period its steps work.";

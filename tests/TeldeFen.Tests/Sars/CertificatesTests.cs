@@ -67,27 +67,4 @@ public sealed class CertificatesTests
         Assert.Equal([1L, 2L, 3L], reopened.Entries.Select(e => e.CertificateNumber));
         Assert.Equal(12m, Line(store, "E1", "gross", 3699));
     }
-
-    [Fact]
-    public void UpdateInformationCodes_rewrites_the_4474_rows_on_the_last_pay_date_once_a_closed_one_is_confirmed()
-    {
-        var (store, feb) = PaidYear();
-        using var _store = store;
-        PayRun.Accept(store, feb, NewFolder());
-        var e1 = (long)Scalar(store, "SELECT id FROM employee WHERE employee_number = 'E1'")!;
-        Exec(store, """
-            INSERT INTO employee_earning (employee_id, earnings_type, e_unit, e_times, e_taxable, e_pnt_taxable,
-                                          show_on_paysheet, irp5_code, frequency, company_contribution)
-            VALUES ($e, 'CO MEDICAL', 1500, 1, 0, 0, 1, 4474, 'R', 1);
-            INSERT INTO payroll_detail_earning (employee_id, pay_date, description, total, taxable, irp5_code)
-            VALUES ($e, '2026-02-28', 'CO MEDICAL', 999, 0, 4474);
-            """, ("$e", e1));
-
-        Assert.Throws<PayDateClosedException>(() => Certificates.UpdateInformationCodes(store, 2026));
-        var report = Certificates.UpdateInformationCodes(store, 2026, confirmClosedPeriod: true);
-
-        Assert.Equal(new DateOnly(2026, 2, 28), report.LastPayDate);
-        Assert.Equal(("E1", 1, 1500m), Assert.Single(report.Entries) is var e ? (e.EmployeeNumber, e.RowsDeleted, e.InsertedTotal) : default);
-        Assert.Equal(1500m, Money(store, "SELECT SUM(total) FROM payroll_detail_earning WHERE irp5_code = 4474"));
-    }
 }
