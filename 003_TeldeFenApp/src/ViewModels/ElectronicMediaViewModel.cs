@@ -591,7 +591,7 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
         foreach (string name in new[] {
             nameof(CanGenerate), nameof(GenerateBlockedReason), nameof(YearText), nameof(TotalsText),
             nameof(DifferingCodes), nameof(NetDifference), nameof(CanChooseLive), nameof(Live),
-            nameof(Test), nameof(FileName), nameof(YearIsReprintOnly), nameof(GeneratableYears) })
+            nameof(Test), nameof(FileName), nameof(YearIsReprintOnly), nameof(GeneratableYears), nameof(ResultLine) })
         {
             Raise(name);
         }

@@ -60,6 +60,7 @@ public sealed class InformationCodesViewModel : INotifyPropertyChanged, IDisposa
                 _closedConfirmationPending = false;
                 Rows.Clear();
                 Status = value is null ? "Pick the tax year first." : DescribeYear(value);
+                Raise(nameof(CanRun));
             }
         }
     }

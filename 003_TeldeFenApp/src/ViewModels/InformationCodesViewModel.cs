@@ -17,7 +17,7 @@ public sealed record InformationCodesYearOption(int EndingYear, DateOnly? LastPa
 {
     public override string ToString()
     {
-        var text = string.Format(CultureInfo.InvariantCulture, "{0}/2{1:00}", EndingYear - 1, EndingYear % 100);
+        var text = string.Format(CultureInfo.InvariantCulture, "{0}/{1:00}", EndingYear - 1, EndingYear % 100);
         // The pay date and CLOSED marker appear only when a last pay date is known.
         return LastPayDate is { } date
             ? string.Format(CultureInfo.InvariantCulture, "{0}  (last pay date {1:yyyy-MM-dd}{2})", text, date, Closed ? ", CLOSED" : string.Empty)

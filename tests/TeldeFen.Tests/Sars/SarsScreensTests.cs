@@ -45,7 +45,7 @@ public sealed class SarsScreensTests
     // E2's PAYE on R168 000 taxable a year (R15 000 less the R1 000 pension), by month.
     private static decimal MonthlyPaye2() => Core.PayRunTests.MonthlyPaye(168000m, 0m, 0m, 18m);
 
-    [Fact]
+    [AvaloniaFact]
     public void InformationCodes_rewrites_the_4474_rows_on_the_last_pay_date_once_a_closed_one_is_confirmed()
     {
         var (store, feb) = PaidYear();
@@ -59,7 +59,10 @@ public sealed class SarsScreensTests
             VALUES ($e, '2026-02-28', 'CO MEDICAL', 999, 0, 4474);
             """, ("$e", e1));
         using var vm = new InformationCodesViewModel(store);
+        var window = new InformationCodesWindow(vm);
         vm.SelectedYear = vm.Years[0];
+        Assert.StartsWith("2025/26 ", vm.SelectedYear.ToString(), StringComparison.Ordinal);
+        Assert.True(window.FindControl<Button>("UpdateButton")!.IsEnabled);
 
         vm.Run();
         Assert.True(vm.ClosedConfirmationPending);
@@ -69,14 +72,16 @@ public sealed class SarsScreensTests
         var row = Assert.Single(vm.Rows);
         Assert.Equal(("E1", 1, "1500.00"), (row.EmployeeNumber, row.RowsDeleted, row.InsertedTotalText));
         Assert.Equal(1500m, Money(store, "SELECT SUM(total) FROM payroll_detail_earning WHERE irp5_code = 4474"));
+        window.Close();
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ElectronicMedia_writes_the_compiled_year_as_an_easyfile_that_reads_back()
     {
         var (store, _) = PaidYear();
         Certificates.Compile(store, 2026);
         using var vm = new ElectronicMediaViewModel(store) { OutputFolder = NewFolder() };
+        var window = new ElectronicMediaWindow(vm);
 
         vm.Generate();
 
@@ -89,6 +94,8 @@ public sealed class SarsScreensTests
         Assert.Equal("700000000720260210000000000001", EasyFileReader.Value(employees[0], "3010"));
         Assert.Equal("57396.74", EasyFileReader.Value(employees[0], "4102"));
         Assert.Single(vm.RecentRuns);
+        Assert.EndsWith("records 4", window.FindControl<TextBlock>("ResultText")!.Text, StringComparison.Ordinal);
+        window.Close();
     }
 
     [Fact]
