@@ -14,6 +14,14 @@ public sealed partial class BankFileWindow : Window
 {
     private readonly BankFileViewModel? _viewModel;
 
+    /// <summary>The menu's entry: the session's company file, or an empty in-memory one when none is open.</summary>
+    public BankFileWindow()
+        : this(ShellSession.CompanyPath is { } path
+            ? BankFileViewModel.ForCompanyFile(path, ShellSession.Passphrase)
+            : new BankFileViewModel(Store.CompanyStore.OpenInMemory()))
+    {
+    }
+
     public BankFileWindow(BankFileViewModel viewModel)
     {
         _viewModel = viewModel;

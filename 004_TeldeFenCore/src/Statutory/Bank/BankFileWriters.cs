@@ -60,5 +60,10 @@ public static class BankFileWriters
             (h, p) => CapitecAcbWriter.Write(Adapt(p), Options(h))),
         new("Capitec", "ACB CSV (ExportCAPITECCSV)", ".csv",
             (h, p) => CapitecCsvWriter.Write(Adapt(p), Options(h))),
+        // FNB takes Nedbank's company and row shapes; the payee carries no account type, so FNB's type column reads 3.
+        new("FNB", "CSV (usp_generateBankFile_English)", ".csv",
+            (h, p) => FnbCsvWriter.Write(new BankCompany(h.CompanyAccountNumber, h.CompanyBranchCode, h.Description, "0"),
+                [.. p.Select(x => new BankRow(0L, x.EmployeeNumber, x.FirstName, x.LastName, x.AccountNumber, x.BranchCode, string.Empty, x.Amount))],
+                new BankFileOptions(Description: h.Description), h.PayDate)),
     ];
 }
