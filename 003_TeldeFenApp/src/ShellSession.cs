@@ -136,13 +136,26 @@ public static class ShellSession
     }
 
     /// <summary>
-    /// The OS user running this shell. When the user name is empty or cannot be read,
+    /// The audit actor of the signed-in user, or null while no one is signed in.
+    /// </summary>
+    internal static string? SignedInActor { get; set; }
+
+    /// <summary>
+    /// The actor the open company stamps its writes with: the signed-in user once someone signs in,
+    /// otherwise the OS user running this shell. When the user name is empty or cannot be read,
     /// a fixed fallback is returned instead.
     /// </summary>
     public static string Actor
     {
         get
         {
+            // Screens open their own store on the same file and stamp it with this actor, so they
+            // act as the signed-in user, not as the OS login.
+            if (SignedInActor is { } signedIn)
+            {
+                return signedIn;
+            }
+
             try
             {
                 // Both an empty name and a read failure fall back to the same fixed actor, so

@@ -252,6 +252,7 @@ public sealed class ShellViewModel : IDisposable, INotifyPropertyChanged
         }
 
         _store.Actor = RoleGate.AuditActor(user);
+        ShellSession.SignedInActor = _store.Actor;
         _user = user;
         Actor = user.UserName;
         RaiseTitleAndActor();
@@ -277,6 +278,7 @@ public sealed class ShellViewModel : IDisposable, INotifyPropertyChanged
         ForgetStore();
         Actor = null;
         _user = null;
+        ShellSession.SignedInActor = null;
         IsReadOnly = true;
         CompanyName = null;
         ClearView();
@@ -323,6 +325,7 @@ public sealed class ShellViewModel : IDisposable, INotifyPropertyChanged
         IsReadOnly = readOnly;
         Actor = null;
         _user = null;
+        ShellSession.SignedInActor = null;
         if (!readOnly)
         {
             // A writable session stamps writes as the shared session actor until someone signs in;

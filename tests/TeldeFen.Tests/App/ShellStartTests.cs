@@ -48,6 +48,12 @@ public sealed class ShellStartTests : IDisposable
         Assert.Equal(new DateOnly(2025, 3, 25), shell.SelectedPayDate);
         Assert.Equal("16112.38", main.FindControl<TextBlock>("PayslipNetPay")!.Text);
         Assert.Equal(3, main.FindControl<ItemsControl>("PayslipLines")!.ItemCount);
+        // A screen opened from the menu acts as the signed-in owner, not as the OS login.
+        using (var media = ElectronicMediaViewModel.ForCompanyFile(path))
+        {
+            Assert.True(media.IsOwner);
+        }
+
         main.Close();
     }
 
