@@ -55,9 +55,9 @@ public sealed class CoidReturnReport : ReportDocument
             Columns = new[]
             {
                 new ReportColumn("Month", ReportColumnKind.Text),
-                new ReportColumn("Employees", ReportColumnKind.Text, Numeric: true),
+                new ReportColumn("Employees", ReportColumnKind.Text, RightAlign: true),
                 new ReportColumn("Employee earnings", ReportColumnKind.Money),
-                new ReportColumn("Directors", ReportColumnKind.Text, Numeric: true),
+                new ReportColumn("Directors", ReportColumnKind.Text, RightAlign: true),
                 new ReportColumn("Director earnings", ReportColumnKind.Money),
             },
             Rows = rows,

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using TeldeFen.App.Reports.Shell;
 using TeldeFen.Store;
 using System;
 using System.Collections.Generic;

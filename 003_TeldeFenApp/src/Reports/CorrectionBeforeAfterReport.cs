@@ -159,7 +159,7 @@ public sealed class CorrectionBeforeAfterReport : ReportDocument
 
     private static string MeaningLine(string defect)
     {
-        CorrectionDefect? catalogued = CorrectionCatalogue.Find(CorrectionReport.NormalizeDefectId(defect));
+        CorrectionEntry? catalogued = CorrectionCatalogue.Find(CorrectionReport.NormalizeDefectId(defect));
         // Line breaks in the meaning become spaces so that the title and header stay on one line;
         // an uncatalogued id prints as the id itself.
         return (catalogued?.Meaning ?? defect).Replace('\r', ' ').Replace('\n', ' ');

@@ -1,6 +1,5 @@
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using TeldeFen.Core.Reconciliation;
 using TeldeFen.Engine;
 using TeldeFen.Store;
 

@@ -59,38 +59,38 @@ public sealed class FbcReport : ReportDocument
         // used below.
         var columns = new List<ReportColumn>
         {
-            new("Last name", ReportColumnKind.Text, Right: false),
-            new("Initials", ReportColumnKind.Text, Right: false),
-            new("Gender", ReportColumnKind.Text, Right: false),
-            new("Skill Code Level", ReportColumnKind.Text, Right: false),
-            new("ID Number", ReportColumnKind.Text, Right: false),
-            new("Union Affiliation", ReportColumnKind.Text, Right: false),
-            new("Dependants", ReportColumnKind.Text, Right: true),
-            new("Starting Date", ReportColumnKind.Text, Right: false),
-            new("Leaving Date", ReportColumnKind.Text, Right: false),
-            new("Week", ReportColumnKind.Text, Right: false),
-            new("Week 1", ReportColumnKind.Money, Right: false),
-            new("Week 2", ReportColumnKind.Money, Right: false),
-            new("Week 3", ReportColumnKind.Money, Right: false),
-            new("Week 4", ReportColumnKind.Money, Right: false),
-            new("Week 5", ReportColumnKind.Money, Right: false),
-            new("Sunday", ReportColumnKind.Money, Right: false),
-            new("Hourly Rate Of Pay", ReportColumnKind.Money, Right: false),
-            new("Council Levies", ReportColumnKind.Money, Right: false),
-            new("Agency Fees", ReportColumnKind.Money, Right: false),
-            new("Leave Pay Fund", ReportColumnKind.Money, Right: false),
-            new("Holiday Bonus Fund", ReportColumnKind.Money, Right: false),
-            new("Death & Disability", ReportColumnKind.Money, Right: false),
-            new("Furnmed Sick Benefit Society", ReportColumnKind.Money, Right: false),
-            new("Dispute Levy", ReportColumnKind.Money, Right: false),
-            new("Provident Fund", ReportColumnKind.Money, Right: false),
-            new("Additional Provident Fund", ReportColumnKind.Money, Right: false),
+            new("Last name", ReportColumnKind.Text, RightAlign: false),
+            new("Initials", ReportColumnKind.Text, RightAlign: false),
+            new("Gender", ReportColumnKind.Text, RightAlign: false),
+            new("Skill Code Level", ReportColumnKind.Text, RightAlign: false),
+            new("ID Number", ReportColumnKind.Text, RightAlign: false),
+            new("Union Affiliation", ReportColumnKind.Text, RightAlign: false),
+            new("Dependants", ReportColumnKind.Text, RightAlign: true),
+            new("Starting Date", ReportColumnKind.Text, RightAlign: false),
+            new("Leaving Date", ReportColumnKind.Text, RightAlign: false),
+            new("Week", ReportColumnKind.Text, RightAlign: false),
+            new("Week 1", ReportColumnKind.Money, RightAlign: false),
+            new("Week 2", ReportColumnKind.Money, RightAlign: false),
+            new("Week 3", ReportColumnKind.Money, RightAlign: false),
+            new("Week 4", ReportColumnKind.Money, RightAlign: false),
+            new("Week 5", ReportColumnKind.Money, RightAlign: false),
+            new("Sunday", ReportColumnKind.Money, RightAlign: false),
+            new("Hourly Rate Of Pay", ReportColumnKind.Money, RightAlign: false),
+            new("Council Levies", ReportColumnKind.Money, RightAlign: false),
+            new("Agency Fees", ReportColumnKind.Money, RightAlign: false),
+            new("Leave Pay Fund", ReportColumnKind.Money, RightAlign: false),
+            new("Holiday Bonus Fund", ReportColumnKind.Money, RightAlign: false),
+            new("Death & Disability", ReportColumnKind.Money, RightAlign: false),
+            new("Furnmed Sick Benefit Society", ReportColumnKind.Money, RightAlign: false),
+            new("Dispute Levy", ReportColumnKind.Money, RightAlign: false),
+            new("Provident Fund", ReportColumnKind.Money, RightAlign: false),
+            new("Additional Provident Fund", ReportColumnKind.Money, RightAlign: false),
         };
 
         // Extra deduction columns at the tail.
         foreach (var caption in figs.ExtraColumnNames)
         {
-            columns.Add(new ReportColumn(caption, ReportColumnKind.Money, Right: false));
+            columns.Add(new ReportColumn(caption, ReportColumnKind.Money, RightAlign: false));
         }
 
         var rows = new List<IReadOnlyList<object?>>();

@@ -47,7 +47,7 @@ public sealed class TbcReport : ReportDocument
             Columns =
             [
                 new ReportColumn("Figure", ReportColumnKind.Text),
-                new ReportColumn("Employees", ReportColumnKind.Text, RightAligned: true),
+                new ReportColumn("Employees", ReportColumnKind.Text, RightAlign: true),
                 new ReportColumn("Amount", ReportColumnKind.Money),
             ],
             Rows = rows,

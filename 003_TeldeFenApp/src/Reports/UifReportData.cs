@@ -45,13 +45,14 @@ internal static class UifReportData {
     /// <param name="to">The last pay date, inclusive.</param>
     /// <param name="employeeIds">The employees to restrict to, or <see langword="null"/> for every employee.</param>
     /// <param name="requirePositiveUif">Drops employees whose UIF came to nothing in the window.</param>
+    /// <param name="includeTerminated">False leaves out employees with a termination date (the UI-19 letters).</param>
     /// <returns>The figures, ordered by surname then forename then employee number.</returns>
     /// <remarks>
     /// The ceiling is taken from the latest rules row at or before the tax year of the window's last pay
     /// date, and is null when the company file has no such row, so the letters stay uncapped rather than
     /// blank.
     /// </remarks>
-    internal static Window ForWindow(CompanyStore store, DateOnly from, DateOnly to, IReadOnlyList<long>? employeeIds = null, bool requirePositiveUif = true) {
+    internal static Window ForWindow(CompanyStore store, DateOnly from, DateOnly to, IReadOnlyList<long>? employeeIds = null, bool requirePositiveUif = true, bool includeTerminated = true) {
         ArgumentNullException.ThrowIfNull(store);
 
         var lo = Text(from);
@@ -87,6 +88,8 @@ internal static class UifReportData {
             // An employee with no UIF deduction line in the window gets no letter, even when
             // requirePositiveUif is false; that flag only lets through a zero or negative total.
             if (!uif.ContainsKey(employee.Id))
+                continue;
+            if (!includeTerminated && !string.IsNullOrEmpty(employee.DateTerminated))
                 continue;
 
             var contribution = Money.Round2(uif[employee.Id]);
