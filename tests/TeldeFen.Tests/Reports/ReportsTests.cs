@@ -5,6 +5,7 @@ using TeldeFen.App;
 using TeldeFen.App.Reports;
 using TeldeFen.App.ViewModels;
 using TeldeFen.App.Views;
+using TeldeFen.Core.Statutory;
 using TeldeFen.Store;
 using TeldeFen.Tests.Core;
 using UglyToad.PdfPig;
@@ -21,24 +22,16 @@ public sealed class ReportsTests
 {
     private static readonly DateOnly February = new(2026, 2, 28);
 
-    /// <summary>Core's paid company file plus one IRP5 certificate per employee for 2026 and E1's medical credit.</summary>
+    /// <summary>Core's paid company file, the 2026 certificates compiled, and E1's January medical credit.</summary>
     private static CompanyStore PaidWithCertificates()
     {
-        var (store, e1, e2, _, _) = PayRunTests.PaidFebruary(levy: true);
+        var (store, e1, _, _, _) = PayRunTests.PaidFebruary(levy: true);
+        Certificates.Compile(store, 2026);
         Exec(store, """
-            INSERT INTO irp5_certificate (id, tax_year, employee_id, certificate_number, kind, source, nature_of_person,
-                first_name, last_name, id_number, income_tax_number, employee_number, periods_in_tax_year, periods_worked)
-            VALUES (1, 2026, $e1, 1, 'irp5', 'compiled', 'A', 'Sam', 'FenE1', '8506155000083', '0123456789', 'E1', 12, 2),
-                   (2, 2026, $e2, 2, 'irp5', 'compiled', 'A', 'Sam', 'FenE2', '8506155000083', '0123456789', 'E2', 12, 2);
-            INSERT INTO irp5_certificate_line (certificate_id, section, irp5_code, description, rfi, total) VALUES
-                (1, 'income', 3601, 'Income', 1, 60000), (1, 'tax', 4102, 'PAYE', NULL, 9566.12),
-                (1, 'tax', 4141, 'UIF', NULL, 708.48), (1, 'tax', 4142, 'SDL', NULL, 600),
-                (2, 'income', 3601, 'Income', 1, 30000), (2, 'deduction', 4001, 'Pension', NULL, 2000),
-                (2, 'tax', 4102, 'PAYE', NULL, 2167.50), (2, 'tax', 4141, 'UIF', NULL, 600), (2, 'tax', 4142, 'SDL', NULL, 280);
             INSERT INTO payroll_medical_tax_credit (employee_id, pay_date, tax_year, beneficiaries, total_medical,
                 company_contribution, tax_credit, tax_credit_used, tax_credit_available)
             VALUES ($e1, '2026-01-31', 2026, 2, 3000, 0, 728, 700, 28);
-            """, ("$e1", e1), ("$e2", e2));
+            """, ("$e1", e1));
         return store;
     }
 
