@@ -45,3 +45,12 @@ public sealed record DailyEntryCell(
     /// <summary>True when the cell's text is empty.</summary>
     public bool IsBlank => Text.Length == 0;
 }
+
+/// <summary>The section of the daily-entry slip a cell belongs to: the header at the top, the
+/// detail rows below it, the footer below the detail rows (DailyEntryPayslipPdf.PageTop).</summary>
+public enum DailyEntrySection
+{
+    GroupHeader,
+    Detail,
+    GroupFooter,
+}

@@ -55,7 +55,7 @@ public static class DailyEntryPayslipPdf
     /// The QuestPDF license has to be set before any document is generated, and the static
     /// constructor does that on first use.
     /// </summary>
-    static DailyEntryPayslipPdf() => Settings.License = LicenseType.Community;
+    static DailyEntryPayslipPdf() => QuestPDF.Settings.License = LicenseType.Community;
 
     public static byte[] Render(DailyEntryPayslipPage page, CompanyHeader header) =>
         RenderForEmployees([page], header);

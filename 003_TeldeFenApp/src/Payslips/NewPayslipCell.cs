@@ -22,3 +22,20 @@ public sealed record NewPayslipCell(
     /// </summary>
     public bool IsBlank => Text.Length == 0;
 }
+
+/// <summary>The band of the new payslip a cell belongs to; each band has its own origin down the
+/// page (PayslipPdf.SectionTop).</summary>
+public enum NewPayslipSection
+{
+    GroupHeader,
+    GroupFooter,
+    PageFooter,
+}
+
+/// <summary>How a cell's text sits in its slot; Left is the cells' default.</summary>
+public enum NewPayslipAlign
+{
+    Left,
+    Center,
+    Right,
+}

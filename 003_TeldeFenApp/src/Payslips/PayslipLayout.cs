@@ -27,3 +27,10 @@ public static class PayslipLayout
     public static string NameOf(PayslipLayoutKind layout) =>
         layout == PayslipLayoutKind.DailyEntries ? DailyEntriesName : NewPayslipName;
 }
+
+/// The two payslip layouts a company can print; the stored default payslip picks one.
+public enum PayslipLayoutKind
+{
+    NewPayslip,
+    DailyEntries,
+}

@@ -338,13 +338,13 @@ public static class PayslipPdf
         => cells.Add(new NewPayslipCell(text ?? string.Empty, section, left, top, width, height, fontSize, bold, align, fontFamily));
 
     private static void Rule(List<NewPayslipCell> cells, NewPayslipSection section, int x1, int top, int x2)
-        => cells.Add(new NewPayslipCell(string.Empty, section, x1, top, x2 - x1, 1, 1, false, rule: true));
+        => cells.Add(new NewPayslipCell(string.Empty, section, x1, top, x2 - x1, 1, 1, false, Rule: true));
 
     private static void VerticalRule(List<NewPayslipCell> cells, NewPayslipSection section, int x, int top, int bottom)
     {
         // The vertical rule is a 16-twip-wide slot centred on x. The extra one-twip cell at the
         // bottom adds a row break there, so the line stops at the bottom of the rule.
-        cells.Add(new NewPayslipCell(string.Empty, section, x - 8, top, 16, bottom - top, 1, false, rule: true, vertical: true));
+        cells.Add(new NewPayslipCell(string.Empty, section, x - 8, top, 16, bottom - top, 1, false, Rule: true, Vertical: true));
         cells.Add(new NewPayslipCell(string.Empty, section, x + 2, bottom, 1, 1, 1, false));
     }
 
