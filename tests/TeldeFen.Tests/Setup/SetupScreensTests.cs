@@ -48,6 +48,7 @@ public sealed class SetupScreensTests : IDisposable
             (System + "Types > Deductions", typeof(DeductionTypesWindow)),
             (System + "Types > Company contributions", typeof(CompanyContributionTypesWindow)),
             (System + "Types > Code Tables", typeof(LookupCodeWindow)),
+            (System + "Corrections", typeof(CorrectionsWindow)),
             ("Security > User Administration", typeof(UserAdministrationWindow)),
         })
         {
@@ -153,6 +154,24 @@ public sealed class SetupScreensTests : IDisposable
             screen.ConfirmRestore();
             Assert.StartsWith("restore refused: hash mismatch", screen.Error, StringComparison.Ordinal);
         }
+    }
+
+    [Fact]
+    public void Correction_is_switched_on_with_a_sign_off_and_off_again()
+    {
+        using var corrections = new CorrectionsViewModel(CompanyStore.Open(_path));
+        var year = corrections.NextSwitchYear;
+        CorrectionsRow E04() => corrections.Rows.Single(r => r.DefectId == "E-04");
+
+        // Each switch is written on its second, confirmed request.
+        corrections.SwitchOn("E-04", year, "A. Accountant", "before/after signed", confirmed: true);
+        corrections.SwitchOn("E-04", year, "A. Accountant", "before/after signed", confirmed: true);
+        Assert.Equal((year, "A. Accountant"), (E04().CorrectedFromYear, E04().SignOffBy));
+        Assert.NotNull(E04().SignOffHash);
+
+        corrections.SwitchOff("E-04", year, "A. Accountant", "undone", confirmed: true);
+        corrections.SwitchOff("E-04", year, "A. Accountant", "undone", confirmed: true);
+        Assert.False(E04().Corrected, corrections.Status);
     }
 
     [Fact]
