@@ -129,10 +129,28 @@ public sealed class SarsScreensTests
         Assert.Single(vm.RecentRuns);
     }
 
+    [AvaloniaFact]
+    public void TaxYearEnd_lists_its_steps_and_opens_each_screen_or_report_for_the_year()
+    {
+        var (store, _) = PaidYear();
+        using var vm = new TaxYearEndViewModel(store, UserRole.Owner);
+        var window = new TaxYearEndWindow(vm);
+        Assert.Equal(2026, vm.SelectedYear?.EndingYear);
+
+        var opened = vm.Rows.Select(vm.Open).ToList();
+
+        Assert.Equal(TaxYearEndSteps.All.Count, vm.Rows.Count(r => r.IsEnabled));
+        Assert.Equal([6, 9, 10], vm.Rows.Where((_, i) => opened[i].Kind == "screen").Select(r => r.Number));
+        Assert.All(opened.Where(o => o.Kind == "report"), o => Assert.True(new FileInfo(o.PdfPath!).Length > 0));
+        Assert.Equal(7, opened.Count(o => o.Kind == "report"));
+        window.Close();
+    }
+
     [Fact]
     public void The_menu_opens_each_SARS_screen()
     {
         var menu = ShellMenu.Build(typeof(ShellMenu).Assembly, UserRole.Owner);
+        Assert.Equal(typeof(TaxYearEndWindow), menu.Find("SARS > Tax Year End")?.Screen);
 
         Assert.Equal(typeof(InformationCodesWindow), menu.Find("SARS > Tax Year End > Update Information Codes")?.Screen);
         Assert.Equal(typeof(CompileCertificatesWindow), menu.Find("SARS > Tax Year End > Compile IRP5 / IT3(a) Data")?.Screen);
