@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.Data.Sqlite;
-using TeldeFen.App.Services;
 using TeldeFen.Store;
 
 namespace TeldeFen.App.ViewModels;
@@ -271,7 +270,7 @@ public sealed class EmployeeEditorViewModel : INotifyPropertyChanged, IDisposabl
     public string SaveMessage
     {
         get => _saveMessage;
-        private set => Set(ref _saveMessage, value);
+        set => Set(ref _saveMessage, value);
     }
 
     /// What the last save found wrong; empty after a load or a successful save.

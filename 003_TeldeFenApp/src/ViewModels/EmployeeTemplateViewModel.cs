@@ -171,7 +171,7 @@ public sealed class EmployeeTemplateViewModel : INotifyPropertyChanged, IDisposa
                 using var command = _store.Connection.CreateCommand();
                 command.CommandText = "DELETE FROM " + table + " WHERE id = $id";
                 command.Parameters.AddWithValue("$id", row.Id);
-                Audited.Execute(_store.Connection, _store.Actor, table, Id(row.Id), "delete", command);
+                Audited.Execute(_store.Connection, _store.Actor, table, Id(row.Id), "delete", command, null, null);
             }
             foreach (var row in Rows)
             {
@@ -243,7 +243,7 @@ public sealed class EmployeeTemplateViewModel : INotifyPropertyChanged, IDisposa
         }
         // $id is bound after the shared parameters because only UPDATE uses it.
         command.Parameters.AddWithValue("$id", row.Id);
-        Audited.Execute(_store.Connection, _store.Actor, TemplateTable, Id(row.Id), "update", command);
+        Audited.Execute(_store.Connection, _store.Actor, TemplateTable, Id(row.Id), "update", command, null, null);
     }
 
     private void AddCommonParameters(SqliteCommand cmd, EmployeeTemplateRow row)

@@ -94,7 +94,8 @@ public sealed class EmployeeTemplatesViewModel : INotifyPropertyChanged, IDispos
         var employeeId = _selectedEmployee?.Id ?? 0;
 
         // Old children are disposed before being replaced so each rebuild releases what the
-        // previous set held; the null checks cover the first build from the constructor.
+        // previous set held; the null checks cover the first build from the constructor. The
+        // children do not own the store: this view model disposes it last.
         Earnings?.Dispose();
         Deductions?.Dispose();
         Contributions?.Dispose();
@@ -103,17 +104,20 @@ public sealed class EmployeeTemplatesViewModel : INotifyPropertyChanged, IDispos
             _store,
             employeeId,
             EmployeeTemplateKind.Earnings,
-            _taxYear);
+            _taxYear,
+            ownsStore: false);
         Deductions = new(
             _store,
             employeeId,
             EmployeeTemplateKind.Deductions,
-            _taxYear);
+            _taxYear,
+            ownsStore: false);
         Contributions = new(
             _store,
             employeeId,
             EmployeeTemplateKind.CompanyContributions,
-            _taxYear);
+            _taxYear,
+            ownsStore: false);
 
         // The three properties are assigned directly rather than through Set, so bindings are told
         // here that all of them changed.

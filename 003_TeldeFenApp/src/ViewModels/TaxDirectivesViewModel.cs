@@ -174,8 +174,8 @@ public sealed class TaxDirectivesViewModel : INotifyPropertyChanged, IDisposable
     /// the file.</summary>
     public UserRole Role => _explicitRole ?? ResolveRole(_store);
 
-    /// <summary>True for Owner/Payroller; read-only roles still see the register.</summary>
-    public bool CanWrite => (Role is UserRole.Owner or UserRole.Payroller);
+    /// <summary>True for Owner/Clerk; read-only roles still see the register.</summary>
+    public bool CanWrite => (Role is UserRole.Owner or UserRole.Clerk);
 
     /// <summary>The outcome of the last action, shown by the view.</summary>
     public string Status
@@ -221,7 +221,7 @@ FROM tax_directive WHERE employee_id = $e AND tax_year = $y ORDER BY directive_n
 
     /// <summary>
     /// Record one directive on the employee's register for the shown tax year. Each
-    /// rule that fails sets a status line and writes nothing: needs Owner/Payroller, the
+    /// rule that fails sets a status line and writes nothing: needs Owner/Clerk, the
     /// employee, a directive number, a known form (or none) and kind, value &gt; 0, a
     /// percentage at most 100, and a directive number not already on the register for
     /// the tax year.
@@ -386,17 +386,17 @@ FROM employee ORDER BY employee_number";
     }
 
     // The signed-in user's registered role in this file; an unknown user fails closed
-    // to Viewer — the register is read but not acted on.
+    // to Support — the register is read but not acted on.
     private static UserRole ResolveRole(CompanyStore store)
     {
         using SqliteCommand command = store.Connection.CreateCommand();
         // COLLATE NOCASE matches the actor's user name regardless of case; disabled users are left
-        // out and so resolve to Viewer.
+        // out and so resolve to Support.
         command.CommandText = "SELECT role FROM app_user WHERE user_name = $u COLLATE NOCASE AND disabled = 0";
         command.Parameters.AddWithValue("$u", store.Actor);
-        // Any user with no enabled row, or whose role value is not text, becomes Viewer, so
+        // Any user with no enabled row, or whose role value is not text, becomes Support, so
         // CanWrite is false and every write is refused with a status line.
-        return command.ExecuteScalar() is string role ? Users.ParseRole(role) : UserRole.Viewer;
+        return command.ExecuteScalar() is string role ? Users.ParseRole(role) : UserRole.Support;
     }
 
     private static string Iso(DateOnly date) => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
@@ -450,11 +450,4 @@ internal static class TaxDirectiveStringExtensions
     /// paths' NULL column convention.</summary>
     internal static string? NullIfBlank(this string text) =>
         text.Trim().Length == 0 ? null : text.Trim();
-}
-
-/// <summary>One option in a tax-cycle picker — a cycle's id and its display label.</summary>
-public sealed record TaxCycleOption(long Id, string Label)
-{
-    /// <summary>The label is the picker's display; the id is the selection's payload.</summary>
-    public override string ToString() => Label;
 }

@@ -22,10 +22,21 @@ namespace TeldeFen.App.Views;
 [ShellScreen("Employee > Employee Data")]
 public sealed partial class EmployeeEditorWindow : Window
 {
-    public EmployeeEditorWindow()
+    public EmployeeEditorWindow() : this(new EmployeeEditorViewModel())
     {
-        InitializeComponent();
     }
+
+    /// <summary>The window over an editor the caller built; closing the window disposes it.</summary>
+    public EmployeeEditorWindow(EmployeeEditorViewModel state)
+    {
+        State = state ?? throw new ArgumentNullException(nameof(state));
+        DataContext = state;
+        InitializeComponent();
+        Closed += (_, _) => state.Dispose();
+    }
+
+    /// <summary>The editor the built view binds to and the handlers act on.</summary>
+    private EmployeeEditorViewModel State { get; }
 
     private void Window_KeyDown(object? sender, KeyEventArgs e)
     {
@@ -46,12 +57,12 @@ public sealed partial class EmployeeEditorWindow : Window
     {
         if (EmployeeList.SelectedItem is not EmployeeRow employee)
         {
-            State.Message = "Choose an employee first.";
+            State.SaveMessage = "Choose an employee first.";
             return;
         }
         // Re-operating the menu entry brings the existing window forward
         // rather than opening a duplicate (Modules §3, rule 1).
-        var existing = OwnedWindows.OfType<LoansWindow>().FirstOrDefault();
+        var existing = OwnedWindows.OfType<EmployeeLoanWindow>().FirstOrDefault();
         // Only one Loans window per editor; the selected employee is not compared, so an open one
         // is reused even after switching employee.
         if (existing is not null)
@@ -59,15 +70,17 @@ public sealed partial class EmployeeEditorWindow : Window
             existing.Activate();
             return;
         }
-        new LoansWindow(State, employee) { Owner = this }.Show();
+        // The loans share the editor's store, which the editor closes.
+        new EmployeeLoanWindow(new EmployeeLoanViewModel(State.SharedStore!, employee.Id, ownsStore: false)).Show(this);
     }
 
+#if LEAVE_WINDOW // No leave window exists in the App, and no button of this view calls Leave_Click (README).
     /// <summary>Opens the Leave screen for the employee on the file (§2.15).</summary>
     public void Leave_Click(object? sender, RoutedEventArgs e)
     {
         if (EmployeeList.SelectedItem is not EmployeeRow employee)
         {
-            State.Message = "Choose an employee first.";
+            State.SaveMessage = "Choose an employee first.";
             return;
         }
         // Same single-window rule as Loans: an open Leave window is brought forward whatever
@@ -80,6 +93,7 @@ public sealed partial class EmployeeEditorWindow : Window
         }
         new LeaveWindow(State, employee) { Owner = this }.Show();
     }
+#endif
 
     // ----- New employee -----
 
@@ -87,11 +101,10 @@ public sealed partial class EmployeeEditorWindow : Window
     /// a large batch of new employees moves fast.</summary>
     private void NewEmployee_Click(object? sender, RoutedEventArgs e)
     {
-        // A new employee is always defaulted from a template set, so adding is refused without
-        // one.
-        if (State.EditTemplateSelection is null)
+        // The editor opens the New Employee form only over an open company file.
+        if (State.OpenNewEmployee() is not { } form)
         {
-            State.Message = "Choose a template set above, then add employees to it.";
+            State.SaveMessage = "Open a company file, then add employees to it.";
             return;
         }
 
@@ -99,8 +112,8 @@ public sealed partial class EmployeeEditorWindow : Window
         NewEmployeeFirst.Text = "";
         NewEmployeeLast.Text = "";
         NewEmployeeIdentity.Text = "";
-        // The pay cycle starts at the template's cycle; the four text fields start empty.
-        NewEmployeeCycle.SelectedItem = State.EditTemplateSelection.Template.PayCycle;
+        // The pay cycle starts at the form's first cycle; the four text fields start empty.
+        NewEmployeeCycle.SelectedItem = form.PayCycle;
         NewEmployeeSection.IsVisible = true;
         NewEmployeeNumber.Focus();
     }
@@ -129,28 +142,16 @@ public sealed partial class EmployeeEditorWindow : Window
 
     public void AddNewEmployee_Click(object? sender, RoutedEventArgs e)
     {
-        string error = State.AddNewEmployee(
-            NewEmployeeNumber.Text ?? "",
-            NewEmployeeFirst.Text ?? "",
-            NewEmployeeLast.Text ?? "",
-            NewEmployeeIdentity.Text ?? "",
-            NewEmployeeCycle.SelectedItem as string ?? "");
-        // An empty string from AddNewEmployee means success; any other text is shown to the user
-        // and the panel stays open.
-        if (error != "")
-        {
-            State.Message = error;
-            return;
-        }
-
-        // Selecting the new row loads it through the usual path, which
-        // drops out of creation mode and closes this panel.
-        EmployeeList.SelectedItem = State.Employees[^1];
+        // The fields are bound into the form. A refusal keeps the panel open with the form's
+        // Status saying why; success closes the form, which hides this panel, and selects the new
+        // row, which loads it through the usual path.
+        State.SaveNewEmployee();
     }
 
     public void CancelNewEmployee_Click(object? sender, RoutedEventArgs e)
     {
         NewEmployeeSection.IsVisible = false;
+        State.CloseNewEmployee();
     }
 
     // ----- Discard confirmation -----
@@ -159,7 +160,7 @@ public sealed partial class EmployeeEditorWindow : Window
     {
         // The close command routes through the same confirmation while
         // edits remain unsaved — never a silent discard.
-        if (State.HasUnsavedEmployeeEdit && !e.IsProgrammatic)
+        if (State.IsDirty && !e.IsProgrammatic)
         {
             // A second close while the prompt is already showing dismisses it, as "Keep editing"
             // would, so the close is still cancelled and nothing is discarded.
@@ -181,7 +182,7 @@ public sealed partial class EmployeeEditorWindow : Window
     {
         // Discard runs before Close so the unsaved flag is cleared; Close is programmatic anyway
         // and skips the prompt.
-        State.DiscardEmployeeChanges();
+        State.Cancel();
         Close();
     }
 
@@ -196,10 +197,12 @@ public sealed partial class EmployeeEditorWindow : Window
     // ----- Save / Discard -----
     private void Save()
     {
-        // Save then Close: Close is programmatic, so it never reaches the discard prompt even if
-        // the save left edits flagged.
-        State.SaveEmployees();
-        Close();
+        // Close only after a save that went through: a refused save keeps the window open with
+        // the editor's message saying why. Close is programmatic, so it skips the discard prompt.
+        if (State.Save())
+        {
+            Close();
+        }
     }
 
     // ----- Layout -----
@@ -307,11 +310,11 @@ public sealed partial class EmployeeEditorWindow : Window
         });
         Styles.Add(new Style(x => x.OfType<TextBox>().Class("field"))
         {
-            Setters = { new Setter(InputElement.IsEnabledProperty, new Binding("!IsEmployeeReadOnly")) },
+            Setters = { new Setter(InputElement.IsEnabledProperty, new Binding("!IsReadOnly")) },
         });
         Styles.Add(new Style(x => x.OfType<ComboBox>().Class("lookup"))
         {
-            Setters = { new Setter(InputElement.IsEnabledProperty, new Binding("!IsEmployeeReadOnly")) },
+            Setters = { new Setter(InputElement.IsEnabledProperty, new Binding("!IsReadOnly")) },
         });
 
         // Header: employee picker and archived notice.
@@ -322,15 +325,15 @@ public sealed partial class EmployeeEditorWindow : Window
             [!ItemsControl.ItemsSourceProperty] = new Binding("Employees"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedEmployee"),
             ItemTemplate = new FuncDataTemplate<EmployeeRow>((_, _) =>
-                new TextBlock { [!TextBlock.TextProperty] = new Binding() }),
+                new TextBlock { [!TextBlock.TextProperty] = new Binding(nameof(EmployeeRow.FullName)) }),
         };
         ArchivedBanner = new TextBlock
         {
             Name = nameof(ArchivedBanner),
             Classes = { "muted" },
             VerticalAlignment = VerticalAlignment.Center,
-            [!TextBlock.TextProperty] = new Binding("ArchivedBannerText"),
-            [!Visual.IsVisibleProperty] = new Binding("IsArchivedBannerVisible"),
+            [!TextBlock.TextProperty] = new Binding("ArchivedBanner"),
+            [!Visual.IsVisibleProperty] = new Binding("IsArchived"),
         };
         var header = new StackPanel
         {
@@ -371,7 +374,7 @@ public sealed partial class EmployeeEditorWindow : Window
             Name = nameof(TaxDirective),
             Content = "Directive on file",
             [!ToggleButton.IsCheckedProperty] = new Binding("TaxDirective"),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsEmployeeReadOnly"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly"),
         };
         TaxDirectivePct = new TextBox
         {
@@ -379,7 +382,7 @@ public sealed partial class EmployeeEditorWindow : Window
             Width = 90,
             Watermark = "0 - 100",
             [!TextBox.TextProperty] = new Binding("TaxDirectivePct"),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsEmployeeReadOnly"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly"),
         };
         var directiveRow = new StackPanel
         {
@@ -396,8 +399,8 @@ public sealed partial class EmployeeEditorWindow : Window
             },
         };
         RevenueOffice = FieldBox(nameof(RevenueOffice), "RevenueOffice", 1);
-        PaymentMethod = LookupBox(nameof(PaymentMethod), "PaymentMethodLookup", 2);
-        PayPoint = LookupBox(nameof(PayPoint), "PayPointLookup", 3);
+        PaymentMethod = LookupBox(nameof(PaymentMethod), "PaymentTypeField", 2);
+        PayPoint = LookupBox(nameof(PayPoint), "PayPointField", 3);
         var payGrid = RowsGrid(4,
             RowLabel("Tax directive", 0), directiveRow,
             RowLabel("Revenue office", 1), RevenueOffice,
@@ -433,22 +436,22 @@ public sealed partial class EmployeeEditorWindow : Window
 
         // Employment
         EmployeeNumber = FieldBox(nameof(EmployeeNumber), "EmployeeNumber", 0);
-        JobTitle = LookupBox(nameof(JobTitle), "JobTitleLookup", 1);
-        Department = LookupBox(nameof(Department), "DepartmentLookup", 2);
-        CostCentre = LookupBox(nameof(CostCentre), "CostCentreLookup", 3);
-        Area = LookupBox(nameof(Area), "AreaLookup", 4);
-        Category = LookupBox(nameof(Category), "CategoryLookup", 5);
-        Grade = LookupBox(nameof(Grade), "GradeLookup", 6);
-        JobGrade = LookupBox(nameof(JobGrade), "JobGradeLookup", 7);
-        Status = LookupBox(nameof(Status), "StatusLookup", 8);
+        JobTitle = LookupBox(nameof(JobTitle), "JobTitleField", 1);
+        Department = LookupBox(nameof(Department), "DepartmentField", 2);
+        CostCentre = LookupBox(nameof(CostCentre), "CostCentreField", 3);
+        Area = LookupBox(nameof(Area), "AreaField", 4);
+        Category = LookupBox(nameof(Category), "CategoryField", 5);
+        Grade = LookupBox(nameof(Grade), "GradeField", 6);
+        JobGrade = LookupBox(nameof(JobGrade), "JobGradeField", 7);
+        Status = LookupBox(nameof(Status), "StatusField", 8);
         PayCycleList = new ComboBox
         {
             Name = nameof(PayCycleList),
             [Grid.RowProperty] = 9,
             [Grid.ColumnProperty] = 1,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("PayCycles"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("PayCycle"),
-            [!InputElement.IsEnabledProperty] = new Binding("!IsEmployeeReadOnly"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Cycles"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedCycle"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly"),
         };
         DateJoined = FieldBox(nameof(DateJoined), "DateJoined", 10);
         DateJoined.Watermark = "yyyy-mm-dd";
@@ -497,13 +500,13 @@ public sealed partial class EmployeeEditorWindow : Window
             Name = nameof(SaveMessage),
             Foreground = MessageBrush,
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding("Message"),
+            [!TextBlock.TextProperty] = new Binding("SaveMessage"),
         };
 
-        NewEmployeeNumber = NewEmployeeBox(nameof(NewEmployeeNumber), "NewEmployee.Number", 0, 140);
-        NewEmployeeFirst = NewEmployeeBox(nameof(NewEmployeeFirst), "NewEmployee.FirstName", 1, 200);
-        NewEmployeeLast = NewEmployeeBox(nameof(NewEmployeeLast), "NewEmployee.LastName", 2, 200);
-        NewEmployeeIdentity = NewEmployeeBox(nameof(NewEmployeeIdentity), "NewEmployee.IdentityNumber", 3, 190);
+        NewEmployeeNumber = NewEmployeeBox(nameof(NewEmployeeNumber), "NewEmployeeForm.EmployeeNumber", 0, 140);
+        NewEmployeeFirst = NewEmployeeBox(nameof(NewEmployeeFirst), "NewEmployeeForm.FirstName", 1, 200);
+        NewEmployeeLast = NewEmployeeBox(nameof(NewEmployeeLast), "NewEmployeeForm.LastName", 2, 200);
+        NewEmployeeIdentity = NewEmployeeBox(nameof(NewEmployeeIdentity), "NewEmployeeForm.IdentityNumber", 3, 190);
         NewEmployeeIdentity.Watermark = "13 digits";
         NewEmployeeCycle = new ComboBox
         {
@@ -511,8 +514,8 @@ public sealed partial class EmployeeEditorWindow : Window
             Width = 200,
             [Grid.RowProperty] = 1,
             [Grid.ColumnProperty] = 4,
-            [!ItemsControl.ItemsSourceProperty] = new Binding("NewEmployee.PayCycles"),
-            [!SelectingItemsControl.SelectedItemProperty] = new Binding("NewEmployee.PayCycle"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("NewEmployeeForm.PayCycles"),
+            [!SelectingItemsControl.SelectedItemProperty] = new Binding("NewEmployeeForm.PayCycle"),
         };
         var newEmployeeGrid = new Grid
         {
@@ -541,7 +544,7 @@ public sealed partial class EmployeeEditorWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             MaxWidth = 640,
             [DockPanel.DockProperty] = Dock.Left,
-            [!TextBlock.TextProperty] = new Binding("NewEmployee.Status"),
+            [!TextBlock.TextProperty] = new Binding("NewEmployeeForm.Status"),
         };
         NewEmployeeAddButton = new Button { Name = nameof(NewEmployeeAddButton), Content = "Add", IsDefault = true };
         NewEmployeeAddButton.Click += AddNewEmployee_Click;
@@ -556,7 +559,7 @@ public sealed partial class EmployeeEditorWindow : Window
             Padding = new Thickness(12),
             Margin = new Thickness(0, 4, 0, 4),
             Background = NewEmployeeBackground,
-            [!Visual.IsVisibleProperty] = new Binding("IsCreatingEmployee"),
+            [!Visual.IsVisibleProperty] = new Binding("IsNewEmployeeOpen"),
             Child = new StackPanel
             {
                 Spacing = 6,
@@ -625,7 +628,7 @@ public sealed partial class EmployeeEditorWindow : Window
         {
             Name = nameof(NewEmployeeButton),
             Content = "New employee",
-            [!InputElement.IsEnabledProperty] = new Binding("CanCreateEmployee"),
+            [!InputElement.IsEnabledProperty] = new Binding("CanNewEmployee"),
         };
         NewEmployeeButton.Click += NewEmployee_Click;
         LoansButton = new Button { Name = nameof(LoansButton), Content = "Loans" };
@@ -634,7 +637,7 @@ public sealed partial class EmployeeEditorWindow : Window
         {
             Name = nameof(SaveButton),
             Content = "Save",
-            [!InputElement.IsEnabledProperty] = new Binding("!IsEmployeeReadOnly"),
+            [!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly"),
         };
         SaveButton.Click += Save_Click;
         CancelButton = new Button { Name = nameof(CancelButton), Content = "Cancel" };
@@ -700,8 +703,8 @@ public sealed partial class EmployeeEditorWindow : Window
     };
 
     /// <summary>
-    /// Binds to the lookup's Items and Selected; "JobTitleLookup" becomes "JobTitleLookup.Items"
-    /// and "JobTitleLookup.Selected".
+    /// Binds to the lookup's Options and Selected; "JobTitleField" becomes "JobTitleField.Options"
+    /// and "JobTitleField.Selected".
     /// </summary>
     private static ComboBox LookupBox(string name, string lookup, int row) => new()
     {
@@ -709,7 +712,7 @@ public sealed partial class EmployeeEditorWindow : Window
         Classes = { "lookup" },
         [Grid.RowProperty] = row,
         [Grid.ColumnProperty] = 1,
-        [!ItemsControl.ItemsSourceProperty] = new Binding(lookup + ".Items"),
+        [!ItemsControl.ItemsSourceProperty] = new Binding(lookup + ".Options"),
         [!SelectingItemsControl.SelectedItemProperty] = new Binding(lookup + ".Selected", BindingMode.TwoWay),
     };
 
