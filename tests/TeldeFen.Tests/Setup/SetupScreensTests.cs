@@ -21,6 +21,7 @@ public sealed class SetupScreensTests : IDisposable
     private const string System = "Company setup > System > ";
     private readonly string _folder = NewFolder();
     private readonly string _path;
+    private bool _sessionSet;
 
     public SetupScreensTests()
     {
@@ -32,7 +33,12 @@ public sealed class SetupScreensTests : IDisposable
 
     public void Dispose()
     {
-        ShellSession.ClearCompany();
+        // Only a test that opened the session clears it: the plain tests run beside other classes' screen tests.
+        if (_sessionSet)
+        {
+            ShellSession.ClearCompany();
+        }
+
         SqliteConnection.ClearAllPools();
         Directory.Delete(_folder, recursive: true);
     }
@@ -201,6 +207,7 @@ public sealed class SetupScreensTests : IDisposable
     private Window Open(string path)
     {
         ShellSession.SetCompany(_path, null, writable: true);
+        _sessionSet = true;
         var window = ScreenLauncher.Open(ShellMenu.Build().Find(path)!);
         Dispatcher.UIThread.RunJobs();
         return Assert.IsAssignableFrom<Window>(window);
