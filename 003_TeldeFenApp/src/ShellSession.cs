@@ -130,9 +130,12 @@ public static class ShellSession
         }
 
         // A null passphrase means an unencrypted file and uses the overload without one.
-        return _passphrase is not null
+        var store = _passphrase is not null
             ? CompanyStore.Open(_companyDbPath, _passphrase)
             : CompanyStore.Open(_companyDbPath);
+        // Every open stamps the OS login on the file; the screen writes as the shell's actor.
+        store.Actor = Actor;
+        return store;
     }
 
     /// <summary>
