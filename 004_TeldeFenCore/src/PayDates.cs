@@ -236,4 +236,7 @@ public sealed record PayDateRow(long Id, string PayPeriod, DateOnly Date, bool C
 
     /// <summary>Open and with no payroll-line rows written against it.</summary>
     public bool CanDelete => !Closed && LineCount == 0;
+
+    /// <summary>The SARS tax year the date falls in (its ending year), for the pay-date list.</summary>
+    public string TaxYearText => TaxYear.ForDate(Date).EndingYear.ToString(CultureInfo.InvariantCulture);
 }

@@ -17,7 +17,7 @@ using TeldeFen.Store;
 /// <para>Writes go to <c>payroll_line</c> and the <c>payroll_detail_*</c> tables
 /// it doubles onto.</para>
 /// </summary>
-public sealed class PayRollEditViewModel : IDisposable
+public sealed class PayRollEditViewModel : INotifyPropertyChanged, IDisposable
 {
     private readonly CompanyStore? _store;
     private readonly bool _ownsStore;
@@ -117,9 +117,9 @@ public sealed class PayRollEditViewModel : IDisposable
     }
 
     /// <summary>
-    /// HalfUp is used when no pay date is selected.
+    /// Exact (the Engine default) is used when no pay date is selected.
     /// </summary>
-    private RoundingMode RoundingMode => _selectedPayDate?.Mode ?? RoundingMode.HalfUp;
+    private RoundingMode RoundingMode => _selectedPayDate?.Mode ?? RoundingMode.Exact;
 
     public bool CanSave => !IsReadOnly;
 

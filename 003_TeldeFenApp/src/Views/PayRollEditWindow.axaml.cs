@@ -28,7 +28,7 @@ public sealed partial class PayRollEditWindow : Window
         var path = ShellSession.CompanyPath;
         if (path == null)
             return new PayRollEditViewModel((CompanyStore?)null, true);
-        return new PayRollEditViewModel(path, (string?)null);
+        return new PayRollEditViewModel(path, ShellSession.Passphrase);
     }
 
     private void AddLine_Click(object? sender, RoutedEventArgs e)
