@@ -50,6 +50,30 @@ public sealed class PaImportTests : IDisposable
         Assert.Throws<MissingTaxYearException>(() => TaxTablesStore.Load(store, new TaxYear(2023)));
     }
 
+    /// <summary>
+    /// A pay run on the imported company: the imported template lines initialise, the shipped 2026 rules
+    /// tax them, and the period is accepted. E001 earns R30 000 a month, so her PAYE is a twelfth of
+    /// 42 678 + 26 % of (360 000 - 237 101) less the primary rebate; E002, 65 with R10 000, pays none.
+    /// </summary>
+    [Fact]
+    public void AnImportedCompanyRunsItsPayPeriod()
+    {
+        string db = Path.Combine(_dir, "company.db");
+        Assert.Equal(0, Pa("import", ImporterFixtures.Delivery, db).Exit);
+        using var store = CompanyStore.Open(db);
+        var payDate = (long)Convert.ToInt64(Texts(store, "SELECT id FROM pay_date")[0], System.Globalization.CultureInfo.InvariantCulture);
+
+        TeldeFen.Core.PayRun.Initialise(store, payDate);
+        TeldeFen.Core.PayRun.TaxRun(store, payDate);
+        TeldeFen.Core.PayRun.Accept(store, payDate, Path.Combine(_dir, "periods"));
+        Assert.Equal(["1"], Texts(store, "SELECT period_closed FROM pay_date"));
+
+        Assert.Equal(["E001 4783.06", "E002 0"], Texts(store, """
+            SELECT e.employee_number || ' ' || l.total FROM payroll_line l JOIN employee e ON e.id = l.employee_id
+            WHERE l.description = 'PAYE' ORDER BY e.employee_number
+            """));
+    }
+
     /// <summary>The same delivery as a zip, into a company file encrypted with a passphrase from the environment.</summary>
     [Fact]
     public void ImportsAZipDeliveryIntoAnEncryptedFile()
