@@ -6,19 +6,7 @@ namespace TeldeFen.Tests.Engine;
 public sealed class EngineTests
 {
     // The published SARS tables of the 2026 tax year.
-    internal static readonly TaxTables Tables2026 = new(
-        new TaxYear(2026),
-        [
-            new TaxBracket(0m, 237_100m, 0m, 18m),
-            new TaxBracket(237_101m, 370_500m, 42_678m, 26m),
-            new TaxBracket(370_501m, 512_800m, 77_362m, 31m),
-            new TaxBracket(512_801m, 673_000m, 121_475m, 36m),
-            new TaxBracket(673_001m, 857_900m, 179_147m, 39m),
-            new TaxBracket(857_901m, 1_817_000m, 251_258m, 41m),
-            new TaxBracket(1_817_001m, 999_999_999m, 644_489m, 45m),
-        ],
-        17_235m, 9_444m, 3_145m, 95_750m, 148_217m, 165_689m, 364m, 246m, 17_712m,
-        RetirementAnnualCap: 350_000m);
+    internal static readonly TaxTables Tables2026 = TeldeFen.Tests.Core.CompanyFiles.Rules2026.ToTaxTables();
 
     private static PayeInput March(decimal salary) => new()
     {
