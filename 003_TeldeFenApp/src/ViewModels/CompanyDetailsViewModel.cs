@@ -15,7 +15,7 @@ namespace TeldeFen.App.ViewModels;
 /// <c>company</c> table's single row (id = 1) on open. The tax year start/end
 /// are shown read-only and are never written back by <see cref="Save"/>.
 /// </summary>
-public sealed class CompanyDetailsViewModel : IDisposable
+public sealed class CompanyDetailsViewModel : INotifyPropertyChanged, IDisposable
 {
     private readonly CompanyStore? _store;
     private readonly bool _ownsStore;

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using TeldeFen.App;
@@ -130,6 +131,18 @@ public sealed class SetupScreensTests : IDisposable
         using var again = new CompanyDetailsViewModel(_path);
         Assert.Equal(("Fen Traders (Pty) Ltd", "Thank you", true, "7000000007"),
             (again.Name, again.Display1, again.Combine4102, again.TaxReferenceNumber));
+    }
+
+    [AvaloniaFact]
+    public void Configuration_window_shows_why_a_save_is_refused()
+    {
+        var window = Open(System + "Configuration");
+        ((CompanyDetailsViewModel)window.DataContext!).Name = string.Empty;
+        window.GetLogicalDescendants().OfType<Button>().Single(b => "Save".Equals(b.Content))
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(window.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text == "Company Name has not been supplied.");
+        window.Close();
     }
 
     [Fact]
