@@ -406,6 +406,8 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
             }
         }
 
+        // Clearing the rows clears the list's selection, so the selected defect is found again after the refill.
+        var selected = SelectedDefect?.DefectId;
         Rows.Clear();
         foreach (var defect in CorrectionCatalogue.All)
         {
@@ -443,6 +445,8 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
                 SignOffId: has ? sw.SignedId : null,
                 SignOffHash: hash));
         }
+
+        SelectedDefect = Rows.FirstOrDefault(r => r.DefectId == selected);
     }
 
     /// <summary>

@@ -193,6 +193,24 @@ public sealed class SetupScreensTests : IDisposable
         Assert.False(E04().Corrected, corrections.Status);
     }
 
+    [AvaloniaFact]
+    public void Corrections_second_press_switches_the_row_selected_before_the_first()
+    {
+        var window = Open(System + "Corrections");
+        var corrections = (CorrectionsViewModel)window.DataContext!;
+        window.FindControl<ListBox>("DefectList")!.SelectedItem = corrections.Rows.Single(r => r.DefectId == "E-04");
+        window.FindControl<TextBox>("SignOffByBox")!.Text = "A. Accountant";
+        window.FindControl<TextBox>("NoteBox")!.Text = "before/after signed";
+        window.FindControl<CheckBox>("ConfirmCheck")!.IsChecked = true;
+        for (var click = 0; click < 2; click++)
+        {
+            window.FindControl<Button>("SwitchOnButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+
+        Assert.StartsWith("E-04 switched on", corrections.Status, StringComparison.Ordinal);
+        window.Close();
+    }
+
     [Fact]
     public void Clerk_is_added_and_signs_in_and_a_weak_password_is_refused()
     {
