@@ -106,8 +106,9 @@ public sealed class UserAdministrationViewModel : INotifyPropertyChanged, IDispo
                 throw new InvalidOperationException("choose a user to disable.");
             }
             Users.Disable(_store, SelectedUser.UserName);
-            Reload();
+            // Reported before Reload moves the selection off the disabled user.
             Status = $"user '{SelectedUser.UserName}' disabled.";
+            Reload();
         });
 
     public void ResetPassword()

@@ -234,6 +234,21 @@ public sealed class SetupScreensTests : IDisposable
         Assert.Equal(UserRole.Clerk, signIn.SignedInUser.Role);
     }
 
+    [Fact]
+    public void Disable_reports_the_user_that_was_disabled()
+    {
+        using (var store = CompanyStore.Open(_path))
+        {
+            Users.Create(store, "Anna Owner", UserRole.Owner, "Owner-pass-42");
+            Users.Create(store, "sam", UserRole.Clerk, "Clerk-pass-42");
+        }
+
+        using var users = UserAdministrationViewModel.ForCompanyFile(_path);
+        users.SelectedUser = users.Accounts.Single(a => a.UserName == "sam");
+        users.DisableSelected();
+        Assert.Equal("user 'sam' disabled.", users.Status);
+    }
+
     /// <summary>Opens the screen the menu offers at <paramref name="path"/>, as a click on it does.</summary>
     private Window Open(string path)
     {
