@@ -227,7 +227,8 @@ public sealed class BankFileViewModel : INotifyPropertyChanged, IDisposable
 
         var payees = CurrentRows()
             .Select(r => new BankFilePayee(r.EmployeeNumber, r.FirstName + " " + r.LastName, r.AccountNumber,
-                r.BranchCode, r.Amount, r.FirstName, r.LastName, holders.GetValueOrDefault(r.EmployeeId, string.Empty)))
+                r.BranchCode, r.Amount, r.FirstName, r.LastName, holders.GetValueOrDefault(r.EmployeeId, string.Empty),
+                r.AccountType))
             .ToList();
         var header = new BankFileHeader(payDate.Date, CompanyAccountNumber, BranchCode, DebitReference, TransactionDescription);
         string content;

@@ -74,6 +74,23 @@ public sealed class BankAndCouncilTests
     }
 
     [Fact]
+    public void Fnb_file_writes_each_employees_account_type()
+    {
+        var (store, _) = PaidFebruary();
+        Exec(store, """
+            UPDATE employee SET bank_contact_fax = 'Cheque/Current Account' WHERE employee_number = 'E1';
+            UPDATE employee SET bank_contact_fax = 'Savings Account' WHERE employee_number = 'E2';
+            """);
+        using var vm = new BankFileViewModel(store);
+        vm.SelectedWriter = vm.Writers.Single(w => w.Bank == "FNB");
+        var path = Path.Combine(NewFolder(), vm.SuggestedFileName);
+        vm.Export(path);
+        var lines = File.ReadAllLines(path);
+        Assert.StartsWith("FenE1 S,6200000001,1,", lines.Single(l => l.StartsWith("FenE1")));
+        Assert.StartsWith("FenE2 S,6200000002,2,", lines.Single(l => l.StartsWith("FenE2")));
+    }
+
+    [Fact]
     public void Council_mapping_added_changed_and_deactivated_drives_the_textile_return()
     {
         var (store, _) = PaidFebruary();

@@ -14,7 +14,8 @@ public sealed record BankFilePayee(
     decimal Amount,
     string FirstName = "",
     string LastName = "",
-    string AccountHolderName = "");
+    string AccountHolderName = "",
+    string AccountType = "");
 
 public sealed record BankFileHeader(
     DateOnly PayDate,

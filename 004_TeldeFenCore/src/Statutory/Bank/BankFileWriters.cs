@@ -60,10 +60,10 @@ public static class BankFileWriters
             (h, p) => CapitecAcbWriter.Write(Adapt(p), Options(h))),
         new("Capitec", "ACB CSV (ExportCAPITECCSV)", ".csv",
             (h, p) => CapitecCsvWriter.Write(Adapt(p), Options(h))),
-        // FNB takes Nedbank's company and row shapes; the payee carries no account type, so FNB's type column reads 3.
+        // FNB takes Nedbank's company and row shapes; the payee's account type gives FNB's type column.
         new("FNB", "CSV (usp_generateBankFile_English)", ".csv",
             (h, p) => FnbCsvWriter.Write(new BankCompany(h.CompanyAccountNumber, h.CompanyBranchCode, h.Description, "0"),
-                [.. p.Select(x => new BankRow(0L, x.EmployeeNumber, x.FirstName, x.LastName, x.AccountNumber, x.BranchCode, string.Empty, x.Amount))],
+                [.. p.Select(x => new BankRow(0L, x.EmployeeNumber, x.FirstName, x.LastName, x.AccountNumber, x.BranchCode, x.AccountType, x.Amount))],
                 new BankFileOptions(Description: h.Description), h.PayDate)),
     ];
 }
