@@ -39,7 +39,7 @@ public static class MibcExportWriter
         }
 
         var extras = ResolveExtras(store, request);
-        builder.Append(Record03(totals, request, extras)); builder.Append(CrLf);
+        builder.Append(Record03(totals, extras)); builder.Append(CrLf);
         builder.Append(Record04()); builder.Append(CrLf);
         builder.Append(Record05(totals, extras)); builder.Append(CrLf);
         builder.Append(Record06(request, extras, record02s.Count)); builder.Append(CrLf);
@@ -233,14 +233,8 @@ public static class MibcExportWriter
             TechFundEmps: saved.TechFundEmps ?? request.TechFundEmps);
     }
 
-    private static string Record03(TrailerTotals t, MibcExportRequest request, ExtraValues extras)
+    private static string Record03(TrailerTotals t, ExtraValues extras)
     {
-        var workersTotal = t.Shifts;
-        foreach (var row in request.GridRows)
-        {
-            workersTotal += VbVal(row.ShiftsWorked);
-        }
-
         var b = new StringBuilder();
         b.Append("03");
         b.Append(CentsW(t.EipfEmployee, 11));
@@ -273,7 +267,7 @@ public static class MibcExportWriter
         b.Append(new string('0', 9));
         b.Append(CentsW(t.SpaEmployee + t.SpaCompany, 11));
         b.Append(new string('0', 5)).Append(new string('0', 5)).Append(new string('0', 5));
-        b.Append(CentsW(workersTotal, 13));
+        b.Append(CentsW(t.Shifts, 13));
         // The grand total counts each fund once per side and CAL and CDRL only once, unlike their
         // doubled subtotals.
         b.Append(CentsW(t.EipfEmployee + t.EipfCompany + t.MipfEmployee + t.MipfCompany

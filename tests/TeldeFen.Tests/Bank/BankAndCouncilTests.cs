@@ -141,6 +141,23 @@ public sealed class BankAndCouncilTests
         Assert.Equal("114", StatutoryExtras.Get(reopened, StatutoryExtras.KindMibc, StatutoryExtras.KeyTechFundLevy));
     }
 
+    [Fact]
+    public void Mibc_record_03_counts_each_workers_shifts_once()
+    {
+        var (store, feb) = PaidFebruary();
+        PayRun.Accept(store, feb, NewFolder());
+        using var vm = MibcExportViewModel.ForCompanyFile(store.FilePath);
+        foreach (var (row, shifts) in vm.Employees.Zip(new[] { "21", "20", "18" }))
+        {
+            row.ShiftsWorked = shifts;
+        }
+
+        vm.Export();
+        var record03 = File.ReadAllLines(vm.OutputPath).Single(l => l.StartsWith("03"));
+        // The workers' shifts stand just before the 13-digit grand total: 59.00 as cents.
+        Assert.Equal("0000000005900", record03[^26..^13]);
+    }
+
     [AvaloniaFact]
     public void Each_screen_opens_from_its_menu_entry_on_the_session_company()
     {
