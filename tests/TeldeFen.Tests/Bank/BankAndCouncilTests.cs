@@ -74,6 +74,23 @@ public sealed class BankAndCouncilTests
     }
 
     [Fact]
+    public void Fnb_file_writes_each_employees_account_type()
+    {
+        var (store, _) = PaidFebruary();
+        Exec(store, """
+            UPDATE employee SET bank_contact_fax = 'Cheque/Current Account' WHERE employee_number = 'E1';
+            UPDATE employee SET bank_contact_fax = 'Savings Account' WHERE employee_number = 'E2';
+            """);
+        using var vm = new BankFileViewModel(store);
+        vm.SelectedWriter = vm.Writers.Single(w => w.Bank == "FNB");
+        var path = Path.Combine(NewFolder(), vm.SuggestedFileName);
+        vm.Export(path);
+        var lines = File.ReadAllLines(path);
+        Assert.StartsWith("FenE1 S,6200000001,1,", lines.Single(l => l.StartsWith("FenE1")));
+        Assert.StartsWith("FenE2 S,6200000002,2,", lines.Single(l => l.StartsWith("FenE2")));
+    }
+
+    [Fact]
     public void Council_mapping_added_changed_and_deactivated_drives_the_textile_return()
     {
         var (store, _) = PaidFebruary();
@@ -122,6 +139,23 @@ public sealed class BankAndCouncilTests
         Assert.EndsWith("000000100000000000140000000011400", lines[^1]);
         using var reopened = CompanyStore.Open(path);
         Assert.Equal("114", StatutoryExtras.Get(reopened, StatutoryExtras.KindMibc, StatutoryExtras.KeyTechFundLevy));
+    }
+
+    [Fact]
+    public void Mibc_record_03_counts_each_workers_shifts_once()
+    {
+        var (store, feb) = PaidFebruary();
+        PayRun.Accept(store, feb, NewFolder());
+        using var vm = MibcExportViewModel.ForCompanyFile(store.FilePath);
+        foreach (var (row, shifts) in vm.Employees.Zip(new[] { "21", "20", "18" }))
+        {
+            row.ShiftsWorked = shifts;
+        }
+
+        vm.Export();
+        var record03 = File.ReadAllLines(vm.OutputPath).Single(l => l.StartsWith("03"));
+        // The workers' shifts stand just before the 13-digit grand total: 59.00 as cents.
+        Assert.Equal("0000000005900", record03[^26..^13]);
     }
 
     [AvaloniaFact]
