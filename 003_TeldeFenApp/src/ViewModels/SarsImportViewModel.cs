@@ -113,7 +113,7 @@ public sealed class SarsImportViewModel : INotifyPropertyChanged, IDisposable
         // A master passport of "-" is the placeholder for no passport, so the passport is not
         // compared for that employee.
         if (master.PassportNumber != Dash) Compare(row, "passport", record, "3070", master.PassportNumber);
-        Compare(row, "country", record, "3705", master.CountryCode);
+        Compare(row, "country", record, "3075", master.CountryCode);
         CompareDateOfBirth(row, record, master.DateOfBirth);
         Compare(row, "tax number", record, "3100", master.IncomeTaxNumber);
 

@@ -114,6 +114,19 @@ public sealed class SarsScreensTests
     }
 
     [Fact]
+    public void SarsImport_takes_the_country_from_3075_and_not_the_3705_allowance()
+    {
+        var store = Create();
+        Employee(store, "E1", 30000m);
+        using var vm = new SarsImportViewModel(store);
+
+        vm.LoadText("3010,\"700000000720260210000000000001\",3030,\"FenE1\",3160,\"E1\",3075,\"NAM\",3705,1500,9999\r\n");
+        vm.Apply();
+
+        Assert.Equal("NAM", Scalar(store, "SELECT country_code FROM employee WHERE employee_number = 'E1'"));
+    }
+
+    [Fact]
     public void UifFile_writes_the_month_declaration_and_records_the_run()
     {
         var (store, _) = PaidYear();
