@@ -162,7 +162,8 @@ GROUP BY d.employee_id";
         var bytes = Encoding.UTF8.GetBytes(text);
         output.Write(bytes);
 
-        var declarationNumber = options.DeclarationNumber ?? DeclarationNumberFor(month);
+        // A blank number (the options' default) takes the month's, so each month's file keeps its own name.
+        var declarationNumber = string.IsNullOrEmpty(options.DeclarationNumber) ? DeclarationNumberFor(month) : options.DeclarationNumber;
         // Ten or fewer counted employees across all companies names the file .csv instead of
         // giving it the declaration-number extension, and the result reports the same flag.
         var csvFallback = totalEmployees <= 10;

@@ -142,6 +142,34 @@ public sealed class SarsScreensTests
         Assert.Single(vm.RecentRuns);
     }
 
+    [Fact]
+    public void UifFile_gives_a_blank_declaration_number_the_month_s_and_each_month_its_own_file()
+    {
+        // Eleven employees, so the file takes the declaration-number extension rather than .csv.
+        var store = Create();
+        for (var n = 1; n <= 11; n++) Employee(store, "E" + n, 10000m);
+        foreach (var month in new[] { new DateOnly(2025, 3, 31), new DateOnly(2025, 4, 30) })
+        {
+            var payDate = PayDate(store, month);
+            PayRun.Initialise(store, payDate);
+            PayRun.TaxRun(store, payDate);
+        }
+        using var vm = new UifFileViewModel(store, role: UserRole.Owner, companies: new RecentFilesStore(Path.Combine(NewFolder(), "recent.json")));
+        vm.OutputFolder = NewFolder();
+        vm.SelectedMonth = vm.Months.Single(m => m.Month == 3);
+        vm.Export();
+        var march = vm.ExportedFile;
+
+        vm.SelectedMonth = vm.Months.Single(m => m.Month == 4);
+        vm.Export();
+
+        Assert.Equal(("U12345678.001", "U12345678.002"), (Path.GetFileName(march), vm.ExportedFileName));
+        Assert.True(File.Exists(march));
+        Assert.Contains("declaration 002,", vm.Status, StringComparison.Ordinal);
+        Assert.Equal("002", Scalar(store,
+            "SELECT json_extract(after_json, '$.declarationNumber') FROM audit WHERE table_name = 'uif_declaration_event' AND row_key = '2025-04'"));
+    }
+
     [AvaloniaFact]
     public void TaxYearEnd_lists_its_steps_and_opens_each_screen_or_report_for_the_year()
     {
