@@ -125,6 +125,7 @@ public sealed class InformationCodesViewModel : INotifyPropertyChanged, IDisposa
             // overwrite Status. This becomes null if the year no longer has any pay dates.
             _selectedYear = Years.FirstOrDefault(y => y.EndingYear == endingYear);
             Raise(nameof(SelectedYear));
+            Raise(nameof(CanRun));
         }
         Status = "Tax years re-read.";
     }

@@ -76,6 +76,22 @@ public sealed class SarsScreensTests
     }
 
     [AvaloniaFact]
+    public void InformationCodes_keeps_Update_enabled_after_Refresh()
+    {
+        var store = Create();
+        PayDate(store, new DateOnly(2026, 2, 28));
+        using var vm = new InformationCodesViewModel(store);
+        var window = new InformationCodesWindow(vm);
+        vm.SelectedYear = vm.Years[0];
+
+        vm.Refresh();
+
+        Assert.Equal(2026, vm.SelectedYear?.EndingYear);
+        Assert.True(window.FindControl<Button>("UpdateButton")!.IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ElectronicMedia_writes_the_compiled_year_as_an_easyfile_that_reads_back()
     {
         var (store, _) = PaidYear();
