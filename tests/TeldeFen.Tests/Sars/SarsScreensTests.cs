@@ -76,6 +76,22 @@ public sealed class SarsScreensTests
     }
 
     [AvaloniaFact]
+    public void InformationCodes_keeps_Update_enabled_after_Refresh()
+    {
+        var store = Create();
+        PayDate(store, new DateOnly(2026, 2, 28));
+        using var vm = new InformationCodesViewModel(store);
+        var window = new InformationCodesWindow(vm);
+        vm.SelectedYear = vm.Years[0];
+
+        vm.Refresh();
+
+        Assert.Equal(2026, vm.SelectedYear?.EndingYear);
+        Assert.True(window.FindControl<Button>("UpdateButton")!.IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public void ElectronicMedia_writes_the_compiled_year_as_an_easyfile_that_reads_back()
     {
         var (store, _) = PaidYear();
@@ -114,6 +130,19 @@ public sealed class SarsScreensTests
     }
 
     [Fact]
+    public void SarsImport_takes_the_country_from_3075_and_not_the_3705_allowance()
+    {
+        var store = Create();
+        Employee(store, "E1", 30000m);
+        using var vm = new SarsImportViewModel(store);
+
+        vm.LoadText("3010,\"700000000720260210000000000001\",3030,\"FenE1\",3160,\"E1\",3075,\"NAM\",3705,1500,9999\r\n");
+        vm.Apply();
+
+        Assert.Equal("NAM", Scalar(store, "SELECT country_code FROM employee WHERE employee_number = 'E1'"));
+    }
+
+    [Fact]
     public void UifFile_writes_the_month_declaration_and_records_the_run()
     {
         var (store, _) = PaidYear();
@@ -127,6 +156,34 @@ public sealed class SarsScreensTests
         // Employee and employer UIF: 1 % of each salary, E1 capped at 1 % of the R17 712 ceiling.
         Assert.Equal((3, 2 * (177.12m + 150m + 50m)), (vm.Total8150, vm.Total8140));
         Assert.Single(vm.RecentRuns);
+    }
+
+    [Fact]
+    public void UifFile_gives_a_blank_declaration_number_the_month_s_and_each_month_its_own_file()
+    {
+        // Eleven employees, so the file takes the declaration-number extension rather than .csv.
+        var store = Create();
+        for (var n = 1; n <= 11; n++) Employee(store, "E" + n, 10000m);
+        foreach (var month in new[] { new DateOnly(2025, 3, 31), new DateOnly(2025, 4, 30) })
+        {
+            var payDate = PayDate(store, month);
+            PayRun.Initialise(store, payDate);
+            PayRun.TaxRun(store, payDate);
+        }
+        using var vm = new UifFileViewModel(store, role: UserRole.Owner, companies: new RecentFilesStore(Path.Combine(NewFolder(), "recent.json")));
+        vm.OutputFolder = NewFolder();
+        vm.SelectedMonth = vm.Months.Single(m => m.Month == 3);
+        vm.Export();
+        var march = vm.ExportedFile;
+
+        vm.SelectedMonth = vm.Months.Single(m => m.Month == 4);
+        vm.Export();
+
+        Assert.Equal(("U12345678.001", "U12345678.002"), (Path.GetFileName(march), vm.ExportedFileName));
+        Assert.True(File.Exists(march));
+        Assert.Contains("declaration 002,", vm.Status, StringComparison.Ordinal);
+        Assert.Equal("002", Scalar(store,
+            "SELECT json_extract(after_json, '$.declarationNumber') FROM audit WHERE table_name = 'uif_declaration_event' AND row_key = '2025-04'"));
     }
 
     [AvaloniaFact]
