@@ -291,6 +291,8 @@ public static class ShellQueries {
         decimal lumpYear;
         decimal lumpLiability;
         using (var command = connection.CreateCommand()) {
+            // Each rerun of the tax run adds a row with the next run_ordinal, so only a pay date's
+            // latest run counts, as the Tax Run screen reads it.
             command.CommandText =
                 """
                 SELECT
@@ -298,8 +300,9 @@ public static class ShellQueries {
                     COALESCE(SUM(tax_liability), 0),
                     COALESCE(SUM(lump_sum_amount), 0),
                     COALESCE(SUM(lump_sum_liability), 0)
-                FROM tax_run
+                FROM tax_run t
                 WHERE employee_id = $e AND pay_date <= $d
+                  AND run_ordinal = (SELECT MAX(l.run_ordinal) FROM tax_run l WHERE l.employee_id = t.employee_id AND l.pay_date = t.pay_date)
                 """;
             command.Parameters.AddWithValue("$e", employeeId);
             command.Parameters.AddWithValue("$d", date);

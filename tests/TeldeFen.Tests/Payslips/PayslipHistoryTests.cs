@@ -100,6 +100,19 @@ public sealed class PayslipHistoryTests
         Assert.Contains("12,766.25", pages[1]);
     }
 
+    [Fact]
+    public void A_pay_date_taxed_twice_counts_once_in_the_payslips_year_to_date()
+    {
+        var (store, _, _, _, feb) = PayRunTests.PaidFebruary();
+        var path = store.Connection.DataSource;
+        using (store) TeldeFen.Core.PayRun.TaxRun(store, feb);
+        using var history = new PayslipHistoryViewModel(CompanyStore.Open(path)) { SelectedPayDate = February };
+
+        var pages = Pages(Assert.Single(history.SavePdf(NewFolder())));
+
+        Assert.Contains("Taxable Income 60,000.00", pages[0]);
+    }
+
     [AvaloniaFact]
     public void The_menu_opens_the_window_on_the_company_and_Preview_shows_a_page()
     {
