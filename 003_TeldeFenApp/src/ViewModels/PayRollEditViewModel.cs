@@ -148,7 +148,9 @@ public sealed class PayRollEditViewModel : INotifyPropertyChanged, IDisposable
         // transaction, so they read the saved lines.
         TeldeFen.Core.PayRun.SaveUif(store, pd.Id, emp.Id);
 
-        RaiseNetPay();
+        // The lines are read back from the file, so an added line carries its new id (the next
+        // Save updates it rather than adding it again) and UIF and net pay are the saved ones.
+        ReloadLines();
     }
 
     // Updates the line a pay date already has, or inserts a new one.

@@ -111,6 +111,22 @@ public sealed class PayRunScreenTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Edit_Payroll_saves_an_added_line_once_however_often_Save_is_pressed()
+    {
+        PayRun.Initialise(_store, February());
+        var vm = Open<PayRollEditViewModel>("Pay run > Edit Payroll");
+        vm.SelectedEmployee = vm.Employees.Single(e => e.Id == _e1);
+        vm.SelectedSetupType = vm.SetupTypes.Single(t => t.Description == "PENSION");
+        vm.AddLine();
+        vm.Lines[^1].Unit = 500m;
+        vm.Save();
+        vm.Save();
+
+        Assert.Equal(1L, Scalar(_store, "SELECT COUNT(*) FROM payroll_line WHERE employee_id = $e AND description = 'PENSION'", ("$e", _e1)));
+        Assert.Single(vm.Lines, l => l.Description == "PENSION");
+    }
+
+    [AvaloniaFact]
     public void Tax_Run_shows_each_employees_PAYE()
     {
         PayRun.Initialise(_store, February());
