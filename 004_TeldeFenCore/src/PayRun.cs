@@ -363,11 +363,12 @@ public static class PayRun
             .Single();
     }
 
-    private static void Exec(CompanyStore store, string sql, params (string Name, object? Value)[] bindings)
+    private static int Exec(CompanyStore store, string sql, params (string Name, object? Value)[] bindings)
     {
         using var command = store.Connection.CreateCommand();
         Bind(command, sql, bindings);
-        command.ExecuteNonQuery();
+        // The affected-row count lets SaveTaxableRow tell an update from a miss.
+        return command.ExecuteNonQuery();
     }
 
     private static List<T> Query<T>(CompanyStore store, string sql, Func<SqliteDataReader, T> map, params (string Name, object? Value)[] bindings)
@@ -918,6 +919,49 @@ public static class PayRun
                 ("$e", employeeId), ("$d", dateText), ("$desc", r.Description),
                 ("$amount", Money.Round2(r.Amount, rounding)), ("$pnt", r.PntTaxable), ("$total", Money.Round2(r.Total, rounding)),
                 ("$irp5", r.Irp5Code));
+        }
+    }
+
+    /// <summary>
+    /// The taxable row of one line Edit Payroll saves, made as Initialise makes it for a line of that
+    /// kind (FillEarningsTemplate, FillDeductionsTemplate, FillTaxableList), so the tax run taxes an
+    /// edited or added line as it taxes the same template line. The kind is the line's detail row:
+    /// a taxable earning gives its taxable share (a company contribution its whole total), a
+    /// before-tax deduction its negated total, any other line no row. The pay date's row of that
+    /// description is updated when there is one, and added when not.
+    /// </summary>
+    public static void SaveTaxableRow(CompanyStore store, long employeeId, string dateText, string kind,
+        string description, long? irp5Code, decimal total, RoundingMode rounding)
+    {
+        var isEarning = string.Equals(kind, "earning", StringComparison.Ordinal);
+        var pnt = Query(store, isEarning
+                ? """
+                  SELECT CASE WHEN coc = 1 THEN 100 ELSE pnt_taxable END FROM payroll_detail_earning
+                  WHERE employee_id = $e AND pay_date = $d AND upper(trim(description)) = upper($desc) AND taxable = 1
+                  """
+                : """
+                  SELECT 0 FROM payroll_detail_deduction
+                  WHERE employee_id = $e AND pay_date = $d AND upper(trim(description)) = upper($desc) AND before_tax = 1
+                  """,
+                reader => Decimal(reader, 0),
+                ("$e", employeeId), ("$d", dateText), ("$desc", description));
+        if (pnt.Count == 0)
+        {
+            return;
+        }
+
+        var row = isEarning
+            ? new TaxableRow(description, total, pnt[0], total * TaxableFactor(pnt[0]), irp5Code)
+            : new TaxableRow(description, total, 0m, -total, irp5Code);
+        var updated = Exec(store, """
+            UPDATE payroll_detail_tax SET amount = $amount, pnt_taxable = $pnt, total = $total
+            WHERE employee_id = $e AND pay_date = $d AND upper(trim(description)) = upper($desc)
+            """,
+            ("$amount", Money.Round2(row.Amount, rounding)), ("$pnt", row.PntTaxable), ("$total", Money.Round2(row.Total, rounding)),
+            ("$e", employeeId), ("$d", dateText), ("$desc", description));
+        if (updated == 0)
+        {
+            FillTaxableList(store, employeeId, dateText, [row], rounding);
         }
     }
 

@@ -186,21 +186,19 @@ VALUES ($e, $d, $k, $c, $desc, $u, $t, $tt, $s)";
         // duplicate gets the same figures.
         if (touched == 0)
         {
-            // No detail row matched the description; add one.
+            // No detail row matched the description; add one, taxed as its setup type says.
             Exec(store, tx, isEarning
-                ? @"INSERT INTO payroll_detail_earning (employee_id, pay_date, description, rate, quantity, total, taxable, irp5_code)
-VALUES ($e, $d, $desc, $u, $t, $tt, 1, $c)"
+                ? @"INSERT INTO payroll_detail_earning (employee_id, pay_date, description, rate, quantity, total, taxable, pnt_taxable, irp5_code)
+VALUES ($e, $d, $desc, $u, $t, $tt, 1, (SELECT pnt_taxable FROM earning_type WHERE upper(trim(description)) = upper($desc)), $c)"
                 : @"INSERT INTO payroll_detail_deduction (employee_id, pay_date, description, rate, quantity, total, before_tax, irp5_code, fringe_benefit)
-VALUES ($e, $d, $desc, $u, $t, $tt, 0, $c, 0)",
+VALUES ($e, $d, $desc, $u, $t, $tt, COALESCE((SELECT pre_tax FROM deduction_type WHERE upper(trim(description)) = upper($desc)), 0), $c, 0)",
                 ("$e", employeeId), ("$d", dateText), ("$desc", row.Description),
                 ("$u", row.Unit), ("$t", row.Times), ("$tt", row.Total), ("$c", (object?)row.Code ?? DBNull.Value));
         }
 
-        // Runs for every line, earning or deduction; it only touches a tax detail row whose
-        // description matches, and adds none.
-        Exec(store, tx, @"UPDATE payroll_detail_tax SET amount = $u, total = $tt WHERE employee_id = $e AND pay_date = $d AND upper(trim(description)) = upper($desc)",
-            ("$u", row.Unit), ("$tt", row.Total),
-            ("$e", employeeId), ("$d", dateText), ("$desc", row.Description));
+        // The tax detail row is written as Initialise writes it for a line of this kind: updated
+        // when the description has one, added when not, none for an after-tax deduction.
+        TeldeFen.Core.PayRun.SaveTaxableRow(store, employeeId, dateText, row.Kind, row.Description, row.Code, row.Total, row.Mode);
     }
 
     private static void DeleteLine(CompanyStore store, SqliteTransaction tx, long employeeId, string dateText, PayRollLineRow row)

@@ -127,6 +127,34 @@ public sealed class PayRunScreenTests : IDisposable
     }
 
     [AvaloniaFact]
+    public void Edit_Payroll_lines_are_taxed_as_the_same_lines_through_Initialise()
+    {
+        var feb = February();
+        Exec(_store, "INSERT INTO earning_type (description, code, type, pnt_taxable) VALUES ('OVERTIME', 3602, 'Overtime', '100')");
+        PayRun.Initialise(_store, feb);
+        var vm = Open<PayRollEditViewModel>("Pay run > Edit Payroll");
+        vm.SelectedEmployee = vm.Employees.Single(e => e.Id == _e2);
+        vm.Lines.Single(l => l.Description == "PENSION").Unit = 1500m;
+        vm.SelectedSetupType = vm.SetupTypes.Single(t => t.Description == "OVERTIME");
+        vm.AddLine();
+        vm.Lines[^1].Unit = 2000m;
+        vm.Save();
+        var edited = (PayRun.TaxRun(_store, feb, [_e2]).Employees.Single().Paye, Taxable());
+
+        // The same lines as E2's template, through Initialise.
+        Exec(_store, """
+            UPDATE employee_deduction SET d_unit = 1500 WHERE employee_id = $e;
+            INSERT INTO employee_earning (employee_id, earnings_type, e_unit, e_times, e_taxable, e_pnt_taxable, show_on_paysheet, irp5_code, frequency)
+            VALUES ($e, 'OVERTIME', 2000, 1, 1, 100, 1, 3602, 'R');
+            """, ("$e", _e2));
+        PayRun.Initialise(_store, feb, [_e2]);
+        Assert.Equal((PayRun.TaxRun(_store, feb, [_e2]).Employees.Single().Paye, Taxable()), edited);
+        Assert.Equal(15500m, edited.Item2);
+
+        decimal Taxable() => Money(_store, "SELECT taxable_income FROM tax_run WHERE employee_id = $e ORDER BY run_ordinal DESC LIMIT 1", ("$e", _e2));
+    }
+
+    [AvaloniaFact]
     public void Tax_Run_shows_each_employees_PAYE()
     {
         PayRun.Initialise(_store, February());
