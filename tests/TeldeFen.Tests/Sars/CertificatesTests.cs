@@ -1,3 +1,9 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TeldeFen.App.ViewModels;
+using TeldeFen.App.Views;
 using TeldeFen.Core;
 using TeldeFen.Core.Statutory;
 using TeldeFen.Store;
@@ -66,5 +72,22 @@ public sealed class CertificatesTests
         var reopened = Certificates.Compile(store, 2026);
         Assert.Equal([1L, 2L, 3L], reopened.Entries.Select(e => e.CertificateNumber));
         Assert.Equal(12m, Line(store, "E1", "gross", 3699));
+    }
+
+    [AvaloniaFact]
+    public void CompileCertificates_compiles_the_employee_ticked_in_the_list()
+    {
+        var (store, _) = PaidYear();
+        var vm = new CompileCertificatesViewModel(store) { AllEmployees = false };
+        var window = new CompileCertificatesWindow(vm);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        // E2's row in the employee list is ticked.
+        window.FindControl<ListBox>("EmployeeList")!.GetVisualDescendants().OfType<CheckBox>().ElementAt(1).IsChecked = true;
+        vm.Compile();
+
+        Assert.Equal(["E2"], vm.Rows.Select(r => r.EmployeeNumber));
+        window.Close();
     }
 }
