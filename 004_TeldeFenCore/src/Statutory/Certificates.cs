@@ -269,6 +269,10 @@ public static class Certificates
     private static long WriteCertificate(CompanyStore store, int taxYear, long employeeId, long sequence, string kind,
         string? reason, string? number, string? payeReference, CertificateTotals totals, string fromIso, string toIso)
     {
+        // 3240 takes the account type in bank_contact_fax as the UIF declaration maps it, without its leading zero;
+        // the SQL writes "0" for an employee not paid by bank transfer.
+        var bankType = Text(store, "SELECT bank_contact_fax FROM employee WHERE id = $e", ("$e", employeeId)) is { } fax
+            && UifDeclarationWriter.BankAccountTypes.TryGetValue(fax, out var code) ? code.TrimStart('0') : null;
         Exec(store, """
             INSERT INTO irp5_certificate (
                 tax_year, employee_id, certificate_number, kind, it3_reason_code, source, is_final,
@@ -277,7 +281,7 @@ public static class Certificates
                 directive, directive_number, fixed_rate_income, voluntary_over_deduction, country_code,
                 periods_in_tax_year, periods_worked, legacy_number, employee_address, employee_postal_code,
                 bank_account_number, bank_branch_number, bank_account_holder_name, bank_account_holder_relationship,
-                employment_tax_incentive, bank_name)
+                employment_tax_incentive, bank_name, bank_account_type)
             SELECT $y, e.id, $num, $kind, $reason, 'compiled', 0,
                 e.nature_of_person, e.first_name, e.last_name, e.initials, e.identity_number, e.passport_number, e.date_of_birth,
                 MAX(COALESCE(e.date_joined, $f), $f),
@@ -286,7 +290,8 @@ public static class Certificates
                 e.tax_directive, e.tax_directive_number, e.tax_directive_pct, e.voluntary_tax_over_deduction, e.country_code,
                 $periods, $worked, $number, e.physical_address, e.physical_address_code,
                 e.bank_account_number, e.bank_branch_code, e.bank_account_holder_name, e.account_holder_relationship,
-                e.employment_tax_incentive, e.bank_name
+                e.employment_tax_incentive, e.bank_name,
+                CASE WHEN UPPER(TRIM(COALESCE(e.payment_method, ''))) = $banktransfer THEN $bankType ELSE '0' END
             FROM employee e WHERE e.id = $e
             ON CONFLICT (tax_year, employee_id) DO UPDATE SET
                 certificate_number = excluded.certificate_number, kind = excluded.kind, it3_reason_code = excluded.it3_reason_code,
@@ -303,12 +308,13 @@ public static class Certificates
                 employee_postal_code = excluded.employee_postal_code, bank_account_number = excluded.bank_account_number,
                 bank_branch_number = excluded.bank_branch_number, bank_account_holder_name = excluded.bank_account_holder_name,
                 bank_account_holder_relationship = excluded.bank_account_holder_relationship,
-                employment_tax_incentive = excluded.employment_tax_incentive, bank_name = excluded.bank_name
+                employment_tax_incentive = excluded.employment_tax_incentive, bank_name = excluded.bank_name,
+                bank_account_type = excluded.bank_account_type
             WHERE irp5_certificate.is_final = 0
             """,
             ("$y", taxYear), ("$e", employeeId), ("$num", sequence), ("$kind", kind), ("$reason", reason),
             ("$f", fromIso), ("$t", toIso), ("$ref", payeReference), ("$periods", totals.PeriodsInYear),
-            ("$worked", totals.PeriodsWorked), ("$number", number));
+            ("$worked", totals.PeriodsWorked), ("$number", number), ("$banktransfer", Bank.BankLayout.PaymentMethodBankTransfer), ("$bankType", bankType));
         return Longs(store, "SELECT id FROM irp5_certificate WHERE tax_year = $y AND employee_id = $e", ("$y", taxYear), ("$e", employeeId))[0];
     }
 

@@ -39,8 +39,8 @@ public static class UifDeclarationWriter
         ["Employees who earn commision only"] = "05", ["No income paid for payroll period"] = "06",
         ["Seasonal workers"] = "07", ["Employees who receive a pension payment only"] = "08",
     };
-    // Bank account types; an unknown type writes no 8350 field.
-    private static readonly Dictionary<string, string> BankAccountTypes = new(StringComparer.Ordinal)
+    // Bank account types; an unknown type writes no 8350 field. The certificates take their 3240 type from here too.
+    internal static readonly Dictionary<string, string> BankAccountTypes = new(StringComparer.Ordinal)
     {
         ["Current"] = "01", ["Savings"] = "02", ["Transmission"] = "03",
         ["Bond Account"] = "04", ["Sub-Share Account"] = "06",

@@ -90,4 +90,25 @@ public sealed class CertificatesTests
         Assert.Equal(["E2"], vm.Rows.Select(r => r.EmployeeNumber));
         window.Close();
     }
+
+    [Fact]
+    public void Compile_writes_the_bank_account_type_the_easyfile_carries_with_the_bank_fields()
+    {
+        var (store, _) = PaidYear();
+        using var _store = store;
+        Exec(store, """
+            UPDATE employee SET payment_method = 'Bank Transfer', bank_contact_fax = 'Savings', bank_name = 'FNB',
+                bank_account_number = '62123456789', bank_branch_code = '250655', bank_account_holder_name = 'S FenE2'
+            WHERE employee_number = 'E2'
+            """);
+
+        Certificates.Compile(store, 2026);
+        using var file = File.OpenRead(EasyFileExport.Save(store, 2026, new EasyFileOptions(), NewFolder()).FilePath);
+
+        var employees = EasyFileReader.Read(file).Records.Where(r => r[0].Code == "3010").ToList();
+        Assert.Equal(["0", "2", "0"], employees.Select(r => EasyFileReader.Value(r, "3240")));
+        Assert.Equal(["62123456789", "250655", "FNB", "-", "S FenE2", "1"],
+            new[] { "3241", "3242", "3243", "3244", "3245", "3246" }.Select(c => EasyFileReader.Value(employees[1], c)));
+        Assert.Null(EasyFileReader.Value(employees[0], "3241"));
+    }
 }
