@@ -403,7 +403,7 @@ public sealed class TaxYearEndViewModel : INotifyPropertyChanged, IDisposable
             // again overwrites the earlier PDF.
             var pdfPath = Path.Combine(Path.GetTempPath(), $"{reportId}-{SelectedYear.EndingYear}.pdf");
             File.WriteAllBytes(pdfPath, ReportPdf.Render(result));
-            Status = $"Step {row.Number}: rendered {descriptor.Title} for tax year {SelectedYear.EndingYear}.";
+            Status = $"Step {row.Number}: rendered {descriptor.Title} for tax year {SelectedYear.EndingYear}, saved as {pdfPath}.";
             return new TaxYearEndOpen("report", null, pdfPath, Status);
         }
 

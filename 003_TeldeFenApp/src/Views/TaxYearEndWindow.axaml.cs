@@ -40,7 +40,7 @@ public sealed partial class TaxYearEndWindow : Window
         if (sender is not Control c || c.DataContext is not TaxYearEndRow row) return;
 
         var action = vm.Open(row);
-        // Only "screen" actions with a type are opened, and the type needs a public parameterless
+        // A "screen" action with a type opens its window, and the type needs a public parameterless
         // constructor.
         if (action.Kind == "screen" && action.ScreenType is not null)
         {
@@ -48,6 +48,12 @@ public sealed partial class TaxYearEndWindow : Window
             {
                 win.Show();
             }
+        }
+        // A "report" action's PDF goes to its default application, as Help > User guide opens its file.
+        else if (action.Kind == "report" && action.PdfPath is not null)
+        {
+            using var p = System.Diagnostics.Process.Start(
+                new System.Diagnostics.ProcessStartInfo { FileName = action.PdfPath, UseShellExecute = true });
         }
     }
 }

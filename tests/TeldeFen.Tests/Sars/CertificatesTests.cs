@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using TeldeFen.App.ViewModels;
@@ -110,5 +111,37 @@ public sealed class CertificatesTests
         Assert.Equal(["62123456789", "250655", "FNB", "-", "S FenE2", "1"],
             new[] { "3241", "3242", "3243", "3244", "3245", "3246" }.Select(c => EasyFileReader.Value(employees[1], c)));
         Assert.Null(EasyFileReader.Value(employees[0], "3241"));
+    }
+
+    [AvaloniaFact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void TaxYearEnd_hands_a_report_step_PDF_to_the_desktop_opener_and_names_it()
+    {
+        var (store, _) = PaidYear();
+        var window = new TaxYearEndWindow(new TaxYearEndViewModel(store, UserRole.Owner));
+        window.Show();
+        // The desktop's opener (xdg-open, which Help > User guide reaches too) is a script noting the file it is given.
+        var bin = NewFolder();
+        var opened = Path.Combine(bin, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}.tmp' && mv '{opened}.tmp' '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            // Step 4, Print EMP501, is a report step.
+            window.GetVisualDescendants().OfType<Button>().First(b => b is { Name: "OpenButton", DataContext: TaxYearEndRow { Number: 4 } })
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(opened), 10000));
+        var pdf = File.ReadAllText(opened).Trim();
+        Assert.True(new FileInfo(pdf).Length > 0);
+        Assert.Contains(pdf, window.FindControl<TextBlock>("StatusText")!.Text, StringComparison.Ordinal);
+        window.Close();
     }
 }
