@@ -1,3 +1,10 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TeldeFen.App.ViewModels;
+using TeldeFen.App.Views;
 using TeldeFen.Core;
 using TeldeFen.Core.Statutory;
 using TeldeFen.Store;
@@ -66,5 +73,75 @@ public sealed class CertificatesTests
         var reopened = Certificates.Compile(store, 2026);
         Assert.Equal([1L, 2L, 3L], reopened.Entries.Select(e => e.CertificateNumber));
         Assert.Equal(12m, Line(store, "E1", "gross", 3699));
+    }
+
+    [AvaloniaFact]
+    public void CompileCertificates_compiles_the_employee_ticked_in_the_list()
+    {
+        var (store, _) = PaidYear();
+        var vm = new CompileCertificatesViewModel(store) { AllEmployees = false };
+        var window = new CompileCertificatesWindow(vm);
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        // E2's row in the employee list is ticked.
+        window.FindControl<ListBox>("EmployeeList")!.GetVisualDescendants().OfType<CheckBox>().ElementAt(1).IsChecked = true;
+        vm.Compile();
+
+        Assert.Equal(["E2"], vm.Rows.Select(r => r.EmployeeNumber));
+        window.Close();
+    }
+
+    [Fact]
+    public void Compile_writes_the_bank_account_type_the_easyfile_carries_with_the_bank_fields()
+    {
+        var (store, _) = PaidYear();
+        using var _store = store;
+        Exec(store, """
+            UPDATE employee SET payment_method = 'Bank Transfer', bank_contact_fax = 'Savings', bank_name = 'FNB',
+                bank_account_number = '62123456789', bank_branch_code = '250655', bank_account_holder_name = 'S FenE2'
+            WHERE employee_number = 'E2'
+            """);
+
+        Certificates.Compile(store, 2026);
+        using var file = File.OpenRead(EasyFileExport.Save(store, 2026, new EasyFileOptions(), NewFolder()).FilePath);
+
+        var employees = EasyFileReader.Read(file).Records.Where(r => r[0].Code == "3010").ToList();
+        Assert.Equal(["0", "2", "0"], employees.Select(r => EasyFileReader.Value(r, "3240")));
+        Assert.Equal(["62123456789", "250655", "FNB", "-", "S FenE2", "1"],
+            new[] { "3241", "3242", "3243", "3244", "3245", "3246" }.Select(c => EasyFileReader.Value(employees[1], c)));
+        Assert.Null(EasyFileReader.Value(employees[0], "3241"));
+    }
+
+    [AvaloniaFact]
+    [System.Runtime.Versioning.SupportedOSPlatform("linux")]
+    public void TaxYearEnd_hands_a_report_step_PDF_to_the_desktop_opener_and_names_it()
+    {
+        var (store, _) = PaidYear();
+        var window = new TaxYearEndWindow(new TaxYearEndViewModel(store, UserRole.Owner));
+        window.Show();
+        // The desktop's opener (xdg-open, which Help > User guide reaches too) is a script noting the file it is given.
+        var bin = NewFolder();
+        var opened = Path.Combine(bin, "opened");
+        File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}.tmp' && mv '{opened}.tmp' '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+        try
+        {
+            // Step 4, Print EMP501, is a report step.
+            window.GetVisualDescendants().OfType<Button>().First(b => b is { Name: "OpenButton", DataContext: TaxYearEndRow { Number: 4 } })
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+
+        Assert.True(SpinWait.SpinUntil(() => File.Exists(opened), 10000));
+        var pdf = File.ReadAllText(opened).Trim();
+        Assert.True(new FileInfo(pdf).Length > 0);
+        Assert.Contains(pdf, window.FindControl<TextBlock>("StatusText")!.Text, StringComparison.Ordinal);
+        window.Close();
     }
 }
