@@ -44,6 +44,8 @@ public static class UifDeclarationWriter
     {
         ["Current"] = "01", ["Savings"] = "02", ["Transmission"] = "03",
         ["Bond Account"] = "04", ["Sub-Share Account"] = "06",
+        // The FNB writer's names for the same two types.
+        ["Cheque/Current Account"] = "01", ["Savings Account"] = "02",
     };
 
     // The totals are driven by two SQL sums. `GrossSql` sums the earnings rows with `Taxable = 1 and CoC = 0` —

@@ -98,7 +98,7 @@ public sealed class CertificatesTests
         var (store, _) = PaidYear();
         using var _store = store;
         Exec(store, """
-            UPDATE employee SET payment_method = 'Bank Transfer', bank_contact_fax = 'Savings', bank_name = 'FNB',
+            UPDATE employee SET payment_method = 'Bank Transfer', bank_contact_fax = 'Savings Account', bank_name = 'FNB',
                 bank_account_number = '62123456789', bank_branch_code = '250655', bank_account_holder_name = 'S FenE2'
             WHERE employee_number = 'E2'
             """);
