@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using Avalonia.Threading;
 using Microsoft.Data.Sqlite;
 using TeldeFen.Store;
 
@@ -69,7 +70,11 @@ public sealed class EmployeeLookupField : INotifyPropertyChanged
             && !option.StartsWith(NotInListPrefix, StringComparison.Ordinal)
             && !string.Equals(option, _get(), StringComparison.Ordinal))
         {
-            _set(option);
+            // Storing the pick rebuilds Options (the editor refreshes the field on the change), and
+            // a rebuild while the combo is still committing this pick throws from its
+            // SelectionModel; posted, the write and the rebuild run once the pick has finished.
+            Dispatcher.UIThread.Post(() => { _set(option); Rebuild(); });
+            return;
         }
 
         // The list only ever carries real codes; a held value that settings no longer define

@@ -79,6 +79,31 @@ public sealed class EmployeeScreensTests
     }
 
     [AvaloniaFact]
+    public void Editor_saves_a_payment_method_picked_in_its_lookup_box()
+    {
+        using (var store = CompanyStore.Open(_path))
+        {
+            // The held 'EFT' has no code behind it, so the box lists it as an extra the pick drops.
+            CompanyFiles.Exec(store, """
+                INSERT INTO lookup_code (kind, code) VALUES ('payment_type', 'Cash'), ('payment_type', 'Cheque');
+                UPDATE employee SET payment_method = 'EFT';
+                """);
+        }
+        var window = new EmployeeEditorWindow(new EmployeeEditorViewModel(CompanyStore.Open(_path)));
+        window.Show();
+        var editor = (EmployeeEditorViewModel)window.DataContext!;
+        editor.SelectedEmployee = editor.Employees.Single();
+        Dispatcher.UIThread.RunJobs();
+
+        Named<ComboBox>(window, "PaymentMethod").SelectedIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        Click(window, "SaveButton");
+
+        using var check = CompanyStore.Open(_path);
+        Assert.Equal("Cheque", CompanyFiles.Scalar(check, "SELECT payment_method FROM employee"));
+    }
+
+    [AvaloniaFact]
     public void Editor_refuses_an_identity_number_that_fails_the_check()
     {
         var window = new EmployeeEditorWindow(new EmployeeEditorViewModel(CompanyStore.Open(_path)));
