@@ -15,13 +15,14 @@ namespace TeldeFen.App;
 public static class ScreenLauncher
 {
     /// <summary>
-    /// Constructs and shows the node's screen.
+    /// Constructs and shows the node's screen, owned by <paramref name="owner"/> when given: the
+    /// main window passes itself, so its screens close with it on logout and on exit.
     /// </summary>
     /// <returns>
     /// The window that opened, or null when there was nothing to open (a folder or a reserved
     /// row) or when construction threw (the report window has been shown in its place).
     /// </returns>
-    public static Window? Open(ShellMenuNode node)
+    public static Window? Open(ShellMenuNode node, Window? owner = null)
     {
         ArgumentNullException.ThrowIfNull(node);
         // Folders and reserved rows have no screen and open nothing.
@@ -33,7 +34,7 @@ public static class ScreenLauncher
             // A type that is not a Window gives null and nothing is shown, but the open is still
             // logged.
             opened = Activator.CreateInstance(node.Screen) as Window;
-            opened?.Show();
+            if (owner is null) opened?.Show(); else opened?.Show(owner);
             CrashLog.Event("screen opened " + node.Screen.Name);
             return opened;
         }

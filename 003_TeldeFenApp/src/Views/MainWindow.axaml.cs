@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
                 CrashLog.OpenFolder();
                 break;
             case ShellMenuKind.Screen when node.Screen is not null:
-                ScreenLauncher.Open(node);
+                ScreenLauncher.Open(node, this);
                 break;
         }
     }

@@ -100,6 +100,31 @@ public sealed class ShellStartTests : IDisposable
         main.Close();
     }
 
+    [AvaloniaFact]
+    public void Menu_screens_close_on_logout_and_on_exit()
+    {
+        var screens = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(UserAdministrationWindow), (w, _) => screens.Add((Window)w!));
+        var path = CompanyFile(passphrase: null);
+        var desktop = Start(path);
+        var signIn = Assert.IsType<SignInWindow>(desktop.MainWindow);
+        signIn.SignIn.OwnerName = "Thandi Owner";
+        signIn.SignIn.OwnerPassword = OwnerPassword;
+        Click(signIn, "CreateButton");
+        MenuClick(desktop.MainWindow!, "Security", "User Administration");
+        MenuClick(desktop.MainWindow!, "File", "Logout Company");
+        Assert.False(Assert.Single(screens).IsVisible);
+        desktop.MainWindow!.Close();
+
+        using var shell = new ShellViewModel();
+        shell.OpenCompany(path, null, readOnly: false);
+        var main = new MainWindow { DataContext = shell };
+        main.Show();
+        MenuClick(main, "Security", "User Administration");
+        MenuClick(main, "File", "Exit");
+        Assert.False(screens[1].IsVisible);
+    }
+
     /// <summary>
     /// Runs the application's start with this command line, as Program.Main would. The headless
     /// session has set the application up without a lifetime and Avalonia allows none to be set
@@ -118,6 +143,13 @@ public sealed class ShellStartTests : IDisposable
     private static void Click(Window window, string button)
     {
         window.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static void MenuClick(Window main, string menu, string item)
+    {
+        var top = main.FindControl<Menu>("MainMenu")!.Items.Cast<MenuItem>().Single(m => (string)m.Header! == menu);
+        top.Items.Cast<MenuItem>().Single(m => (string)m.Header! == item).RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
         Dispatcher.UIThread.RunJobs();
     }
 
