@@ -119,16 +119,26 @@ public sealed class EmployeeLookupField : INotifyPropertyChanged
             // Order matters: what the dropdown shows resolves from its selected item, so the
             // held value has to be in the list before it is read back.
             var held = _get();
-            Options.Clear();
-            foreach (var code in _codes)
+            // Clearing the list drops the combo's selection, and its binding does not set again a
+            // value it already holds, so codes that still stand are kept and only the extra changes.
+            if (!Options.Take(_codes.Count).SequenceEqual(_codes, StringComparer.Ordinal))
             {
-                Options.Add(code);
+                Options.Clear();
+                foreach (var code in _codes)
+                {
+                    Options.Add(code);
+                }
             }
 
             // A null held value adds no extra, so an empty field shows only the configured codes.
-            if (held is not null && !_codes.Contains(held, StringComparer.Ordinal))
+            var extra = held is not null && !_codes.Contains(held, StringComparer.Ordinal) ? NotInListPrefix + held : null;
+            if (Options.Count > _codes.Count && Options[^1] != extra)
             {
-                Options.Add(NotInListPrefix + held);
+                Options.RemoveAt(_codes.Count);
+            }
+            if (extra is not null && Options.Count == _codes.Count)
+            {
+                Options.Add(extra);
             }
         }
         finally

@@ -97,6 +97,8 @@ public sealed class EmployeeScreensTests
 
         Named<ComboBox>(window, "PaymentMethod").SelectedIndex = 1;
         Dispatcher.UIThread.RunJobs();
+        // The box still shows the pick once the list has dropped the extra.
+        Assert.Equal("Cheque", Named<ComboBox>(window, "PaymentMethod").SelectedItem);
         Click(window, "SaveButton");
 
         using var check = CompanyStore.Open(_path);
