@@ -286,6 +286,8 @@ public static class ShellQueries {
     public static PayslipYearTotals PayslipYearTotals(SqliteConnection connection, long employeeId, DateOnly payDate) {
         ArgumentNullException.ThrowIfNull(connection);
         var date = payDate.ToString(IsoDate, CultureInfo.InvariantCulture);
+        // bounded by the start of the tax year, as PayslipYearToDate is
+        var from = TaxYear.ForDate(payDate).Start.ToString(IsoDate, CultureInfo.InvariantCulture);
         decimal taxable;
         decimal tax;
         decimal lumpYear;
@@ -301,11 +303,12 @@ public static class ShellQueries {
                     COALESCE(SUM(lump_sum_amount), 0),
                     COALESCE(SUM(lump_sum_liability), 0)
                 FROM tax_run t
-                WHERE employee_id = $e AND pay_date <= $d
+                WHERE employee_id = $e AND pay_date >= $from AND pay_date <= $d
                   AND run_ordinal = (SELECT MAX(l.run_ordinal) FROM tax_run l WHERE l.employee_id = t.employee_id AND l.pay_date = t.pay_date)
                 """;
             command.Parameters.AddWithValue("$e", employeeId);
             command.Parameters.AddWithValue("$d", date);
+            command.Parameters.AddWithValue("$from", from);
             using var reader = command.ExecuteReader();
             // The result of Read is ignored because a bare aggregate always yields exactly one
             // row.
@@ -321,10 +324,11 @@ public static class ShellQueries {
                 """
                 SELECT COALESCE(SUM(total), 0)
                 FROM payroll_detail_deduction
-                WHERE employee_id = $e AND pay_date <= $d AND irp5_code = $uif
+                WHERE employee_id = $e AND pay_date >= $from AND pay_date <= $d AND irp5_code = $uif
                 """;
             command.Parameters.AddWithValue("$e", employeeId);
             command.Parameters.AddWithValue("$d", date);
+            command.Parameters.AddWithValue("$from", from);
             command.Parameters.AddWithValue("$uif", UifIrp5Code);
             using var reader = command.ExecuteReader();
             reader.Read();

@@ -45,7 +45,11 @@ public sealed class Emp501Report : ReportDocument
             cmd.CommandText = "SELECT CAST(strftime('%m', pay_date) AS INTEGER), " +
                 "SUM(COALESCE(tax_liability, 0)) + SUM(COALESCE(lump_sum_liability, 0)), " +
                 "SUM(COALESCE(taxable_income, 0)) + SUM(COALESCE(lump_sum_amount, 0)) " +
-                "FROM tax_run WHERE pay_date >= $from AND pay_date <= $to GROUP BY 1;";
+                "FROM tax_run t WHERE pay_date >= $from AND pay_date <= $to " +
+                // each employee's latest run of a pay date, as TaxAnalysisReport reads it
+                "AND t.rowid = (SELECT l.rowid FROM tax_run l " +
+                "WHERE l.employee_id = t.employee_id AND l.pay_date = t.pay_date " +
+                "ORDER BY COALESCE(l.run_ordinal, -1) DESC, l.rowid DESC LIMIT 1) GROUP BY 1;";
             // Dates are bound as yyyy-MM-dd text, so the comparison is a string comparison that
             // works only because that format sorts in date order.
             Param(cmd, "$from", from);

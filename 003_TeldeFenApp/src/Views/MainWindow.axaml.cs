@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
 
     private void About_Click(object? sender, RoutedEventArgs e)
     {
-        new AboutWindow().Show();
+        new AboutWindow().Show(this);
     }
 
     private void LandingTip_Click(object? sender, Avalonia.Input.PointerPressedEventArgs e)

@@ -46,7 +46,7 @@ public sealed partial class TaxYearEndWindow : Window
         {
             if (Activator.CreateInstance(action.ScreenType) is Window win)
             {
-                win.Show();
+                win.Show(this);
             }
         }
         // A "report" action's PDF goes to its default application, as Help > User guide opens its file.

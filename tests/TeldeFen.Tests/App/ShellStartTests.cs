@@ -5,6 +5,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using TeldeFen.App;
 using TeldeFen.App.ViewModels;
 using TeldeFen.App.Views;
@@ -123,6 +124,37 @@ public sealed class ShellStartTests : IDisposable
         MenuClick(main, "Security", "User Administration");
         MenuClick(main, "File", "Exit");
         Assert.False(screens[1].IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void Windows_opened_from_a_window_close_on_logout()
+    {
+        var opened = new List<Window>();
+        using var watch = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (w, _) => opened.Add((Window)w!));
+        var desktop = Start(CompanyFile(passphrase: null));
+        var signIn = Assert.IsType<SignInWindow>(desktop.MainWindow);
+        signIn.SignIn.OwnerName = "Thandi Owner";
+        signIn.SignIn.OwnerPassword = OwnerPassword;
+        Click(signIn, "CreateButton");
+        var main = desktop.MainWindow!;
+
+        Click(main, "AboutButton");
+        var yearEnd = ScreenLauncher.Open(ShellMenu.Build().Find("SARS > Tax Year End")!, main)!;
+        yearEnd.GetVisualDescendants().OfType<Button>()
+            .Single(b => b.Name == "OpenButton" && b.DataContext is TaxYearEndRow { Title: "Update Information Codes" })
+            .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var employees = (EmployeeEditorWindow)ScreenLauncher.Open(ShellMenu.Build().Find("Employee > Employee Data")!, main)!;
+        var editor = (EmployeeEditorViewModel)employees.DataContext!;
+        editor.SelectedEmployee = editor.Employees[0];
+        employees.Loans_Click(null, new RoutedEventArgs());
+        Dispatcher.UIThread.RunJobs();
+        var fromWindows = opened.Where(w => w is AboutWindow or InformationCodesWindow or EmployeeLoanWindow).ToList();
+        Assert.Equal(3, fromWindows.Count);
+
+        MenuClick(main, "File", "Logout Company");
+
+        Assert.All(fromWindows, w => Assert.False(w.IsVisible));
+        desktop.MainWindow!.Close();
     }
 
     /// <summary>

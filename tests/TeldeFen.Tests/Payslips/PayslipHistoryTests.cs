@@ -113,6 +113,26 @@ public sealed class PayslipHistoryTests
         Assert.Contains("Taxable Income 60,000.00", pages[0]);
     }
 
+    [Fact]
+    public void The_first_payslip_of_a_tax_year_carries_no_earlier_year_in_its_year_to_date()
+    {
+        var (store, _, _, _, _) = PayRunTests.PaidFebruary();
+        var path = store.Connection.DataSource;
+        using (store)
+        {
+            TeldeFen.TaxRules.TaxTablesStore.Save(store, Rules2026 with { TaxYear = 2027 });
+            var march = PayDate(store, new DateOnly(2026, 3, 31));
+            TeldeFen.Core.PayRun.Initialise(store, march);
+            TeldeFen.Core.PayRun.TaxRun(store, march);
+        }
+
+        using var history = new PayslipHistoryViewModel(CompanyStore.Open(path)) { SelectedPayDate = new DateOnly(2026, 3, 31) };
+
+        var pages = Pages(Assert.Single(history.SavePdf(NewFolder())));
+
+        Assert.Contains("Taxable Income 30,000.00", pages[0]);
+    }
+
     [AvaloniaFact]
     public void The_menu_opens_the_window_on_the_company_and_Preview_shows_a_page()
     {

@@ -108,6 +108,19 @@ public sealed class ReportsTests
     }
 
     [Fact]
+    public void EMP501_counts_a_pay_date_taxed_twice_once()
+    {
+        var (store, _, _, _, feb) = PayRunTests.PaidFebruary();
+        using var _store = store;
+        TeldeFen.Core.PayRun.TaxRun(store, feb);
+
+        var csv = ReportRegistry.Find("rptERD")!.Create().Build(new ReportContext { Store = store, TaxYear = 2026 }).ToCsv();
+
+        // February: PAYE 4 783.06 + 1 083.75; SDL 1 % of 30 000 + 14 000.
+        Assert.Contains("Feb,5866.81,440.00,", csv, StringComparison.Ordinal);
+    }
+
+    [Fact]
     public void A_report_refuses_to_run_without_the_period_it_needs()
     {
         using var store = PaidWithCertificates();
