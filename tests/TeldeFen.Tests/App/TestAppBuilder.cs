@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(TeldeFen.Tests.App.TestAppBuilder))]
+// The classes share the App's static state (CrashLog.Folder, ShellSession), so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TeldeFen.Tests.App;
 
