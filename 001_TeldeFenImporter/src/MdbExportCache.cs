@@ -143,6 +143,7 @@ public sealed class MdbExportCache
             // longer exists.
             if (File.Exists(temp))
             {
+                File.SetAttributes(temp, FileAttributes.Normal);
                 File.Delete(temp);
             }
         }
