@@ -12,9 +12,9 @@ public static class EvalLine{
   ArgumentNullException.ThrowIfNull(formula);
   var results=new Dictionary<string,decimal>(StringComparer.OrdinalIgnoreCase);
   decimal value=0m;int start=0;
-  // Only text followed by ':' is evaluated; a formula without a trailing ':' yields 0, and
-  // anything after the last ':' is ignored.
-  while(true){int end=formula.IndexOf(':',start);if(end<0)break;value=EvaluateLine(formula.Substring(start,end-start),results);start=end+1;}
+  // Each ':'-separated line is evaluated in order; non-blank text after the last ':' is the
+  // final line.
+  while(true){int end=formula.IndexOf(':',start);if(end<0){if(!string.IsNullOrWhiteSpace(formula[start..]))value=EvaluateLine(formula[start..],results);break;}value=EvaluateLine(formula.Substring(start,end-start),results);start=end+1;}
   return value;
  }
  static decimal EvaluateLine(string line,Dictionary<string,decimal> results){
