@@ -50,7 +50,7 @@ public static class PeriodPortionCalculator
 					termOnlyWindowDays: 6, termOnlyDiffDays: 6, periodDays: 7),
 				PayCycle.BiWeekly => WeeklyFamily(input, payDates, joinedThisYear, terminatedThisYear,
 					joinWindowDays: 13, joinTermWindowDays: 6, joinTermDiffDays: 13,
-					termOnlyWindowDays: 13, termOnlyDiffDays: 6, periodDays: 14),
+					termOnlyWindowDays: 13, termOnlyDiffDays: 13, periodDays: 14),
 				PayCycle.Daily => throw new NotSupportedException("daily pay cycle is not supported (E-09)"),
 				_ => throw new ArgumentOutOfRangeException(nameof(input), input.Cycle, "unknown pay cycle"),
 			}

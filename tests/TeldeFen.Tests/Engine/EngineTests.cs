@@ -120,5 +120,16 @@ public sealed class EngineTests
         Assert.Equal(3m, PeriodPortionCalculator.Calculate(third));
         Assert.Equal(PeriodPortionCalculator.NoTaxableIncomeSentinel,
             PeriodPortionCalculator.Calculate(third with { TaxableIncomeThisPeriod = 0m, TaxableIncomeYtd = 0m }));
+
+        // Bi-weekly, left on 1 April, ten days before the 11 April pay date: two whole periods and
+        // the 4 days worked of the last 14.
+        var fortnightly = third with
+        {
+            Cycle = PayCycle.BiWeekly,
+            PayDate = new DateOnly(2025, 4, 11),
+            DateTerminated = new DateOnly(2025, 4, 1),
+            PayDates = [new DateOnly(2025, 3, 14), new DateOnly(2025, 3, 28), new DateOnly(2025, 4, 11)],
+        };
+        Assert.Equal(2m + 4m / 14m, PeriodPortionCalculator.Calculate(fortnightly));
     }
 }
