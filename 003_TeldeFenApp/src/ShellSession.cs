@@ -108,6 +108,7 @@ public static class ShellSession
         _companyDbPath = null;
         _passphrase = null;
         _writable = false;
+        _company = null;
     }
 
     /// <summary>
