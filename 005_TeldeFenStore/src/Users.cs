@@ -310,6 +310,10 @@ public static partial class Users
             System.Text.Json.JsonSerializer.Serialize(new { userName, outcome }));
     }
 
+    /// <summary>True when <paramref name="name"/> has a user row that is disabled.</summary>
+    public static bool IsDisabled(CompanyStore store, string? name)
+        => Scalar(store, "SELECT COUNT(*) FROM app_user WHERE user_name = $u COLLATE NOCASE AND disabled <> 0", ("$u", name ?? string.Empty)) > 0;
+
     private static long Scalar(CompanyStore store, string sql, params (string Name, object Value)[] bindings)
     {
         using var command = store.Connection.CreateCommand();

@@ -477,7 +477,9 @@ public sealed class CorrectionsViewModel : INotifyPropertyChanged, IDisposable
         using var cmd = store.Connection.CreateCommand();
         cmd.CommandText = "SELECT role FROM app_user WHERE user_name = $u COLLATE NOCASE AND disabled = 0";
         cmd.Parameters.AddWithValue("$u", store.Actor);
-        return cmd.ExecuteScalar() is string role ? Users.ParseRole(role) : UserRole.Owner;
+        // A disabled user row reads as a clerk, so it keeps no owner rights; no row reads as Owner.
+        return cmd.ExecuteScalar() is string role ? Users.ParseRole(role)
+            : Users.IsDisabled(store, store.Actor) ? UserRole.Clerk : UserRole.Owner;
     }
 
     private bool Set<T>(ref T field, T value, [CallerMemberName] string? name = null)
