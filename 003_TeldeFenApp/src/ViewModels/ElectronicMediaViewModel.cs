@@ -402,8 +402,17 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
             return;
         }
 
-        EasyFileExportResult saved = EasyFileExport.Save(_store, SelectedTaxYear,
-            new EasyFileOptions { Live = Live }, OutputFolder);
+        EasyFileExportResult saved;
+        try
+        {
+            saved = EasyFileExport.Save(_store, SelectedTaxYear,
+                new EasyFileOptions { Live = Live }, OutputFolder);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Status = "The output folder cannot be written (" + ex.Message + "); nothing written.";
+            return;
+        }
         GeneratedPath = saved.FilePath;
         GeneratedSizeBytes = saved.SizeBytes;
         GeneratedSha256 = saved.Sha256;
@@ -438,11 +447,12 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
             TaxYears.Add(year);
         }
         // If the selected year is no longer compiled, fall back to the default year. The backing
-        // field is set directly, so the setter's reload and disarm are skipped; LoadCompare below
-        // does the reload.
+        // field is set directly, so the setter's reload is skipped and the armed confirmation is
+        // cleared here; LoadCompare below does the reload.
         if (!years.Contains(_selectedTaxYear))
         {
             _selectedTaxYear = DefaultYear();
+            _liveConfirmed = false;
             Raise(nameof(SelectedTaxYear));
         }
         LoadCompare();
