@@ -469,13 +469,12 @@ public sealed class EmployeeEditorViewModel : INotifyPropertyChanged, IDisposabl
 
     /// <summary>
     /// string.Join writes null as empty, so a field changed from null to "" does not count as
-    /// dirty. FirstName, LastName and SubDepartment are not in the snapshot, so editing only those
-    /// leaves IsDirty false.
+    /// dirty. SubDepartment is not in the snapshot, so editing only that leaves IsDirty false.
     /// </summary>
     private string Snapshot() => string.Join(
         Separator,
         IdentityNumber, PassportNumber, IncomeTaxNumber, NatureOfPerson, DateOfBirth, MaritalStatus,
-        EmployeeNumber, JobTitle, Department, CostCentre, Area, Category, Grade, JobGrade,
+        EmployeeNumber, FirstName, LastName, JobTitle, Department, CostCentre, Area, Category, Grade, JobGrade,
         Status, SelectedCycle?.Id.ToString(), DateJoined, DateTerminated, TaxDirective ? "1" : "0",
         TaxDirectivePct, RevenueOffice, PaymentMethod, PayPoint, BankName, BankAccountNumber,
         BankBranchCode, BankAccountHolderName);
