@@ -68,6 +68,7 @@ public sealed class EmployeeLoanViewModel : INotifyPropertyChanged, IDisposable
     private EmployeeLoanEmployee? _selectedEmployee;
     private EmployeeLoanRow? _selectedLoan;
     private bool _needsCloseConfirmation;
+    private EmployeeLoanRow? _pendingCloseLoan;
     private bool _disposed;
 
     /// <summary>Raised when a bound property changes.</summary>
@@ -228,9 +229,10 @@ public sealed class EmployeeLoanViewModel : INotifyPropertyChanged, IDisposable
         if (loan.Balance > 0m)
         {
             // The loan is made the selection before the flag is raised, so ConfirmationText names
-            // this loan's type and balance. ConfirmClose later closes whatever SelectedLoan holds
-            // at that moment.
+            // this loan's type and balance. ConfirmClose later closes this same loan, whatever
+            // SelectedLoan holds at that moment.
             SelectedLoan = loan;
+            _pendingCloseLoan = loan;
             NeedsCloseConfirmation = true;
             Status = $"{loan.LoanType} still owes capital"
                      + " - confirm the close or cancel it.";
@@ -253,7 +255,7 @@ public sealed class EmployeeLoanViewModel : INotifyPropertyChanged, IDisposable
         // The flag drops before the database write, so a repeated ConfirmClose finds nothing
         // waiting. It stays dropped even if CloseLoan throws.
         NeedsCloseConfirmation = false;
-        if (SelectedLoan is { } loan)
+        if (_pendingCloseLoan is { } loan)
         {
             CloseLoan(loan);
             // The amount comes from the row captured before CloseLoan's Reload replaced the grid
@@ -286,13 +288,18 @@ public sealed class EmployeeLoanViewModel : INotifyPropertyChanged, IDisposable
         }
         if (!DatesInOrder(startDate, endDate, "Not added"))
             return;
+        if (EmployeeId is not { } employeeId)
+        {
+            Status = "Not added: no employee is selected.";
+            return;
+        }
 
         using var command = _store.Connection.CreateCommand();
         command.CommandText =
             "INSERT INTO employee_loan (employee_id, loan_type, capital_amount, installment, balance, start_date, end_date, note)\n" +
             "VALUES ($e, $type, $capital, $instalment, $capital, $start, $end, $note)";
-        // EmployeeId is null when no employee is picked; GetValueOrDefault then supplies 0.
-        command.Parameters.AddWithValue("$e", EmployeeId.GetValueOrDefault());
+        // EmployeeId was checked above, so the loan always belongs to a picked employee.
+        command.Parameters.AddWithValue("$e", employeeId);
         command.Parameters.AddWithValue("$type", loanType.Trim());
         command.Parameters.AddWithValue("$capital", capitalAmount);
         command.Parameters.AddWithValue("$instalment", instalment);

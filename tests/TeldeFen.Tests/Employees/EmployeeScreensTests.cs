@@ -185,6 +185,13 @@ public sealed class EmployeeScreensTests
         Assert.Equal(
             [("Staff loan", 400m, LoanStatus.Active), ("Bicycle", 100m, LoanStatus.Closed)],
             reopened.Loans.Select(l => (l.LoanType, l.InstalmentDue, l.Status)));
+
+        // Closing an owing loan waits for confirmation; the loan highlighted meanwhile is not the
+        // one closed.
+        Assert.False(reopened.Close(reopened.Loans[0]));
+        reopened.SelectedLoan = reopened.Loans[1];
+        reopened.ConfirmClose();
+        Assert.Equal([asOf, new DateOnly(2025, 5, 31)], reopened.Loans.Select(l => l.EndDate));
     }
 
     [Fact]
