@@ -159,6 +159,7 @@ public sealed class EmployeeTemplateViewModel : INotifyPropertyChanged, IDisposa
     public void Save()
     {
         var table = TemplateTable;
+        var inserted = new List<EmployeeTemplateRow>();
         // Deletes, inserts and updates commit together or not at all. Any exception rolls
         // everything back and is rethrown.
         using var transaction = _store.Connection.BeginTransaction();
@@ -175,7 +176,7 @@ public sealed class EmployeeTemplateViewModel : INotifyPropertyChanged, IDisposa
             }
             foreach (var row in Rows)
             {
-                if (row.IsNew) Insert(row);
+                if (row.IsNew) { Insert(row); inserted.Add(row); }
                 else if (row.IsDirty) Update(row);
             }
             // _deleted is cleared only after the commit succeeds. If the save fails, the deletes
@@ -186,6 +187,7 @@ public sealed class EmployeeTemplateViewModel : INotifyPropertyChanged, IDisposa
         }
         catch
         {
+            foreach (var row in inserted) { row.Id = 0; row.IsNew = true; }
             transaction.Rollback();
             throw;
         }
