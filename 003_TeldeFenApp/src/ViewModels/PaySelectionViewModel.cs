@@ -74,7 +74,7 @@ public sealed class PaySelectionViewModel : System.ComponentModel.INotifyPropert
     public bool ShowArchivedEmployees
     {
         get => _showArchivedEmployees;
-        set { if (Set(ref _showArchivedEmployees, value)) LoadEmployees(); }
+        set { if (Set(ref _showArchivedEmployees, value)) { LoadEmployees(); RaiseEverything(); } }
     }
 
     public int TickedCount => Employees.Count(employee => employee.Ticked);
