@@ -96,12 +96,22 @@ public sealed class SetupTypesViewModel : INotifyPropertyChanged, IDisposable
             return;
         }
 
+        using var tx = _store.Connection.BeginTransaction();
         using var cmd = _store.Connection.CreateCommand();
+        cmd.Transaction = tx;
         cmd.CommandText = "UPDATE " + _table + " SET description = $d, code = $c WHERE id = $i";
         cmd.Parameters.AddWithValue("$d", description);
         cmd.Parameters.AddWithValue("$c", (object?)code ?? DBNull.Value);
         cmd.Parameters.AddWithValue("$i", row.Id);
         cmd.ExecuteNonQuery();
+        // Employee lines reference the type by description text, so they follow the new name.
+        using var refCmd = _store.Connection.CreateCommand();
+        refCmd.Transaction = tx;
+        refCmd.CommandText = $"UPDATE {_referenceTable} SET {_referenceColumn} = $d WHERE {_referenceColumn} = $old";
+        refCmd.Parameters.AddWithValue("$d", description);
+        refCmd.Parameters.AddWithValue("$old", row.Description);
+        refCmd.ExecuteNonQuery();
+        tx.Commit();
         Load();
         // The old description is taken from the row passed in, which still holds the value from
         // before the update.

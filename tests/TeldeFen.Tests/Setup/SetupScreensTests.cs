@@ -75,6 +75,10 @@ public sealed class SetupScreensTests : IDisposable
         Assert.Equal("in use", basic.UsageText);
         earnings.Delete(basic);
         Assert.Contains("still used by an employee earning", earnings.Status, StringComparison.Ordinal);
+        // A renamed type is still in use under its new name.
+        earnings.Rename(basic, "SALARY", 3601);
+        earnings.Delete(earnings.Types.Single(t => t.Description == "SALARY"));
+        Assert.Contains("still used by an employee earning", earnings.Status, StringComparison.Ordinal);
         window.Close();
         window = Open(System + "Types > Deductions");
         ((SetupTypesViewModel)window.DataContext!).Add("UNION", 4005);
@@ -88,7 +92,7 @@ public sealed class SetupScreensTests : IDisposable
             return listed;
         }
 
-        Assert.Equal(["BASIC SALARY", "OVERTIME"], Listed("Earnings"));
+        Assert.Equal(["SALARY", "OVERTIME"], Listed("Earnings"));
         Assert.Equal(["PENSION", "UNION"], Listed("Deductions"));
         Assert.Empty(Listed("Company contributions"));
     }
