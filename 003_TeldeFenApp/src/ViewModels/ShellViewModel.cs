@@ -424,6 +424,7 @@ public sealed class ShellViewModel : IDisposable, INotifyPropertyChanged
         Set(ref _showArchivedEmployees, false, nameof(ShowArchivedEmployees));
 
         Employees.Clear();
+        FilteredEmployees.Clear();
         PropertyChanged?.Invoke(this, new(nameof(ArchivedEmployeeCount)));
         PropertyChanged?.Invoke(this, new(nameof(ShowArchivedLabel)));
     }
