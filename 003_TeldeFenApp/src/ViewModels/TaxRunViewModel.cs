@@ -112,6 +112,7 @@ public sealed class TaxRunViewModel : INotifyPropertyChanged, IDisposable
             if (Set(ref _selectedCycle, value))
             {
                 LoadPayDates();
+                SelectedPayDate = null;
                 ClearResults();
             }
         }
