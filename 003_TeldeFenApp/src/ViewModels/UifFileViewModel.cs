@@ -544,15 +544,16 @@ ORDER BY COALESCE(last_name, ''), COALESCE(first_name, ''), COALESCE(employee_nu
             ? Path.GetDirectoryName(Path.GetFullPath(p)) ?? Path.GetTempPath()
             : Path.GetTempPath();
 
-    /// <summary>The signed-in user's role; an actor with no enabled user row counts as Owner.</summary>
+    /// <summary>The signed-in user's role; an actor with no user row counts as Owner, a disabled one as a clerk.</summary>
     private static UserRole ResolveRole(CompanyStore store)
     {
         using SqliteCommand cmd = store.Connection.CreateCommand();
         cmd.CommandText = "SELECT role FROM app_user WHERE user_name = $u COLLATE NOCASE AND disabled = 0";
         cmd.Parameters.AddWithValue("$u", store.Actor);
-        // When no enabled user matches the actor (case-insensitive), the session counts as Owner
-        // and may choose LIVE.
-        return cmd.ExecuteScalar() is string role ? Users.ParseRole(role) : UserRole.Owner;
+        // When no user matches the actor (case-insensitive), the session counts as Owner and may
+        // choose LIVE; a disabled user counts as a clerk and may not.
+        return cmd.ExecuteScalar() is string role ? Users.ParseRole(role)
+            : Users.IsDisabled(store, store.Actor) ? UserRole.Clerk : UserRole.Owner;
     }
 
     private static string? CompanyPathOf(CompanyStore store)
