@@ -50,7 +50,17 @@ public sealed partial class EmployeeEditorWindow : Window
 
     private void Save_Click(object? sender, RoutedEventArgs e) => Save();
 
-    private void Cancel_Click(object? sender, RoutedEventArgs e) => Close();
+    private void Cancel_Click(object? sender, RoutedEventArgs e)
+    {
+        // Cancel goes through the same discard prompt while edits remain unsaved.
+        if (State.IsDirty)
+        {
+            ConfirmText.Text = "Discard changes? The edits on this screen have not been saved.";
+            ConfirmPanel.IsVisible = true;
+            return;
+        }
+        Close();
+    }
 
     /// <summary>Opens the Loans screen for the employee on the file (§2.14).</summary>
     public void Loans_Click(object? sender, RoutedEventArgs e)
