@@ -57,8 +57,9 @@ public sealed partial class EmployeeEditorWindow : Window
                 onSaved();
                 Close();
             }
-            catch
+            catch (Exception ex)
             {
+                viewModel.ShowDocumentActionStatus($"Unable to save employee: {ex.Message}");
             }
         };
 
