@@ -166,6 +166,20 @@ public static class CorrectionsStore
             RequireNotRun(store, id, laterYear);
         }
 
+        // A switch row from an earlier tax year would still bind the reverted years.
+        using (var earlier = store.Connection.CreateCommand())
+        {
+            earlier.CommandText = "SELECT COUNT(*) FROM rule_switch WHERE defect_id = $d AND effective_tax_year < $y";
+            earlier.Parameters.AddWithValue("$d", id);
+            earlier.Parameters.AddWithValue("$y", effectiveTaxYear);
+            if (Convert.ToInt64(earlier.ExecuteScalar(), CultureInfo.InvariantCulture) > 0)
+            {
+                throw new CorrectionMoveRefusedException(
+                    CorrectionMoveRefusal.NotSwitchable,
+                    $"{id} is switched on from a tax year before {effectiveTaxYear.ToString(CultureInfo.InvariantCulture)}, so that switch would still bind tax year {new TaxYear(effectiveTaxYear)}; nothing written.");
+            }
+        }
+
         Under(store, actor, () =>
         {
             using var command = store.Connection.CreateCommand();
