@@ -211,7 +211,7 @@ public static class FormulaDivergence
             {
                 var line = lines[i].Trim();
                 var target = i + 1;
-                if (line.StartsWith('{'))
+                if (line.StartsWith('{') && line.IndexOf('}') >= 0 && line[(line.IndexOf('}') + 1)..].TrimStart().StartsWith('='))
                 {
                     var close = line.IndexOf('}');
                     // The '=' must follow '}' immediately. "{Result1} =" is rejected.
