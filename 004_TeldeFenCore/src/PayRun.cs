@@ -401,7 +401,8 @@ public static class PayRun
     ///
     /// Then the period snapshot and the loan sweep: for every employee on the pay date's
     /// cycle, each loan that is not a saving withdrawal, has started and not ended at the
-    /// pay date, and has a positive balance has its balance reduced by the instalment due.
+    /// pay date, has a positive balance, and has its deduction line on the pay date has its
+    /// balance reduced by the instalment due.
     /// The period is then marked closed with the snapshot path recorded.
     /// </summary>
     /// <param name="periodBackupDir">The period snapshot directory.</param>
@@ -425,10 +426,11 @@ public static class PayRun
         var (snapshotPath, snapshotSha256) = PeriodClose.WriteSnapshot(store, payDate, periodBackupDir);
 
         using var tx = store.Connection.BeginTransaction();
-        // This covers every employee on the cycle, archived ones included, and not only those
-        // processed by Initialise.
+        // This walks every employee on the cycle, archived ones included, but only loans whose
+        // deduction line Initialise posted on the pay date are moved.
         foreach (var employeeId in EmployeeIdsOnCycle(store, cycleId, null))
         {
+            var moved = new HashSet<string>(StringComparer.Ordinal);
             // The filters match Initialise's loan filters exactly. The balance moved is therefore
             // the instalment that Initialise posted as a line.
             foreach (var loan in LoansOf(store, employeeId).ToList())
@@ -457,6 +459,12 @@ public static class PayRun
                 }
 
                 var amount = LoanInstalmentAmount(loan.Instalment, loan.Balance);
+                if (!ExistingLoanLinePresent(store, employeeId, payDate, loan.Description)
+                    || !moved.Add(loan.Description))
+                {
+                    continue;
+                }
+
                 // UpdateEmployeeLoans: reduce the balance by the instalment.
                 MoveBalance(store, loan.Id, loan.Balance, amount);
             }
@@ -829,8 +837,8 @@ public static class PayRun
             // Loan credits and savings withdrawals are written at the capital amount as
             // non-taxable earnings. A NULL capital amount gives a 0.00 line.
             var total = Money.Round2(earning.CapitalAmount, rounding);
-            InsertLine(store, employeeId, dateText, "earning", earning.Id, earning.Description, total, 1m, total, true);
-            InsertDetailEarning(store, employeeId, dateText, earning.Description, total, 1m, total, false, 0m, earning.Id, null);
+            InsertLine(store, employeeId, dateText, "earning", null, earning.Description, total, 1m, total, true);
+            InsertDetailEarning(store, employeeId, dateText, earning.Description, total, 1m, total, false, 0m, null, null);
             formulaRows.Add($"earning '{earning.Description}' (employee_loan#{earning.Id.ToString(CultureInfo.InvariantCulture)}) written as a {earning.Reason} at the capital amount (frmPayRoll.frm:3131-3170)");
         }
 

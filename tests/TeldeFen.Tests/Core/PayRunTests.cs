@@ -113,10 +113,12 @@ public sealed class PayRunTests
     [Fact]
     public void Accept_snapshots_and_locks_the_period_and_Reopen_restores_it()
     {
-        var (store, e1, _, _, feb) = PaidFebruary();
+        var (store, e1, e2, _, feb) = PaidFebruary();
         using var _store = store;
         Exec(store, "INSERT INTO employee_loan (employee_id, loan_type, installment, balance, start_date) VALUES ($e, 'STAFF LOAN', 500, 2000, '2025-01-01')", ("$e", e1));
-        PayRun.Initialise(store, feb);
+        // E2 is left out of the re-initialise, so no instalment of this loan is deducted from E2.
+        Exec(store, "INSERT INTO employee_loan (employee_id, loan_type, installment, balance, start_date) VALUES ($e, 'BURSARY', 100, 900, '2025-01-01')", ("$e", e2));
+        PayRun.Initialise(store, feb, [e1]);
         PayRun.TaxRun(store, feb);
         var folder = Path.Combine(NewFolder(), "period");
 
@@ -124,14 +126,15 @@ public sealed class PayRunTests
 
         Assert.True(File.Exists(PayRun.PeriodSnapshotFile(store, feb)));
         Assert.Null(PayRun.VerifyPeriodSnapshot(store, feb));
-        Assert.Equal(1500m, Money(store, "SELECT balance FROM employee_loan"));
+        Assert.Equal(1500m, Money(store, "SELECT balance FROM employee_loan WHERE employee_id = $e", ("$e", e1)));
+        Assert.Equal(900m, Money(store, "SELECT balance FROM employee_loan WHERE employee_id = $e", ("$e", e2)));
         Assert.Throws<PayDateClosedException>(() => PayRun.Initialise(store, feb));
         Assert.Throws<PayDateClosedException>(() => PayRun.TaxRun(store, feb));
 
         PayRun.Reopen(store, feb);
 
         Assert.Equal(0L, Scalar(store, "SELECT period_closed FROM pay_date WHERE id = $id", ("$id", feb)));
-        Assert.Equal(2000m, Money(store, "SELECT balance FROM employee_loan"));
+        Assert.Equal(2000m, Money(store, "SELECT balance FROM employee_loan WHERE employee_id = $e", ("$e", e1)));
         Assert.Equal(500m, Line(store, e1, "2026-02-28", "STAFF LOAN"));
     }
 
