@@ -156,9 +156,9 @@ public static class PayRunFormulas
             // precedence over a one-off master line with the same name.
             fromDetail.Aggregate(env, AddOperand);
             // One-off lines never reach the pay date's detail rows — the
-            // operand reads the master's amount at once.
+            // operand reads the master's unit and times at once.
             var oneOff = Query(store,
-                $"SELECT TRIM(COALESCE({typeCol}, '')), {unit} * {times}, {times} "
+                $"SELECT TRIM(COALESCE({typeCol}, '')), {unit}, {times} "
                 + $"FROM {master} WHERE employee_id = $e "
                 + "AND show_on_paysheet = 0",
                 r => (r.GetString(0), D(r, 1), D(r, 2)),
