@@ -116,8 +116,8 @@ internal static class CapitecLines
         sb.Append("61");                                        // A/C Type (61)
         sb.Append('0');                                         // No profile
         sb.Append("000");                                       // Accept Immediate Payment = 000
-        // The description and holder are padded to 20 and 30 characters, but longer values are not
-        // cut and will push later columns out of place.
+        // The description and holder are padded to 20 and 30 characters; the fixed layout cuts
+        // longer values, while the CSV layout keeps them whole.
         var description = BankLayout.Trim(options.Description);
         if (csv)
         {
@@ -136,9 +136,9 @@ internal static class CapitecLines
             // In the fixed layout, "CAPITEC" and its three spaces fill the 10-character
             // card-indicator slot.
             sb.Append("CAPITEC").Append(new string(' ', 3));
-            sb.Append(description).Append(new string(' ', Math.Max(20 - description.Length, 0)));
+            sb.Append(description.Substring(0, Math.Min(20, description.Length))).Append(new string(' ', Math.Max(20 - description.Length, 0)));
             var holder = BankLayout.Trim(employee.AccountHolderName); // Recipient Reference
-            sb.Append(holder).Append(new string(' ', Math.Max(30 - holder.Length, 0)));
+            sb.Append(holder.Substring(0, Math.Min(30, holder.Length))).Append(new string(' ', Math.Max(30 - holder.Length, 0)));
             sb.Append(new string(' ', 36));                     // RECIPIENT REF 2
             sb.Append("21");                                    // Card Expiry Date
             sb.Append(new string('0', 42));                     // Recipient A/C 2
