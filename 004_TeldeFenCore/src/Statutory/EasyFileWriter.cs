@@ -184,7 +184,7 @@ public static class EasyFileWriter
         record.Quoted("3015", newStyle ? "IRP5" : "IT3(a)");
         record.Quoted("3020", cert.NatureOfPerson ?? string.Empty);
         record.Quoted("3025", year);
-        record.Quoted("3026", cert.EmploymentTaxIncentive == 0 ? "N" : "Y");
+        record.Quoted("3026", cert.EmploymentTaxIncentive is null or 0 ? "N" : "Y");
         record.Quoted("3030", cert.LastName ?? string.Empty);
         record.Quoted("3040", cert.FirstName ?? string.Empty);
         record.Quoted("3050", cert.Initials ?? string.Empty);
@@ -236,7 +236,6 @@ public static class EasyFileWriter
         {
             if (cert.VoluntaryOverDeduction == 1) record.Quoted("3195", "Y");
             else if (cert.VoluntaryOverDeduction == 0) record.Quoted("3195", "N");
-            else totals.CodeValue += 3195;
         }
 
         // 3200 / 3210 then the second address, the fixed-rate flag, the directive number, and
