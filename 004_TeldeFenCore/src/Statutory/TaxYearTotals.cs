@@ -62,7 +62,7 @@ public static class TaxYearTotals
         var deductions = Detail(c, "SELECT irp5_code, description, NULL, total, pay_date FROM payroll_detail_deduction " +
             "WHERE employee_id = $e AND pay_date BETWEEN $f AND $t AND irp5_code IS NOT NULL ORDER BY irp5_code, description, id",
             employeeId, fromIso, toIso);
-        var tax = Detail(c, "SELECT irp5_code, description, NULL, total, pay_date FROM payroll_detail_tax " +
+        var tax = Detail(c, "SELECT COALESCE(irp5_code, 0), description, NULL, total, pay_date FROM payroll_detail_tax " +
             "WHERE employee_id = $e AND pay_date BETWEEN $f AND $t ORDER BY irp5_code, id",
             employeeId, fromIso, toIso);
 
