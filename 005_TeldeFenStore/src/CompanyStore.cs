@@ -152,9 +152,9 @@ public sealed class CompanyStore : IDisposable
                 "The company file could not be opened with the passphrase supplied.", ex);
         }
 
-        // No passphrase is kept: this store is read-only and its BackupTo would key the copy with
-        // none, writing it unencrypted.
-        var store = new CompanyStore(connection, passphrase: null);
+        // The passphrase is kept: this store is read-only, but its BackupTo keys the copy with it,
+        // writing it encrypted.
+        var store = new CompanyStore(connection, passphrase);
         int version;
         try
         {

@@ -60,6 +60,11 @@ public sealed class StoreTests : IDisposable
         Assert.Throws<WrongPassphraseException>(() => CompanyStore.Open(path));
         using var copy = CompanyStore.OpenReadOnly(backup, "correct horse 7");
         Assert.Equal(CompanyStore.CurrentSchemaVersion, Scalar(copy, "SELECT MAX(version) FROM schema_version"));
+
+        // A copy taken through a read-only open is keyed too.
+        var second = PathOf("secret-copy-2.db");
+        copy.BackupTo(second);
+        Assert.True(CompanyStore.IsEncryptedFile(second));
     }
 
     [Fact]
