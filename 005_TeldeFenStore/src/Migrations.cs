@@ -299,6 +299,7 @@ END;
         .Concat(TaxDirectiveTables)
         .Concat(EtiPayrollTables)
         .Select(t => t.Name)
+        .Concat(new[] { "tax_rules", "recomputed_tax_run", "app_user" })
         .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The v12 audit-trigger DROP batch, built once from MoneyTables.</summary>
