@@ -290,7 +290,8 @@ public sealed class CompileCertificatesViewModel : INotifyPropertyChanged, IDisp
         using var command = store.Connection.CreateCommand();
         command.CommandText = "SELECT role FROM app_user WHERE user_name = $u COLLATE NOCASE AND disabled = 0";
         command.Parameters.AddWithValue("$u", store.Actor);
-        return command.ExecuteScalar() is string raw ? Users.ParseRole(raw) : UserRole.Owner;
+        return command.ExecuteScalar() is string raw ? Users.ParseRole(raw)
+            : Users.IsDisabled(store, store.Actor) ? UserRole.Clerk : UserRole.Owner;
     }
 
     private void Raise([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));

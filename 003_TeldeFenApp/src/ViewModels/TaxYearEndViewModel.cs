@@ -531,8 +531,9 @@ public sealed class TaxYearEndViewModel : INotifyPropertyChanged, IDisposable
         using var command = store.Connection.CreateCommand();
         command.CommandText = "SELECT role FROM app_user WHERE user_name = $u COLLATE NOCASE AND disabled = 0";
         command.Parameters.AddWithValue("$u", store.Actor);
-        // A missing or disabled user row gives no string, and that falls back to Owner.
-        return command.ExecuteScalar() is string raw ? Users.ParseRole(raw) : UserRole.Owner;
+        // A missing user row falls back to Owner, a disabled one to a clerk.
+        return command.ExecuteScalar() is string raw ? Users.ParseRole(raw)
+            : Users.IsDisabled(store, store.Actor) ? UserRole.Clerk : UserRole.Owner;
     }
 
     /// <summary>
