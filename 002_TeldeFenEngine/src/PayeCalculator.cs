@@ -176,7 +176,7 @@ namespace TeldeFen.Engine
             // From 75 an income exactly on the threshold stays untaxed. Below 75 it is taxed.
             bool aboveThreshold = age >= 75 ? annual > threshold : annual >= threshold;
             // A stored non-zero liability means the run passed the threshold
-            // gate (#250).
+            // gate.
             if (!aboveThreshold && annual < threshold &&
                 input.StoredYtdTaxLiability is { } storedLiability && storedLiability != 0m)
             {

@@ -9,8 +9,8 @@ using TeldeFen.Store;
 namespace TeldeFen.Core;
 
 /// <summary>
-/// Reads the correction switches for a tax year (#604), multi-company switch (#755), and the
-/// move protocol that sets them (#758).
+/// Reads the correction switches for a tax year, multi-company switch, and the
+/// move protocol that sets them.
 ///
 /// rule_switch is keyed (defect_id, effective_tax_year) and a switch binds while the payroll
 /// cursor sits in effective_tax_year or later. <see cref="For"/> resolves that to the switch
@@ -69,7 +69,7 @@ public static class CorrectionsStore
     }
 
     /// <summary>
-    /// The defect ids switched on from a tax year (#604), the multi-company answer (#755):
+    /// The defect ids switched on from a tax year, the multi-company answer:
     /// every switched defect id of this company file, as one set.
     /// </summary>
     public static CompanyCorrections ForCompany(CompanyStore store, TaxYear taxYear)
@@ -92,7 +92,7 @@ public static class CorrectionsStore
     }
 
     /// <summary>
-    /// #758 — move one defect's switch on from an effective tax year, under owner sign-off.
+    /// Move one defect's switch on from an effective tax year, under owner sign-off.
     /// The defect must be switchable, the acting user an owner, the sign-off record must cover
     /// this defect for this tax year, the tax year must have no tax runs yet, and the defect
     /// must not already be switched on from that year. Record-only defects are never
@@ -140,7 +140,7 @@ public static class CorrectionsStore
     }
 
     /// <summary>
-    /// #758 — revert a defect's switch from an effective tax year, under the same sign-off
+    /// Revert a defect's switch from an effective tax year, under the same sign-off
     /// rule: the switch row for that year (and every later one) is deleted, so the engine's
     /// year check stops binding it for tax years at or after that year.
     /// </summary>
@@ -191,13 +191,13 @@ public static class CorrectionsStore
         });
     }
 
-    /// <summary>The owner record ApplyNewCompanyDefault returns: the sign-off and the switched set (#758).</summary>
+    /// <summary>The owner record ApplyNewCompanyDefault returns: the sign-off and the switched set.</summary>
     public sealed record NewCompanyDefaultResult(
         long SignOffId,
         IReadOnlyList<string> SwitchedDefectIds);
 
     /// <summary>
-    /// #758 — switch on every switchable correction for a company supplying NEW data from a
+    /// Switch on every switchable correction for a company supplying NEW data from a
     /// first tax year, under an owner sign-off recorded against a listing of the catalogue.
     /// Gates (structured refusals, nothing written on refusal): (a) the file holds no imported
     /// rows: a company with legacy history must use Move, per defect; (b) owner — only an
@@ -277,7 +277,7 @@ public static class CorrectionsStore
     }
 
     /// <summary>
-    /// The catalogue as text (#758): one block per registered defect, ordinal by id.
+    /// The catalogue as text: one block per registered defect, ordinal by id.
     /// </summary>
     public static string CatalogueListingText()
     {
@@ -309,7 +309,7 @@ public static class CorrectionsStore
     /// <summary>
     /// The new-company default applies to a company supplying NEW data; a file holding imported
     /// rows (legacy_id) or an import audit row has legacy history, which must go per-defect
-    /// under Move (#694).
+    /// under Move.
     /// </summary>
     private static void RequireNotImported(CompanyStore store)
     {
@@ -413,7 +413,7 @@ public static class CorrectionsStore
     }
 
     /// <summary>
-    /// A tax year runs one arithmetic end to end (#467) — a switch moves only at a tax-year
+    /// A tax year runs one arithmetic end to end — a switch moves only at a tax-year
     /// boundary, so a year that already has tax runs cannot have a switch move into it.
     /// </summary>
     private static void RequireNotRun(CompanyStore store, string defectId, int effectiveTaxYear)

@@ -150,7 +150,7 @@ public sealed class PayeInputQueries : IDisposable
 
     /// <summary>
     /// The employee record, with the date of birth, dates joined and left and the pay cycle taken
-    /// from the latest V9 run's pinned inputs for this pay date when there are any (v17, #301), so a
+    /// from the latest V9 run's pinned inputs for this pay date when there are any (v17), so a
     /// later edit of the master does not change a past run.
     /// </summary>
     private MasterInputs Master(long employeeId, DateOnly payDate)

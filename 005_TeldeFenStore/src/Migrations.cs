@@ -204,7 +204,7 @@ END;
         ("pay_date", new[] { "id", "legacy_id", "pay_cycle_id", "pay_period", "pay_date", "period_closed", "company", "reopen_backup", "rounding_mode" }),
     };
 
-    /// <summary>The loan setup table the pay run moves balances on (#476). Audited: a balance move is money.</summary>
+    /// <summary>The loan setup table the pay run moves balances on. Audited: a balance move is money.</summary>
     private static readonly (string Name, string[] Columns)[] LoanMoneyTables =
     {
         ("employee_loan", new[] { "id", "legacy_id", "employee_id", "loan_type", "capital_amount", "installment", "period", "interest", "balance", "start_date", "end_date", "note", "is_saving", "is_saving_withdrawal", "credit_date" }),

@@ -15,7 +15,7 @@ namespace TeldeFen.App.ViewModels;
 /// <summary>
 /// One IRP5/IT3(a) code on the certificate-vs-detail total compare: the summed certificate
 /// line value for the tax year against what the pay-run details sum to (the generator reads
-/// the detail at pay-run close, BRIEFING M-07 — a difference means the two disagree).
+/// the detail at pay-run close — a difference means the two disagree).
 /// Codes present on only one side still show, with the other side as zero.
 /// </summary>
 public sealed record CodeCompareRow(
@@ -66,24 +66,24 @@ public sealed record EasyFileRunRow(
 }
 
 /// <summary>
-/// The Electronic Media screen (BRIEFING P2-07 slice H): pick the SARS output encoding —
+/// The Electronic Media screen: pick the SARS output encoding —
 /// e@syFile, or IRP5/IT3(a) XML (SARS W-01-003 §5) — pick the tax year, and generate.
 ///
 /// The tax-year picker is fed from the certificates actually compiled (`irp5_certificate`),
 /// and a year with historic certificate rows but no current compile is named plainly instead
 /// of being silently dropped — same gap the branch-reconciliation view (`PayrollRecord`)
-/// guards (BRIEFING warning).
+/// guards.
 ///
 /// The test/live choice (§4.3 flag 6020; §14.1 TEST audit/119) is an explicit, re-settable
 /// desktop-user action: it is not swept with the other flags by the §7 Status=LIVE
 /// defaulting rule (W-01-003 §4.2/§10.1), and only an owner may
 /// choose LIVE (docs/security/roles.md). A LIVE save asks for confirmation first (the
 /// Generate button confirms on a second press, since the desktop renews its session on
-/// interaction — BRIEFING N-3; a single modal dialog is deferred, the same slice-H choice).
+/// interaction; a single modal dialog is deferred).
 ///
 /// The live code-by-code total compare is against the same branch's pay-run details
 /// (`payroll_detail_earning/deduction/tax`), totalled for the tax-year [1 Mar, 29 Feb] —
-/// the range the generator reads (PR-12 / BRIEFING M-07); `k9-bridge postings` remains the
+/// the range the generator reads; `k9-bridge postings` remains the
 /// cross-check against the reference extract.
 ///
 /// Saving writes the file under its SARS-assigned filename into the chosen output folder,
@@ -147,7 +147,7 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
     /// <summary>
     /// The compiled years the generator presents: a reprint-only legacy year (a 2014 extract
     /// after the 2015 upload) cannot have a live/test run generated against it, so the true
-    /// compile buttons never offer one (BRIEFING M-09 — not applicable ≠ not yet compiled).
+    /// compile buttons never offer one.
     /// </summary>
     public IReadOnlyList<int> GeneratableYears =>
         TaxYears.Where(year => Certificates.CompilesTaxYear(year)).ToList();
@@ -178,7 +178,7 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
     private bool _live;
     private bool _liveConfirmed;
 
-    /// <summary>True for a LIVE submission; owner only (BRIEFING P2-07 slice H).</summary>
+    /// <summary>True for a LIVE submission; owner only.</summary>
     public bool Live
     {
         get => _live;
@@ -194,7 +194,7 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
 
     /// <summary>
     /// Sets the flag through the owner gate. A blocked LIVE request leaves TEST in effect
-    /// and says so on the status line (BRIEFING N-2/N-4; roles.md).
+    /// and says so on the status line.
     /// </summary>
     public void RequestLive(bool live)
     {
@@ -222,9 +222,9 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
 
     /// <summary>
     /// The folder the SARS-named file is written into — the same location handling as the
-    /// payslip/benefit export folders (BRIEFING P2-07 slice F): seeded from this file's
+    /// payslip/benefit export folders: seeded from this file's
     /// recent-files record; setting it remembers it, and an unusable folder surfaces as a
-    /// Status message at save time (TL;DR principle 6).
+    /// Status message at save time.
     /// </summary>
     public string OutputFolder
     {
@@ -255,8 +255,8 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
     /// <summary>
     /// Why generation is blocked, in plain words: the no-compiled-data case (the year picker
     /// is empty), the missing output folder, or a reprint-only legacy year — which has historic
-    /// certificates but no current compile, so it never offers a live/test run (BRIEFING M-07,
-    /// M-09; there is no certificate PDF export, so the pointer is to the reprint route).
+    /// certificates but no current compile, so it never offers a live/test run (there
+    /// is no certificate PDF export, so the pointer is to the reprint route).
     /// </summary>
     public string GenerateBlockedReason
     {
@@ -361,7 +361,7 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
     /// <summary>
     /// Generates the electronic-media file for the chosen tax year: renders the file under its
     /// SARS-assigned filename into <see cref="OutputFolder"/>, records a `statutory_run` row,
-    /// and logs the save (BRIEFING §4). A LIVE save asks for confirmation first: the first
+    /// and logs the save. A LIVE save asks for confirmation first: the first
     /// press arms it, the second writes.
     /// </summary>
     public void Generate()
@@ -435,7 +435,7 @@ public sealed class ElectronicMediaViewModel : INotifyPropertyChanged, System.ID
 
     /// <summary>
     /// Re-reads the compiled years and the selected year's code totals — on screen open and
-    /// on demand (the compile screen's own Refresh, BRIEFING P2-07 poll-on-refresh discipline;
+    /// on demand (the compile screen's own Refresh;
     /// no background polling of a live store connection).
     /// </summary>
     public void Refresh()

@@ -7,7 +7,7 @@ using TeldeFen.Store;
 namespace TeldeFen.App.Views;
 
 /// <summary>
-/// First-run / sign-in screen (#460). When the company file has no users it asks for the owner
+/// First-run / sign-in screen. When the company file has no users it asks for the owner
 /// (first user, owner role; a password with a live guide); otherwise it shows
 /// the user list with password boxes. The window only flags its outcome - the caller learns the
 /// signed-in <see cref="UserSession"/> via <see cref="SignedIn"/>.

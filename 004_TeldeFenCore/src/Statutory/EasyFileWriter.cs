@@ -7,7 +7,7 @@ using Microsoft.Data.Sqlite;
 namespace TeldeFen.Core.Statutory;
 
 /// <summary>
-/// Write-back e@syFile generator (#630) — the inverse of the #227 reader: emits a SARS e@syFile text
+/// Write-back e@syFile generator — the inverse of the reader: emits a SARS e@syFile text
 /// file (DEVELOPMENT.md §"e@syFile text format") straight off the certificates the Reconciler used,
 /// with the check sums calculated the way SARS's validator recomputes them. A port of the Pascal
 /// EasyFileExport unit (UTax610): SaveToFileClick and MakeFileLine — same record order, same field
@@ -19,7 +19,7 @@ public static class EasyFileWriter
 {
     // The 3701-series summary codes that sum into the 4582 total (codes 3701, 3751, 3802, 3852,
     // 3816 and 3866) — SARS's tables list only the three taxable summaries; the legacy program
-    // also sums the fringe and severance-pay summaries into 4582 (#457).
+    // also sums the fringe and severance-pay summaries into 4582.
     private static readonly int[] Code4582Sources = { 3701, 3751, 3802, 3852, 3816, 3866 };
 
     private static readonly int[] SuppressedDeductionCodes = { 4004, 4485, 4486, 4487, 4025 };
@@ -78,7 +78,7 @@ public static class EasyFileWriter
     }
 
     // The registration references end "…{Identity check digit}{Period}{Modulus 10 check digit}",
-    // so SarsReference.IsValid verifies both at once; an upload SARS rejects (#227) is flagged at
+    // so SarsReference.IsValid verifies both at once; an upload SARS rejects is flagged at
     // generation rather than discovered in the validator below. A reference that predates the
     // modulus-10 convention still uploads, so this is advice, not a blocker.
     private static IReadOnlyList<string> ReferenceWarnings(Company company)
@@ -108,7 +108,7 @@ public static class EasyFileWriter
 
     /// <summary>
     /// The employer's UIF reference (Pascal 2024): SARS's own reference, the 10-digit income tax
-    /// reference with its leading digit replaced by a 'U' (#437). A 10-digit taxpayer reference reads
+    /// reference with its leading digit replaced by a 'U'. A 10-digit taxpayer reference reads
     /// straight off the company file — GetUif0 (UTax610) reads the importer database's uif0 table, whose
     /// only source is the reference itself. Empty when the reference is not 10 digits.
     /// </summary>
@@ -140,7 +140,7 @@ public static class EasyFileWriter
         if (company.SdlReferenceNumber.Length > 0) record.Bare("2022", company.SdlReferenceNumber);
         string uifReference = UifSarsReference(company.TaxReferenceNumber);
         if (uifReference.Length > 0) record.Bare("2024", uifReference);
-        // The employer contact is the same registration-default value the employees carry (#916).
+        // The employer contact is the same registration-default value the employees carry.
         record.Quoted("2025", Stripped(company.Contact1));
         record.Quoted("2026", Stripped(company.TelephoneNumber));
         record.Quoted("2028", "TeldeFen");
@@ -291,7 +291,7 @@ public static class EasyFileWriter
         bool wrote4003 = false;
         bool wrote4473 = false;
 
-        // The 37AX fringe-benefit summary sum (#457).
+        // The 37AX fringe-benefit summary sum.
         foreach (var s in Grouped(store, cert.Id, "income", "rfi"))
         {
             // The 4582 sources are added at cents precision even when the same summary rounds to
@@ -367,7 +367,7 @@ public static class EasyFileWriter
 
         // Legacy emission quirk (Pascal UploadRfdOrYtd): a lone clearance certificate with no
         // summed 4003 still goes out as a zero unpaid-remuneration marker — character for
-        // character the empty aggregation literal (#390).
+        // character the empty aggregation literal.
         if (wrote4473 && !wrote4003) record.Amount(4003, "0", 0m);
 
         foreach (var row in Rows(store, cert.Id, "tax"))
