@@ -224,7 +224,7 @@ public static class Emp201
             store, "payroll_detail_tax", "total", null, lo, hi);
         var paye4102 = SumByPayDate(
             store, "payroll_detail_deduction", "total", PayeIrp5Code, lo, hi);
-        var uif4116 = SumByPayDate(
+        var uifDeductions = SumByPayDate(
             store, "payroll_detail_deduction", "total", UifIrp5Code, lo, hi);
         // Employees UIF is withheld from in the window.
         var uifEmployeesInWindow = CountDistinctEmployeesWithUif(store, lo, hi);
@@ -240,12 +240,12 @@ public static class Emp201
         // date missing from one sum reads as zero for it.
         foreach (var payDate in paye.Keys
             .Union(paye4102.Keys)
-            .Union(uif4116.Keys)
+            .Union(uifDeductions.Keys)
             .OrderBy(d => d))
         {
             var payeRow = Get(paye, payDate);
             var chargingTot = Get(paye4102, payDate);
-            var uifRow = Get(uif4116, payDate);
+            var uifRow = Get(uifDeductions, payDate);
             rows.Add(new Emp201PayDateRow(payDate, payeRow, chargingTot, uifRow,
                 SdlFigure(payeRow, corrections, exempt)));
             payeTotal += payeRow;
