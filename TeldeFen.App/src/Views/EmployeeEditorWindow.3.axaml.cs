@@ -321,7 +321,7 @@ public sealed partial class EmployeeEditorWindow : Window
 
     private async void OpenW2AttachmentButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
-        await OpenLastDocumentFileAsync();
+        await OpenLastDocumentFileAsync(openW2: true);
     }
 
     private async void OpenLastDocumentFileButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -330,22 +330,25 @@ public sealed partial class EmployeeEditorWindow : Window
     }
 
     /// <summary>
-    /// Shared by both open buttons. It always opens LastDocumentFilePath.
+    /// Shared by both open buttons: the W-2 button opens the attached W-2 PDF, the other
+    /// LastDocumentFilePath.
     /// </summary>
-    private async Task OpenLastDocumentFileAsync()
+    private async Task OpenLastDocumentFileAsync(bool openW2 = false)
     {
         if (DataContext is not EmployeeEditorViewModel viewModel)
         {
             return;
         }
 
-        if (string.IsNullOrWhiteSpace(viewModel.LastDocumentFilePath))
+        var path = openW2 ? viewModel.is_w2_pdf_docx : viewModel.LastDocumentFilePath;
+        if (string.IsNullOrWhiteSpace(path))
         {
-            viewModel.ShowDocumentActionStatus("No generated file yet. Use W-4 PDF, W-4 Create View, or Promissory Note first.");
+            viewModel.ShowDocumentActionStatus(openW2
+                ? "No W-2 PDF attached."
+                : "No generated file yet. Use W-4 PDF, W-4 Create View, or Promissory Note first.");
             return;
         }
 
-        var path = viewModel.LastDocumentFilePath;
         // Accepts a directory as well as a file. Either kind is handed to the shell.
         if (!File.Exists(path) && !Directory.Exists(path))
         {

@@ -13,7 +13,8 @@ public static class BargainingFeeLadder
     /// <summary>
     /// The membership figure demanded, or <c>null</c> where no band applies
     /// at that date and count. Among matching bands the latest effective
-    /// date wins, then the greatest legacy order, then the latest row.
+    /// date wins, then the highest band, then the greatest legacy order, then
+    /// the latest row.
     /// </summary>
     public static decimal? For(CompanyStore store, DateOnly effectiveOn, int employeeCount)
     {
@@ -25,7 +26,7 @@ public static class BargainingFeeLadder
         cmd.CommandText =
             "SELECT membership_fee FROM bargaining_fee_band\n" +
             "WHERE effective_date <= $date AND number_of_employees <= $count\n" +
-            "ORDER BY effective_date DESC, COALESCE(legacy_order, -1) DESC, id DESC\n" +
+            "ORDER BY effective_date DESC, number_of_employees DESC, COALESCE(legacy_order, -1) DESC, id DESC\n" +
             "LIMIT 1";
         cmd.Parameters.AddWithValue("$date", effectiveOn.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
         cmd.Parameters.AddWithValue("$count", employeeCount);

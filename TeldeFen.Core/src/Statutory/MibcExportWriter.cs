@@ -175,7 +175,7 @@ public static class MibcExportWriter
             }
             else if (edit is not null)
             {
-                line.Append(Zeros(edit.OldUnion, 3)).Append(Zeros(edit.OldUnion, 3));
+                line.Append(Zeros(edit.OldUnion, 3)).Append(Zeros(edit.NewUnion, 3));
             }
             else
             {
@@ -456,7 +456,8 @@ public static class MibcExportWriter
             NewDob: VbDate8(AfterFirst(parts[3], '-')),
             OldJoined: VbDate8(BeforeFirst(parts[4], '-')),
             NewJoined: VbDate8(AfterFirst(parts[4], '-')),
-            OldUnion: BeforeFirst(parts[5], '-'));
+            OldUnion: BeforeFirst(parts[5], '-'),
+            NewUnion: AfterFirst(parts[5], '-'));
     }
 
     private static string VbDate8(string text)
@@ -667,7 +668,8 @@ public static class MibcExportWriter
         string NewDob,
         string OldJoined,
         string NewJoined,
-        string OldUnion);
+        string OldUnion,
+        string NewUnion);
 
     private sealed record EmployeeLine(
         long Id,

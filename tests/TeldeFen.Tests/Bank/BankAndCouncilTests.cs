@@ -116,6 +116,9 @@ public sealed class BankAndCouncilTests
     {
         var (store, feb) = PaidFebruary();
         PayRun.Accept(store, feb, NewFolder());
+        // E1's details edit in February moved it from union 011 to 022.
+        Exec(store, "INSERT INTO legacy_audit (event, event_at) VALUES ($ev, '2026-02-10T09:00:00')",
+            ("$ev", "EDIT EMP - E1:E1-E1,1-1,Sam FenE1-Sam FenE1,15/06/1985-15/06/1985,01/01/2020-01/01/2020,011-022"));
         var path = store.FilePath;
         using (var setup = new BargainingCouncilSetupViewModel(store, BargainingCouncilSetupViewModel.Metal))
         {
@@ -135,6 +138,7 @@ public sealed class BankAndCouncilTests
         var e2 = lines.Single(l => l.StartsWith("02") && l.Contains("Sam FenE2"));
         Assert.Contains("01000000000000", e2);
         Assert.Contains("0000020", e2);
+        Assert.Contains("011022", lines.Single(l => l.Contains("Emp Details Changed")));
         Assert.StartsWith("06Feb2026", lines[^1]);
         Assert.EndsWith("000000100000000000140000000011400", lines[^1]);
         using var reopened = CompanyStore.Open(path);
